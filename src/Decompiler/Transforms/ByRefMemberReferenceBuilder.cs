@@ -1,0 +1,17 @@
+using ICSharpCode.NRefactory.CSharp;
+
+namespace cil2as.Decompiler.Transforms
+{
+	/// <summary>
+	/// By-reference values are reached through a "value" member on the holder object.
+	/// </summary>
+	static class ByRefMemberReferenceBuilder
+	{
+		const string ValueFieldName = "value";
+
+		public static Expression Value (Expression expression)
+		{
+			return expression.Member(ValueFieldName);
+		}
+	}
+}

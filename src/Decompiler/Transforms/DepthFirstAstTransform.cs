@@ -1,0 +1,26 @@
+using cil2as.Decompiler.Ast;
+using ICSharpCode.Decompiler.Ast.Transforms;
+using ICSharpCode.NRefactory.CSharp;
+
+namespace cil2as.Decompiler.Transforms
+{
+	/// <summary>
+	/// Base for tree rewrites; it also walks into the arguments of raw text expressions, which the
+	/// stock visitor does not reach.
+	/// </summary>
+	public class DepthFirstAstTransform : DepthFirstAstVisitor<object, object>, RawTextExpression.Visitor, IAstTransform
+	{
+		public void Run(AstNode node)
+		{
+			node.AcceptVisitor(this, null);
+		}
+
+		public void VisitRawTextExpression(RawTextExpression rawTextExpression)
+		{
+			foreach (var expression in rawTextExpression.Arguments)
+			{
+				Run(expression);
+			}
+		}
+	}
+}
