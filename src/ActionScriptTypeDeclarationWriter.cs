@@ -1,6 +1,6 @@
 using System.CodeDom.Compiler;
 using cil2as.Decompiler;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as
 {

@@ -5,7 +5,7 @@ using System.IO;
 using cil2as.Configuration;
 using cil2as.Decompiler;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as
@@ -39,7 +39,7 @@ namespace cil2as
 			return collector.TypeDeclarations;
 		}
 
-		private CompilationUnit AstFor(TypeDefinition type)
+		private SyntaxTree AstFor(TypeDefinition type)
 		{
 			return _astBuilder.AstFor(type);
 		}

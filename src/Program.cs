@@ -5,8 +5,7 @@ using cil2as.Decompiler;
 using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
-using cil2as.Utils;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as

@@ -5,7 +5,7 @@ using Unity.CecilTools.Extensions;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.ILAst;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Cecil.Mdb;

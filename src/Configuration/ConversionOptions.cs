@@ -28,7 +28,7 @@ namespace cil2as.Configuration
 		public static ConversionOptions Parse(params string[] args)
 		{
 			var result = new ConversionOptions();
-			var options = new NDesk.Options.OptionSet()
+			var options = new Mono.Options.OptionSet()
 			{
 				{ "javascript", v => result.Javascript = true },
 				{ "f:|filter-by-attribute:", v => result.FilterAttributeName = v },

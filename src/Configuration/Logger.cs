@@ -1,6 +1,6 @@
 using System;
 using Mono.Cecil;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Configuration
 {

@@ -4,8 +4,8 @@ using System.Linq;
 using cil2as.Decompiler.Ast;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using ICSharpCode.Decompiler;
 using ICSharpCode.Decompiler.Ast;
@@ -48,7 +48,7 @@ namespace cil2as.Decompiler
 		/// The type is wrapped in a namespace named after its package before any rewriting step
 		/// runs, so steps can rely on that enclosing declaration.
 		/// </summary>
-		public CompilationUnit AstFor(TypeDefinition type)
+		public SyntaxTree AstFor(TypeDefinition type)
 		{
 			var ast = Decompile(type);
 			ApplyTransformationPipelineTo(ast);
@@ -67,7 +67,7 @@ namespace cil2as.Decompiler
 			return block;
 		}
 
-		private CompilationUnit Decompile(TypeDefinition type)
+		private SyntaxTree Decompile(TypeDefinition type)
 		{
 			var decompilerContext = NewDecompilerContext(type);
 			var ast = Decompile(type, decompilerContext);
@@ -79,7 +79,7 @@ namespace cil2as.Decompiler
 		/// The type is built once for the tree; the optional dump uses a second builder so printing
 		/// cannot alter the tree being returned.
 		/// </summary>
-		private CompilationUnit Decompile(TypeDefinition type, DecompilerContext decompilerContext)
+		private SyntaxTree Decompile(TypeDefinition type, DecompilerContext decompilerContext)
 		{
 			var decompiledType = (TypeDeclaration) new AstBuilder(decompilerContext).CreateType(type);
 			if (DumpDecompiledTypes)
@@ -99,14 +99,14 @@ namespace cil2as.Decompiler
 			get { return false; }
 		}
 
-		private static CompilationUnit AsCompilationUnit(string package, TypeDeclaration decompiledType)
+		private static SyntaxTree AsCompilationUnit(string package, TypeDeclaration decompiledType)
 		{
-			var ast = new CompilationUnit();
+			var ast = new SyntaxTree();
 			ast.AddChild(new NamespaceDeclaration
 			             	{
 			             		Name = package,
 			             		Members = {decompiledType}
-			             	}, CompilationUnit.MemberRole);
+			             	}, SyntaxTree.MemberRole);
 			return ast;
 		}
 

@@ -5,7 +5,7 @@ using Unity.CecilTools.Extensions;
 using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using ExpressionExtensions = cil2as.Extensions.ExpressionExtensions;
 
 namespace cil2as.Extensions

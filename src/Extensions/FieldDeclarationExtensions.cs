@@ -1,7 +1,7 @@
 using System.Linq;
 using ICSharpCode.Decompiler.ILAst;
-using ICSharpCode.NRefactory.CSharp;
-using ICSharpCode.NRefactory.TypeSystem.Implementation;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.TypeSystem.Implementation;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 

@@ -1,7 +1,7 @@
 using System;
 using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Transforms;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Extensions
@@ -29,7 +29,7 @@ namespace cil2as.Extensions
 
         public static bool IsOut(this ParameterDeclaration parameter)
         {
-            return parameter.ParameterModifier == ParameterModifier.Out;
+            return parameter.ParameterModifier == ReferenceKind.Out;
         }
 
         public static IdentifierExpression Reference(this ParameterDeclaration parameter)

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler.Transforms;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Extensions

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Ast
 {

@@ -1,5 +1,5 @@
 using System;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Core
 {

@@ -1,6 +1,6 @@
 using cil2as.Decompiler.Ast;
 using cil2as.Decompiler.Transforms;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools;
 

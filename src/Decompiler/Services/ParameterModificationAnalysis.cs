@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.Ast;
 using ICSharpCode.Decompiler.ILAst;
 using Mono.Cecil;

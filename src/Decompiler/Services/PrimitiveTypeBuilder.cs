@@ -1,6 +1,6 @@
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Services

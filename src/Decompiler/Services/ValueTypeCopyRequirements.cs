@@ -1,5 +1,5 @@
 using cil2as.Decompiler.Transforms;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools;
 using Unity.CecilTools.Extensions;

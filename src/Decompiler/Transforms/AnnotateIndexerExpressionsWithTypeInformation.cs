@@ -1,4 +1,4 @@
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using cil2as.Extensions;
 using Unity.CecilTools;

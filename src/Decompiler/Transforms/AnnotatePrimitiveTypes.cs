@@ -1,5 +1,5 @@
 using System;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;

@@ -1,7 +1,7 @@
 using System;
-using ICSharpCode.NRefactory.CSharp;
-using AssignmentOperatorType = ICSharpCode.NRefactory.CSharp.AssignmentOperatorType;
-using BinaryOpType = ICSharpCode.NRefactory.CSharp.BinaryOperatorType;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using AssignmentOperatorType = ICSharpCode.Decompiler.CSharp.Syntax.AssignmentOperatorType;
+using BinaryOpType = ICSharpCode.Decompiler.CSharp.Syntax.BinaryOperatorType;
 
 namespace cil2as.Decompiler.Transforms
 {

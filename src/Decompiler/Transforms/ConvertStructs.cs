@@ -1,4 +1,4 @@
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Decompiler.Core;
 using cil2as.Extensions;
 

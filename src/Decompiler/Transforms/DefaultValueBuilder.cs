@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 using cil2as.Extensions;

@@ -1,5 +1,5 @@
 using System.Linq;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Extensions;
 
 namespace cil2as.Decompiler.Transforms

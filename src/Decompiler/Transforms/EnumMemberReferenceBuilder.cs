@@ -1,6 +1,6 @@
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
-using ICSharpCode.NRefactory.TypeSystem;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.TypeSystem;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms

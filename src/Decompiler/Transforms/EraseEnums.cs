@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ICSharpCode.Decompiler.Ast;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;
 using Unity.CecilTools.Extensions;
-using ClassType = ICSharpCode.NRefactory.CSharp.ClassType;
-using BaseReferenceExpression = ICSharpCode.NRefactory.CSharp.BaseReferenceExpression;
-using FieldDeclaration = ICSharpCode.NRefactory.CSharp.FieldDeclaration;
-using UnaryOperatorType = ICSharpCode.NRefactory.CSharp.UnaryOperatorType;
+using ClassType = ICSharpCode.Decompiler.CSharp.Syntax.ClassType;
+using BaseReferenceExpression = ICSharpCode.Decompiler.CSharp.Syntax.BaseReferenceExpression;
+using FieldDeclaration = ICSharpCode.Decompiler.CSharp.Syntax.FieldDeclaration;
+using UnaryOperatorType = ICSharpCode.Decompiler.CSharp.Syntax.UnaryOperatorType;
 
 namespace cil2as.Decompiler.Transforms
 {
@@ -34,7 +34,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
-			if (typeDeclaration.ClassType != global::ICSharpCode.NRefactory.CSharp.ClassType.Enum)
+			if (typeDeclaration.ClassType != global::ICSharpCode.Decompiler.CSharp.Syntax.ClassType.Enum)
 				return base.VisitTypeDeclaration(typeDeclaration, data);
 
 			// Enum declarations are rewritten in place and not descended into, so nothing inside

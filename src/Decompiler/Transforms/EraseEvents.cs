@@ -1,5 +1,5 @@
 using System;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;

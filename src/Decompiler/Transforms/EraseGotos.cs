@@ -4,7 +4,7 @@ using System.Linq;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.Ast;
 using Mono.Cecil;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Transforms
 {

@@ -1,7 +1,7 @@
 using System;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
-using ICSharpCode.NRefactory.Semantics;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.Semantics;
 
 namespace cil2as.Decompiler.Transforms
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Transforms
 {
@@ -10,13 +10,13 @@ namespace cil2as.Decompiler.Transforms
 	/// </summary>
 	class EraseNestedTypes : DepthFirstAstTransform
 	{
-		CompilationUnit _compilationUnit;
+		SyntaxTree _compilationUnit;
 		NamespaceDeclaration _originalNamespaceDeclaration;
 
-		public override object VisitCompilationUnit(CompilationUnit unit, object data)
+		public override object VisitSyntaxTree(SyntaxTree unit, object data)
 		{
 			_compilationUnit = unit;
-			return base.VisitCompilationUnit(unit, data);
+			return base.VisitSyntaxTree(unit, data);
 		}
 
 		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
@@ -69,7 +69,7 @@ namespace cil2as.Decompiler.Transforms
 		void MoveToCompilationUnit(TypeDeclaration typeDeclaration)
 		{
 			// Each moved type gets its own namespace declaration under the compilation unit.
-			_compilationUnit.AddChild(MoveToNewNamespaceDeclaration(typeDeclaration), CompilationUnit.MemberRole);
+			_compilationUnit.AddChild(MoveToNewNamespaceDeclaration(typeDeclaration), SyntaxTree.MemberRole);
 		}
 
 		NamespaceDeclaration MoveToNewNamespaceDeclaration(TypeDeclaration typeDeclaration)

@@ -1,6 +1,6 @@
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.ILAst;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms

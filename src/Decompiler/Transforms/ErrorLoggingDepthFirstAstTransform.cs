@@ -1,5 +1,5 @@
 using cil2as.Decompiler.Core;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using System;
 
 namespace cil2as.Decompiler.Transforms

@@ -1,6 +1,6 @@
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using System.Linq;
 

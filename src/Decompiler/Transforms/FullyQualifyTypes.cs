@@ -1,7 +1,7 @@
 using cil2as.Configuration;
 using cil2as.Decompiler.Core;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Transforms
 {
@@ -20,7 +20,7 @@ namespace cil2as.Decompiler.Transforms
 		/// <summary>
 		/// Attributes are not traversed, so type names inside them are left untouched.
 		/// </summary>
-		public override object VisitAttribute(ICSharpCode.NRefactory.CSharp.Attribute attribute, object data)
+		public override object VisitAttribute(ICSharpCode.Decompiler.CSharp.Syntax.Attribute attribute, object data)
 		{
 			return null;
 		}

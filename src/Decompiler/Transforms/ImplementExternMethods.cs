@@ -1,4 +1,4 @@
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms.Marshalling;
 using cil2as.Decompiler.Services;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Decompiler.Services;
 using cil2as.Decompiler.Transforms.Marshalling;
 using cil2as.Extensions;

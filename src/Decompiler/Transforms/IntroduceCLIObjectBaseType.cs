@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.Ast.Transforms;
 using Mono.Cecil;
 using Unity.CecilTools;

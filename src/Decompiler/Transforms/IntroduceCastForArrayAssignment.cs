@@ -1,4 +1,4 @@
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.Ast.Transforms;
 using Mono.Cecil;

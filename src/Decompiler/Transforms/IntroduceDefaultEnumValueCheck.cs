@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.Ast.Transforms;
 using Mono.Cecil;

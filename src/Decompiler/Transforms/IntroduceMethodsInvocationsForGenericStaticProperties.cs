@@ -1,5 +1,5 @@
 using System;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.Ast.Transforms;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms
@@ -10,7 +10,7 @@ namespace cil2as.Decompiler.Transforms
 	/// Runs the first rewrite whose predicate matches the method a node is annotated with. The
 	/// order is the dictionary's enumeration order, which is copied once in the constructor.
 	/// </summary>
-	class Rewriter<T> where T : ICSharpCode.NRefactory.IAnnotatable
+	class Rewriter<T> where T : ICSharpCode.Decompiler.CSharp.Syntax.IAnnotatable
 	{
 		private readonly List<KeyValuePair<Predicate<MethodDefinition>, Action<T>>> _rewrites;
 

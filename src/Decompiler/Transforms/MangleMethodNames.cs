@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using System.Text;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
-using ICSharpCode.NRefactory;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 

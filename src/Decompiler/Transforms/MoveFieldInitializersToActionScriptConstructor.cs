@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler.Ast;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Transforms
 {

@@ -5,8 +5,8 @@ using cil2as.Configuration;
 using cil2as.Decompiler.Ast;
 using cil2as.Decompiler.Core;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms

@@ -1,10 +1,10 @@
 using System;
-using ICSharpCode.NRefactory.CSharp;
-using ICSharpCode.NRefactory.TypeSystem;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.TypeSystem;
 using cil2as.Decompiler.Core;
 using cil2as.Extensions;
 using Mono.Cecil;
-using PrimitiveType = ICSharpCode.NRefactory.CSharp.PrimitiveType;
+using PrimitiveType = ICSharpCode.Decompiler.CSharp.Syntax.PrimitiveType;
 using TypeReference = Mono.Cecil.TypeReference;
 using Unity.CecilTools;
 
@@ -24,7 +24,7 @@ namespace cil2as.Decompiler.Transforms
 			_typeInference = typeInference;
 		}
 
-		public override object VisitCastExpression(ICSharpCode.NRefactory.CSharp.CastExpression castExpression, object data)
+		public override object VisitCastExpression(ICSharpCode.Decompiler.CSharp.Syntax.CastExpression castExpression, object data)
 		{
 			// Children are rewritten first, so nested casts are already in their final form before
 			// this cast is examined.
@@ -83,7 +83,7 @@ namespace cil2as.Decompiler.Transforms
 			return expression is AnonymousMethodExpression;
 		}
 
-		private static bool CanOptimizeCastAway(ICSharpCode.NRefactory.CSharp.CastExpression castExpression)
+		private static bool CanOptimizeCastAway(ICSharpCode.Decompiler.CSharp.Syntax.CastExpression castExpression)
 		{
 			return IsCastToObject(castExpression);
 		}
@@ -94,7 +94,7 @@ namespace cil2as.Decompiler.Transforms
 			return ActionScriptTypeFor(fullName);
 		}
 
-		private static bool IsCastToObject(ICSharpCode.NRefactory.CSharp.CastExpression castExpression)
+		private static bool IsCastToObject(ICSharpCode.Decompiler.CSharp.Syntax.CastExpression castExpression)
 		{
 			return IsObject(castExpression.Type);
 		}
@@ -104,7 +104,7 @@ namespace cil2as.Decompiler.Transforms
 			return TypeMapper.BuiltinActionScriptTypeNameFor(fullName);
 		}
 
-		private bool IsNumericCast(ICSharpCode.NRefactory.CSharp.CastExpression castExpression)
+		private bool IsNumericCast(ICSharpCode.Decompiler.CSharp.Syntax.CastExpression castExpression)
 		{
 			var typeRef = castExpression.Type.OptionalTypeReference();
 			if (typeRef == null)

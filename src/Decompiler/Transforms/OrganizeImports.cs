@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using ICSharpCode.Decompiler.ILAst;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 using cil2as.Configuration;
 using cil2as.Decompiler.Core;
@@ -13,7 +13,7 @@ using Unity.CecilTools;
 using Unity.CecilTools.Extensions;
 
 using Mono.Cecil;
-using Attribute = ICSharpCode.NRefactory.CSharp.Attribute;
+using Attribute = ICSharpCode.Decompiler.CSharp.Syntax.Attribute;
 
 namespace cil2as.Decompiler.Transforms
 {

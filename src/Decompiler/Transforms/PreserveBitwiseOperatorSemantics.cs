@@ -1,18 +1,18 @@
 using System;
 using ICSharpCode.Decompiler.ILAst;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 using FieldDefinition = Mono.Cecil.FieldDefinition;
-using BinaryOperatorExpression = ICSharpCode.NRefactory.CSharp.BinaryOperatorExpression;
-using BinaryOperatorType = ICSharpCode.NRefactory.CSharp.BinaryOperatorType;
-using Expression = ICSharpCode.NRefactory.CSharp.Expression;
-using InvocationExpression = ICSharpCode.NRefactory.CSharp.InvocationExpression;
+using BinaryOperatorExpression = ICSharpCode.Decompiler.CSharp.Syntax.BinaryOperatorExpression;
+using BinaryOperatorType = ICSharpCode.Decompiler.CSharp.Syntax.BinaryOperatorType;
+using Expression = ICSharpCode.Decompiler.CSharp.Syntax.Expression;
+using InvocationExpression = ICSharpCode.Decompiler.CSharp.Syntax.InvocationExpression;
 using TypeSystem = Mono.Cecil.TypeSystem;
 using Unity.CecilTools;
 using cil2as.Configuration;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.TypeSystem;
+using ICSharpCode.Decompiler.TypeSystem;
 using TypeSpecification = Mono.Cecil.TypeSpecification;
 
 namespace cil2as.Decompiler.Transforms

@@ -6,13 +6,13 @@ using cil2as.Extensions;
 
 using ICSharpCode.Decompiler;
 using ICSharpCode.Decompiler.ILAst;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 using Unity.CecilTools;
 using Unity.CecilTools.Extensions;
 
 using Mono.Cecil;
-using PrimitiveType = ICSharpCode.NRefactory.CSharp.PrimitiveType;
+using PrimitiveType = ICSharpCode.Decompiler.CSharp.Syntax.PrimitiveType;
 
 namespace cil2as.Decompiler.Transforms
 {
@@ -262,7 +262,7 @@ namespace cil2as.Decompiler.Transforms
                     {
 					    value.Clone().Assign(assignment)
                     },
-					new ParameterDeclaration(AstTypeFor(parameterType), "$value$", ParameterModifier.None));
+					new ParameterDeclaration(AstTypeFor(parameterType), "$value$", ReferenceKind.None));
 			// The setter is cast to void, and the getter to the element type, so the backend can
 			// infer the closures' types.
 			return setter.CastTo(_primitiveTypeBuilder.Void());

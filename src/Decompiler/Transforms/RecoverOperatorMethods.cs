@@ -1,8 +1,8 @@
 using Unity.CecilTools;
 using cil2as.Extensions;
 using cil2as.Decompiler.Services;
-using ICSharpCode.NRefactory.CSharp;
-using ICSharpCode.NRefactory.PatternMatching;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.CSharp.Syntax.PatternMatching;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using OpCodes = Mono.Cecil.Cil.OpCodes;

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using Unity.CecilTools.Extensions;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms

@@ -1,7 +1,7 @@
 using Unity.CecilTools.Extensions;
 using cil2as.Configuration;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Transforms
 {

@@ -1,7 +1,7 @@
 using Unity.CecilTools.Extensions;
 using cil2as.Extensions;
 using cil2as.Decompiler.Ast;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Transforms
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using cil2as.Decompiler.Services;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools;
 using cil2as.Extensions;

@@ -4,7 +4,7 @@ using System.Linq;
 using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;
-using ICSharpCode.NRefactory.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 

@@ -1,0 +1,12 @@
+namespace Sample
+{
+	public class Shape
+	{
+		public string Name;
+
+		public Shape(string name)
+		{
+			Name = name;
+		}
+	}
+}
