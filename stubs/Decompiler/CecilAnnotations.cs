@@ -1,0 +1,294 @@
+// Part of the stand-in for the old ICSharpCode.Decompiler API (DecompilerContext, Ast, ILAst), which
+// ICSharpCode.Decompiler 10.1 no longer has: gives a syntax tree decompiled by 10.1 the Mono.Cecil
+// annotations that the old decompiler put on its nodes.
+using System.Collections.Generic;
+using System.Linq;
+using ICSharpCode.Decompiler.CSharp;
+using ICSharpCode.Decompiler.CSharp.Resolver;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.IL;
+using ICSharpCode.Decompiler.ILAst;
+using ICSharpCode.Decompiler.Semantics;
+using ICSharpCode.Decompiler.TypeSystem;
+using Mono.Cecil;
+using ILVariable = ICSharpCode.Decompiler.ILAst.ILVariable;
+
+namespace ICSharpCode.Decompiler.Ast
+{
+	/// <summary>
+	/// Reads what 10.1 left on each node (its resolve result and the IL instructions it came from)
+	/// and adds the Cecil definition of each declaration, the Cecil reference of each type, member
+	/// access and call, the variable of each local or parameter, the type of each expression and
+	/// the IL ranges of each statement and expression.
+	/// </summary>
+	internal class CecilAnnotations
+	{
+		private readonly CecilReferences _references;
+		private readonly Dictionary<IL.ILVariable, ILVariable> _variables = new Dictionary<IL.ILVariable, ILVariable>();
+
+		public CecilAnnotations(ModuleDefinition module)
+		{
+			_references = new CecilReferences(module);
+		}
+
+		public void AddTo(AstNode root)
+		{
+			foreach (var node in root.DescendantsAndSelf)
+				Annotate(node);
+		}
+
+		private void Annotate(AstNode node)
+		{
+			if (node is EntityDeclaration)
+				AddDefinition(node);
+			else if (node is ParameterDeclaration)
+				AddParameterDefinition((ParameterDeclaration) node);
+			else if (node is AstType)
+				AddTypeReference(node);
+			else if (node is ConstructorInitializer)
+				AddMethodReference(node, node.Annotation<InvocationResolveResult>());
+
+			var expression = node as Expression;
+			if (expression != null)
+			{
+				AddMemberReferences(expression);
+				AddVariable(expression);
+				AddTypeInformation(expression);
+			}
+			if (node is Expression || node is Statement)
+				AddILRanges(node);
+		}
+
+		private void AddDefinition(AstNode declaration)
+		{
+			var entity = SymbolOf(declaration) as IEntity;
+			AddAnnotation(declaration, _references.DefinitionFor(entity));
+		}
+
+		/// <summary>
+		/// A parameter of a lambda or an anonymous method belongs to the method the compiler made of
+		/// it; any other is found by its position among the parameters of its declaration.
+		/// </summary>
+		private void AddParameterDefinition(ParameterDeclaration declaration)
+		{
+			var variable = declaration.Annotation<ILVariableResolveResult>();
+			if (variable != null)
+			{
+				AddAnnotation(declaration, ParameterFor(variable.Variable));
+				return;
+			}
+			var parameters = ParametersOf(declaration.Parent);
+			var index = declaration.Parent.GetChildrenByRole(Roles.Parameter).ToList().IndexOf(declaration);
+			if (parameters != null && index < parameters.Count)
+				AddAnnotation(declaration, parameters[index]);
+		}
+
+		private static IList<ParameterDefinition> ParametersOf(AstNode declaration)
+		{
+			var method = declaration.Annotation<MethodDefinition>();
+			if (method != null)
+				return method.Parameters;
+			var property = declaration.Annotation<PropertyDefinition>();
+			return property != null ? property.Parameters : null;
+		}
+
+		private ParameterDefinition ParameterFor(IL.ILVariable variable)
+		{
+			if (variable.Kind != VariableKind.Parameter || variable.Index == null || variable.Index < 0 || variable.Function == null)
+				return null;
+			var method = _references.DefinitionFor(variable.Function.Method) as MethodDefinition;
+			return method != null && variable.Index < method.Parameters.Count ? method.Parameters[variable.Index.Value] : null;
+		}
+
+		private void AddTypeReference(AstNode type)
+		{
+			var resolveResult = type.Annotation<TypeResolveResult>();
+			if (resolveResult != null)
+				AddAnnotation(type, _references.TypeReferenceFor(resolveResult.Type));
+		}
+
+		private void AddMemberReferences(Expression expression)
+		{
+			var resolveResult = expression.Annotation<ResolveResult>();
+			if (expression is InvocationExpression || expression is ObjectCreateExpression)
+				AddMethodReference(expression, resolveResult as InvocationResolveResult);
+			else if (expression is BinaryOperatorExpression || expression is UnaryOperatorExpression || expression is AssignmentExpression)
+				AddOperatorMethodReference(expression, resolveResult);
+			else if (resolveResult is MemberResolveResult)
+				AddMemberAccess(expression, ((MemberResolveResult) resolveResult).Member);
+			else if (resolveResult is MethodGroupResolveResult)
+				AddMethodGroupReference(expression, (MethodGroupResolveResult) resolveResult);
+		}
+
+		private void AddMethodReference(AstNode node, InvocationResolveResult invocation)
+		{
+			if (invocation != null)
+				AddAnnotation(node, _references.OperandFor<MethodReference>(InstructionsOf(node), invocation.Member.Name));
+		}
+
+		/// <summary>
+		/// Only an operator that calls a user-defined operator method gets that method; a string
+		/// concatenation or a built-in operator gets none.
+		/// </summary>
+		private void AddOperatorMethodReference(Expression expression, ResolveResult resolveResult)
+		{
+			var operatorResult = resolveResult as OperatorResolveResult;
+			var invocation = resolveResult as InvocationResolveResult;
+			var method = operatorResult != null ? operatorResult.UserDefinedOperatorMethod : invocation != null ? invocation.Member as IMethod : null;
+			if (method != null && method.IsOperator)
+				AddAnnotation(expression, _references.OperandFor<MethodReference>(InstructionsOf(expression), method.Name));
+		}
+
+		/// <summary>
+		/// A property, indexer or event access carries its definition first, then its accessor: the
+		/// setter (or add or remove) where it is assigned to, else the getter.
+		/// </summary>
+		private void AddMemberAccess(Expression expression, IMember member)
+		{
+			var field = member as IField;
+			if (field != null)
+			{
+				AddAnnotation(expression, _references.OperandFor<FieldReference>(InstructionsOfAccess(expression), field.Name));
+				return;
+			}
+			var property = member as IProperty;
+			if (property != null)
+			{
+				AddAnnotation(expression, _references.DefinitionFor(property));
+				var accessor = IsAssignedTo(expression) ? property.Setter : property.Getter;
+				if (accessor != null)
+					AddAnnotation(expression, _references.OperandFor<MethodReference>(InstructionsOfAccess(expression), accessor.Name) ?? _references.MethodReferenceFor(accessor));
+				return;
+			}
+			var @event = member as IEvent;
+			if (@event != null)
+			{
+				var definition = _references.DefinitionFor(@event) as EventDefinition;
+				AddAnnotation(expression, definition);
+				if (definition != null)
+					AddAnnotation(expression, IsRemovedFrom(expression) ? definition.RemoveMethod : definition.AddMethod);
+			}
+		}
+
+		private void AddMethodGroupReference(Expression expression, MethodGroupResolveResult methodGroup)
+		{
+			var instructions = InstructionsOf(expression).SelectMany(i => i.Descendants);
+			AddAnnotation(expression, _references.OperandFor<MethodReference>(instructions, methodGroup.MethodName));
+		}
+
+		/// <summary>
+		/// One ILVariable stands for each local or parameter, shared by all its identifiers.
+		/// </summary>
+		private void AddVariable(Expression expression)
+		{
+			var resolveResult = expression.Annotation<ILVariableResolveResult>();
+			if (!(expression is IdentifierExpression) || resolveResult == null)
+				return;
+
+			ILVariable variable;
+			if (!_variables.TryGetValue(resolveResult.Variable, out variable))
+			{
+				variable = VariableFor(resolveResult.Variable);
+				_variables.Add(resolveResult.Variable, variable);
+			}
+			expression.AddAnnotation(variable);
+		}
+
+		private ILVariable VariableFor(IL.ILVariable variable)
+		{
+			var parameter = ParameterFor(variable);
+			return new ILVariable
+			{
+				Name = variable.Name,
+				OriginalParameter = parameter,
+				Type = parameter != null ? parameter.ParameterType : _references.TypeReferenceFor(variable.Type)
+			};
+		}
+
+		/// <summary>
+		/// The type of the expression itself, before any implicit conversion 10.1 noted on it.
+		/// </summary>
+		private void AddTypeInformation(Expression expression)
+		{
+			var resolveResult = expression.Annotation<ResolveResult>();
+			if (resolveResult == null)
+				return;
+
+			var conversion = resolveResult as ConversionResolveResult;
+			var type = conversion != null && !(expression is CastExpression) ? conversion.Input.Type : resolveResult.Type;
+			if (type.Kind == TypeKind.Unknown || type.Kind == TypeKind.Null || type.Kind == TypeKind.None)
+				return;
+
+			var reference = _references.TypeReferenceFor(type);
+			if (reference != null)
+				expression.AddAnnotation(new TypeInformation(reference));
+		}
+
+		/// <summary>
+		/// The IL the node and its descendants were decompiled from, leaving out the bodies of
+		/// nested lambdas and anonymous methods, which come from other methods.
+		/// </summary>
+		private static void AddILRanges(AstNode node)
+		{
+			var ranges = SelfAndDescendantsInSameMethod(node)
+				.SelectMany(InstructionsOf)
+				.SelectMany(i => i.ILRanges)
+				.Distinct()
+				.OrderBy(r => r.Start)
+				.Select(r => new ILRange(r.Start, r.InclusiveEnd))
+				.ToList();
+			if (ranges.Count > 0)
+				node.AddAnnotation(ranges);
+		}
+
+		private static IEnumerable<AstNode> SelfAndDescendantsInSameMethod(AstNode node)
+		{
+			return new[] { node }.Concat(node.Children.Where(c => !IsFunction(c)).SelectMany(SelfAndDescendantsInSameMethod));
+		}
+
+		private static bool IsFunction(AstNode node)
+		{
+			return node is LambdaExpression || node is AnonymousMethodExpression;
+		}
+
+		private static IEnumerable<ILInstruction> InstructionsOf(AstNode node)
+		{
+			return node.Annotations.OfType<ILInstruction>().Where(i => !(i is ILFunction));
+		}
+
+		/// <summary>
+		/// 10.1 puts the instruction that stores into a field, or calls a setter or an event
+		/// accessor, on the assignment rather than on its left-hand side.
+		/// </summary>
+		private static IEnumerable<ILInstruction> InstructionsOfAccess(Expression expression)
+		{
+			var instructions = InstructionsOf(expression);
+			return IsAssignedTo(expression) ? instructions.Concat(InstructionsOf(expression.Parent)) : instructions;
+		}
+
+		private static bool IsAssignedTo(Expression expression)
+		{
+			return expression.Role == AssignmentExpression.LeftRole && expression.Parent is AssignmentExpression;
+		}
+
+		private static bool IsRemovedFrom(Expression expression)
+		{
+			return IsAssignedTo(expression) && ((AssignmentExpression) expression.Parent).Operator == AssignmentOperatorType.Subtract;
+		}
+
+		private static ISymbol SymbolOf(AstNode node)
+		{
+			var member = node.Annotation<MemberResolveResult>();
+			if (member != null)
+				return member.Member;
+			var type = node.Annotation<TypeResolveResult>();
+			return type != null ? type.Type.GetDefinition() : null;
+		}
+
+		private static void AddAnnotation(AstNode node, object annotation)
+		{
+			if (annotation != null)
+				node.AddAnnotation(annotation);
+		}
+	}
+}

@@ -1,0 +1,80 @@
+// Part of the stand-in for the old ICSharpCode.Decompiler API (DecompilerContext, Ast, ILAst), which
+// ICSharpCode.Decompiler 10.1 no longer has: hands a type or a method on to 10.1's CSharpDecompiler.
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection.Metadata.Ecma335;
+using System.Runtime.CompilerServices;
+using ICSharpCode.Decompiler.CSharp;
+using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.CSharp.Transforms;
+using ICSharpCode.Decompiler.CSharp.TypeSystem;
+using ICSharpCode.Decompiler.Metadata;
+using ICSharpCode.Decompiler.TypeSystem;
+using Mono.Cecil;
+
+namespace ICSharpCode.Decompiler.Ast
+{
+	/// <summary>
+	/// 10.1 runs its own syntax-tree steps but three: the ones TransformationPipeline hands out
+	/// instead (ReplaceMethodCallsWithOperators, with its assignment part PrettifyAssignments;
+	/// AddCheckedBlocks; IntroduceExtensionMethods). FixNameCollisions is left out as well, so
+	/// declarations keep the names the module gives them. Each module's type system is built once.
+	/// </summary>
+	internal static class Decompilation
+	{
+		private static readonly HashSet<string> StepsLeftOut = new HashSet<string>
+		{
+			"ReplaceMethodCallsWithOperators", "PrettifyAssignments", "AddCheckedBlocks", "IntroduceExtensionMethods", "FixNameCollisions"
+		};
+
+		private static readonly ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem> TypeSystems = new ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem>();
+
+		/// <summary>
+		/// The syntax tree 10.1 makes of the definition, with the Cecil annotations on its nodes.
+		/// </summary>
+		public static SyntaxTree Decompile(IMemberDefinition definition, DecompilerContext context)
+		{
+			var module = context.CurrentModule;
+			var decompiler = new CSharpDecompiler(TypeSystemOf(module, context.Settings), context.Settings)
+			{
+				CancellationToken = context.CancellationToken
+			};
+			LeaveOutSteps(decompiler.AstTransforms);
+			decompiler.AstTransforms.Add(new RunRecorder(context));
+
+			var tree = decompiler.Decompile(MetadataTokens.EntityHandle(definition.MetadataToken.ToInt32()));
+			new CecilAnnotations(module).AddTo(tree);
+			return tree;
+		}
+
+		private static DecompilerTypeSystem TypeSystemOf(ModuleDefinition module, DecompilerSettings settings)
+		{
+			return TypeSystems.GetValue(module, m => new DecompilerTypeSystem(new PEFile(m.FullyQualifiedName), new CecilAssemblyResolver(m), settings));
+		}
+
+		private static void LeaveOutSteps(IList<IAstTransform> steps)
+		{
+			foreach (var step in steps.Where(s => StepsLeftOut.Contains(s.GetType().Name)).ToList())
+				steps.Remove(step);
+		}
+
+		/// <summary>
+		/// The last step of 10.1's run: keeps what the held-back steps need to run later.
+		/// </summary>
+		private class RunRecorder : IAstTransform
+		{
+			private readonly DecompilerContext _context;
+
+			public RunRecorder(DecompilerContext context)
+			{
+				_context = context;
+			}
+
+			public void Run(AstNode rootNode, TransformContext context)
+			{
+				_context.TransformContext = context;
+				_context.UsingScope = rootNode.Annotation<UsingScope>();
+			}
+		}
+	}
+}
