@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ICSharpCode.Decompiler.Ast.Transforms;
 using ICSharpCode.Decompiler.CSharp.OutputVisitor;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
@@ -16,7 +17,7 @@ namespace ICSharpCode.Decompiler.Ast
 	public class AstBuilder
 	{
 		private readonly DecompilerContext _context;
-		private readonly List<EntityDeclaration> _types = new List<EntityDeclaration>();
+		private readonly List<SyntaxTree> _trees = new List<SyntaxTree>();
 
 		public AstBuilder(DecompilerContext context)
 		{
@@ -33,17 +34,24 @@ namespace ICSharpCode.Decompiler.Ast
 			return declaration.Detach();
 		}
 
+		/// <summary>
+		/// Adds the type for printing, in its namespace, with every step of TransformationPipeline
+		/// run on it.
+		/// </summary>
 		public void AddType(TypeDefinition type)
 		{
-			_types.Add(CreateType(type));
+			var tree = Decompilation.Decompile(type, _context);
+			foreach (var step in TransformationPipeline.CreatePipeline(_context))
+				step.Run(tree);
+			_trees.Add(tree);
 		}
 
 		public void GenerateCode(ITextOutput output)
 		{
 			var writer = new StringWriter();
 			var visitor = new CSharpOutputVisitor(writer, _context.Settings.CSharpFormattingOptions);
-			foreach (var type in _types)
-				type.AcceptVisitor(visitor);
+			foreach (var tree in _trees)
+				tree.AcceptVisitor(visitor);
 			output.Write(writer.ToString());
 		}
 	}

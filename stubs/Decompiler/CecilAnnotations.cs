@@ -206,12 +206,13 @@ namespace ICSharpCode.Decompiler.Ast
 		}
 
 		/// <summary>
-		/// The type of the expression itself, before any implicit conversion 10.1 noted on it.
+		/// The type of the expression itself, before any implicit conversion 10.1 noted on it; a
+		/// type written as an expression has none.
 		/// </summary>
 		private void AddTypeInformation(Expression expression)
 		{
 			var resolveResult = expression.Annotation<ResolveResult>();
-			if (resolveResult == null)
+			if (resolveResult == null || resolveResult is TypeResolveResult)
 				return;
 
 			var conversion = resolveResult as ConversionResolveResult;
@@ -225,25 +226,34 @@ namespace ICSharpCode.Decompiler.Ast
 		}
 
 		/// <summary>
-		/// The IL the node and its descendants were decompiled from, leaving out the bodies of
-		/// nested lambdas and anonymous methods, which come from other methods.
+		/// The IL the node and its descendants were decompiled from, adjoining ranges joined,
+		/// leaving out the bodies of nested lambdas and anonymous methods, which come from other
+		/// methods.
 		/// </summary>
 		private static void AddILRanges(AstNode node)
 		{
-			var ranges = SelfAndDescendantsInSameMethod(node)
+			var ranges = new List<ILRange>();
+			var intervals = SelfAndDescendantsInSameMethod(node)
 				.SelectMany(InstructionsOf)
 				.SelectMany(i => i.ILRanges)
-				.Distinct()
-				.OrderBy(r => r.Start)
-				.Select(r => new ILRange(r.Start, r.InclusiveEnd))
-				.ToList();
+				.Where(r => r.End > r.Start)
+				.OrderBy(r => r.Start);
+			foreach (var interval in intervals)
+			{
+				var last = ranges.LastOrDefault();
+				if (last != null && interval.Start <= last.To + 1)
+					ranges[ranges.Count - 1] = new ILRange(last.From, System.Math.Max(last.To, interval.InclusiveEnd));
+				else
+					ranges.Add(new ILRange(interval.Start, interval.InclusiveEnd));
+			}
 			if (ranges.Count > 0)
 				node.AddAnnotation(ranges);
 		}
 
 		private static IEnumerable<AstNode> SelfAndDescendantsInSameMethod(AstNode node)
 		{
-			return new[] { node }.Concat(node.Children.Where(c => !IsFunction(c)).SelectMany(SelfAndDescendantsInSameMethod));
+			var children = IsFunction(node) ? Enumerable.Empty<AstNode>() : node.Children.Where(c => !IsFunction(c));
+			return new[] { node }.Concat(children.SelectMany(SelfAndDescendantsInSameMethod));
 		}
 
 		private static bool IsFunction(AstNode node)

@@ -40,7 +40,24 @@ namespace ICSharpCode.Decompiler.Ast
 		public IMetadataTokenProvider DefinitionFor(IEntity entity)
 		{
 			var module = entity != null ? ModuleFor(entity.ParentModule) : null;
-			return module != null ? module.LookupToken(MetadataTokens.GetToken(entity.MetadataToken)) : null;
+			if (module == null)
+				return null;
+			if (entity is IProperty || entity is IEvent)
+				return PropertyOrEventFor(entity);
+			return module.LookupToken(MetadataTokens.GetToken(entity.MetadataToken));
+		}
+
+		/// <summary>
+		/// Cecil looks up no property or event by its token; their declaring type has them.
+		/// </summary>
+		private IMetadataTokenProvider PropertyOrEventFor(IEntity entity)
+		{
+			var type = DefinitionFor(entity.DeclaringTypeDefinition) as TypeDefinition;
+			if (type == null)
+				return null;
+			var token = (uint) MetadataTokens.GetToken(entity.MetadataToken);
+			var members = entity is IProperty ? type.Properties.Cast<IMetadataTokenProvider>() : type.Events;
+			return members.FirstOrDefault(m => m.MetadataToken.ToUInt32() == token);
 		}
 
 		/// <summary>

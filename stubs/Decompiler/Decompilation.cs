@@ -2,6 +2,7 @@
 // ICSharpCode.Decompiler 10.1 no longer has: hands a type or a method on to 10.1's CSharpDecompiler.
 using System.Collections.Generic;
 using System.Linq;
+using TypeDefinitionHandle = System.Reflection.Metadata.TypeDefinitionHandle;
 using System.Reflection.Metadata.Ecma335;
 using System.Runtime.CompilerServices;
 using ICSharpCode.Decompiler.CSharp;
@@ -30,7 +31,8 @@ namespace ICSharpCode.Decompiler.Ast
 		private static readonly ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem> TypeSystems = new ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem>();
 
 		/// <summary>
-		/// The syntax tree 10.1 makes of the definition, with the Cecil annotations on its nodes.
+		/// The syntax tree 10.1 makes of the definition (a type in its namespace), with the Cecil
+		/// annotations on its nodes.
 		/// </summary>
 		public static SyntaxTree Decompile(IMemberDefinition definition, DecompilerContext context)
 		{
@@ -42,7 +44,10 @@ namespace ICSharpCode.Decompiler.Ast
 			LeaveOutSteps(decompiler.AstTransforms);
 			decompiler.AstTransforms.Add(new RunRecorder(context));
 
-			var tree = decompiler.Decompile(MetadataTokens.EntityHandle(definition.MetadataToken.ToInt32()));
+			var handle = MetadataTokens.EntityHandle(definition.MetadataToken.ToInt32());
+			var tree = definition is TypeDefinition
+				? decompiler.DecompileTypes(new[] { (TypeDefinitionHandle) handle })
+				: decompiler.Decompile(handle);
 			new CecilAnnotations(module).AddTo(tree);
 			return tree;
 		}

@@ -13,7 +13,7 @@ namespace ICSharpCode.Decompiler.Ast.Transforms
 	/// <summary>
 	/// Writes calls of operator methods as operators (keeping the operator's MethodReference),
 	/// string.Concat as +, Type.GetTypeFromHandle(typeof(T).TypeHandle) as typeof(T), and
-	/// x = x op y as x op= y. A subclass keeps what it does not want rewritten by overriding the
+	/// x = x op y as x op= y (which keeps the operator's MethodReference too). A subclass keeps what it does not want rewritten by overriding the
 	/// visit of invocations or assignments.
 	/// </summary>
 	public class ReplaceMethodCallsWithOperators : DepthFirstAstVisitor<object, object>, IAstTransform
@@ -49,6 +49,9 @@ namespace ICSharpCode.Decompiler.Ast.Transforms
 			{
 				assignment.Operator = compoundOperator;
 				assignment.Right = binary.Right.Detach();
+				var operatorMethod = binary.Annotation<MethodReference>();
+				if (operatorMethod != null)
+					assignment.AddAnnotation(operatorMethod);
 			}
 			return null;
 		}
