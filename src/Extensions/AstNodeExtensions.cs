@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using cil2as.Decompiler.Core;
-using cil2as.Decompiler.Transforms.Rewriters;
 using ICSharpCode.Decompiler.Ast;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.CSharp.Syntax;

@@ -80,6 +80,26 @@ namespace cil2as.Extensions
 			return instanceType != null && instanceType.ElementType.FullName == "System.Nullable`1";
 		}
 
+		public static bool IsSystemObject(this TypeReference type)
+		{
+			return Decompiler.Transforms.Corlib.IsSystemObject(type);
+		}
+
+		public static bool IsSystemString(this TypeReference type)
+		{
+			return Decompiler.Transforms.Corlib.IsSystemString(type);
+		}
+
+		public static bool IsSystemDelegate(this TypeReference type)
+		{
+			return Decompiler.Transforms.Corlib.IsSystemDelegate(type);
+		}
+
+		public static bool IsSystemDecimal(this TypeReference type)
+		{
+			return Decompiler.Transforms.Corlib.IsSystemDecimal(type);
+		}
+
 		public static bool IsDelegate(this TypeReference type)
 		{
 			return !type.IsFake() && type.IsAssignableTo("System.Delegate");

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using cil2as.Decompiler.Annotations;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;

@@ -1,6 +1,5 @@
 using ICSharpCode.Decompiler.CSharp.Syntax;
 
-using cil2as.Decompiler.Transforms.Marshalling.Extensions;
 using cil2as.Decompiler.Services;
 using Unity.CecilTools;
 using Unity.CecilTools.Extensions;
