@@ -20,11 +20,14 @@ namespace cil2as.Extensions
 		}
 
 		/// <summary>
-		/// The accessor's name without its get_ or set_ prefix: get_Foo gives Foo.
+		/// The accessor's name without its get_ or set_ prefix: get_Foo gives Foo, and an explicit
+		/// implementation such as IFoo.get_Bar gives IFoo.Bar.
 		/// </summary>
 		public static string PropertyName(this MethodDefinition accessor)
 		{
-			return accessor.Name.Substring("get_".Length);
+			var name = accessor.Name;
+			var start = name.LastIndexOf('.') + 1;
+			return name.Substring(0, start) + name.Substring(start + "get_".Length);
 		}
 
 		public static bool IsStaticAccessorToGenericType(this MethodDefinition method)
