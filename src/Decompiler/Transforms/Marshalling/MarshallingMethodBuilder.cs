@@ -7,6 +7,7 @@ using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
+using static cil2as.Decompiler.Transforms.ActionScriptAstNodeBuilder;
 
 namespace cil2as.Decompiler.Transforms.Marshalling
 {
