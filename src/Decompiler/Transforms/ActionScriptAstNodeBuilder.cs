@@ -150,7 +150,7 @@ namespace cil2as.Decompiler.Transforms
             ReturnType = returnType
          };
 
-         methodDeclaration.Parameters.Add(new ParameterDeclaration(parameterType, parameterName));
+         methodDeclaration.Parameters.Add(new ParameterDeclaration { Type = parameterType, Name = parameterName });
 
          return methodDeclaration;
       }

@@ -30,13 +30,13 @@ namespace cil2as.Decompiler.Transforms
 		/// A member counts as not renamed when it carries NotRenamed itself or its declaring type
 		/// does.
 		/// </summary>
-		public static bool IsNotRenamed (IMemberDefinition method)
+		public static bool IsNotRenamed (this IMemberDefinition method)
 		{
 			return HasNotRenamedAttribute(method) ||
 				(method.DeclaringType != null && HasNotRenamedAttribute(method.DeclaringType));
 		}
 		
-		public static bool HasNotRenamedAttribute (ICustomAttributeProvider definition)
+		public static bool HasNotRenamedAttribute (this ICustomAttributeProvider definition)
 		{
 			return definition.HasCustomAttribute(IsNotRenamedAttribute);
 		}

@@ -150,7 +150,7 @@ namespace cil2as.Decompiler.Transforms
 
 		static ParameterDeclaration ParameterDeclarationFor (ParameterDefinition p)
 		{
-			return new ParameterDeclaration (ActionScriptAstNodeBuilder.AstTypeFor (p.ParameterType), p.Name).WithAnnotation (p);
+			return new ParameterDeclaration { Type = ActionScriptAstNodeBuilder.AstTypeFor (p.ParameterType), Name = p.Name }.WithAnnotation (p);
 		}
 	}
 }

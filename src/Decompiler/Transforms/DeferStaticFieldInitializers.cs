@@ -54,7 +54,7 @@ namespace cil2as.Decompiler.Transforms
 			// Readonly fields get no setter, so the name can only be read.
 			if (!field.IsInitOnly)
 			{
-				var parameter = new ParameterDeclaration(type.Clone(), "value");
+				var parameter = new ParameterDeclaration { Type = type.Clone(), Name = "value" };
 				var setter = new MethodDeclaration()
 				{
                     Modifiers = Modifiers.Public|Modifiers.Static,

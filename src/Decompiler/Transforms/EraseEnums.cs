@@ -342,8 +342,8 @@ namespace cil2as.Decompiler.Transforms
 								Name = "ValueOf",
 								Parameters =
 									{
-										new ParameterDeclaration(_primitiveTypeBuilder.Int(),
-										                         "$value")
+										new ParameterDeclaration { Type = _primitiveTypeBuilder.Int(),
+										                         Name = "$value" }
 									},
 								ReturnType = AstTypeFor(enumDefinition),
 								Body = new BlockStatement
@@ -362,8 +362,8 @@ namespace cil2as.Decompiler.Transforms
 							{
 								Parameters =
 									{
-										new ParameterDeclaration(_primitiveTypeBuilder.String(), "$name"),
-										new ParameterDeclaration(_primitiveTypeBuilder.Int(), "$value")
+										new ParameterDeclaration { Type = _primitiveTypeBuilder.String(), Name = "$name" },
+										new ParameterDeclaration { Type = _primitiveTypeBuilder.Int(), Name = "$value" }
 									},
 								Body = new BlockStatement
 									{

@@ -91,9 +91,9 @@ namespace cil2as.Decompiler.Transforms
 					ReturnType = _primitiveTypeBuilder.Void(),
 					Parameters =
 						{
-							new ParameterDeclaration(
-								eventDeclaration.ReturnType.Clone(),
-								"value")
+							new ParameterDeclaration {
+								Type = eventDeclaration.ReturnType.Clone(),
+								Name = "value" }
 						},
 						Modifiers = eventDeclaration.Modifiers,
 						Body = accessor.Body.Detach()

@@ -9,12 +9,12 @@ namespace cil2as.Decompiler.Transforms
 	/// </summary>
 	static class FlashCorlib
 	{
-		public static bool HasEraseTypeAttribute(ICustomAttributeProvider definition)
+		public static bool HasEraseTypeAttribute(this ICustomAttributeProvider definition)
 		{
 			return definition.HasCustomAttribute(IsEraseTypeAttribute);
 		}
 
-	    public static bool HasNotConvertedAttribute(ICustomAttributeProvider definition)
+	    public static bool HasNotConvertedAttribute(this ICustomAttributeProvider definition)
 		{
             return definition.HasCustomAttribute(IsNotConvertedAttribute);
 		}

@@ -4,7 +4,7 @@ using System.Linq;
 using ICSharpCode.Decompiler.Ast.Transforms;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
-using Unity.CecilTools;
+using Unity.CecilTools.Extensions;
 using cil2as.Extensions;
 
 namespace cil2as.Decompiler.Transforms

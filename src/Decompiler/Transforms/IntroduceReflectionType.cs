@@ -68,7 +68,7 @@ namespace cil2as.Decompiler.Transforms
                 ReturnType = CLIArray(),
                 Parameters =
                 {
-                    new ParameterDeclaration(SystemType(), GenerateMemberInfoArgName),
+                    new ParameterDeclaration { Type = SystemType(), Name = GenerateMemberInfoArgName },
                 },
                 Body = new BlockStatement
                 {

@@ -262,7 +262,7 @@ namespace cil2as.Decompiler.Transforms
                     {
 					    value.Clone().Assign(assignment)
                     },
-					new ParameterDeclaration(AstTypeFor(parameterType), "$value$", ReferenceKind.None));
+					new ParameterDeclaration { Type = AstTypeFor(parameterType), Name = "$value$", ParameterModifier = ReferenceKind.None });
 			// The setter is cast to void, and the getter to the element type, so the backend can
 			// infer the closures' types.
 			return setter.CastTo(_primitiveTypeBuilder.Void());

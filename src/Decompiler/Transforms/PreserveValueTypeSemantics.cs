@@ -405,7 +405,7 @@ namespace cil2as.Decompiler.Transforms
 				{
 					Name = EqualsMethodMangledName,
 					Body = EqualsMethodBodyFor(typeDeclaration),
-					Parameters = { new ParameterDeclaration(ActionScriptAstNodeBuilder.SystemObject(), AssignmentMethodParameterName) },
+					Parameters = { new ParameterDeclaration { Type = ActionScriptAstNodeBuilder.SystemObject(), Name = AssignmentMethodParameterName } },
 					ReturnType = ActionScriptAstNodeBuilder.SystemBoolean(),
 					Modifiers = Modifiers.Public | Modifiers.Override,
 				};
@@ -451,7 +451,7 @@ namespace cil2as.Decompiler.Transforms
 				{
 					Name = AssignMethodName,
 					Body = AssignmentMethodBodyFor(typeDeclaration),
-					Parameters = { new ParameterDeclaration(typeDeclaration.Reference(), AssignmentMethodParameterName) },
+					Parameters = { new ParameterDeclaration { Type = typeDeclaration.Reference(), Name = AssignmentMethodParameterName } },
 					ReturnType = typeDeclaration.Reference(),
 					Modifiers = Modifiers.Public,
 				};

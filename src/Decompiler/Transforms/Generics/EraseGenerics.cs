@@ -290,12 +290,12 @@ namespace cil2as.Decompiler.Transforms.Generics
 			// after the type parameter. Call sites append typeof arguments in the same order in
 			// AppendGenericArguments.
 			foreach (var p in methodDeclaration.TypeParameters)
-				methodDeclaration.Parameters.Add(new ParameterDeclaration(SystemType(), p.Name));
+				methodDeclaration.Parameters.Add(new ParameterDeclaration { Type = SystemType(), Name = p.Name });
 		}
 
 		static void IntroduceGenericInstanceParameter(MethodDeclaration methodDeclaration)
 		{
-			methodDeclaration.Parameters.Add(new ParameterDeclaration(SystemType(), "$$genericInstanceType"));
+			methodDeclaration.Parameters.Add(new ParameterDeclaration { Type = SystemType(), Name = "$$genericInstanceType" });
 		}
 
 		static MethodDefinition OriginalGenericMethodFor(AbstractAnnotatable node)

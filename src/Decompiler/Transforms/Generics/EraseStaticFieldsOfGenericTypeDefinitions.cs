@@ -156,7 +156,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 
     static ParameterDeclaration GenericInstanceTypeParameter()
     {
-      return new ParameterDeclaration(SystemType(), "$$genericInstanceType");
+      return new ParameterDeclaration { Type = SystemType(), Name = "$$genericInstanceType" };
     }
 
     AstType Object()

@@ -94,7 +94,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 
     static ConstructorDeclaration GenericTypeConstructorInitializing(FieldDeclaration genericInstanceTypeField)
     {
-      var genericInstanceType = new ParameterDeclaration(SystemType(), "genericInstanceType");
+      var genericInstanceType = new ParameterDeclaration { Type = SystemType(), Name = "genericInstanceType" };
       return new ConstructorDeclaration
                {
                  Parameters = { genericInstanceType },
