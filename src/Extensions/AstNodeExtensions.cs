@@ -14,12 +14,6 @@ namespace cil2as.Extensions
 {
 	internal static class AstNodeExtensions
 	{
-		public static T Detach<T>(this T node) where T : AstNode
-		{
-			node.Remove();
-			return node;
-		}
-
 		public static IEnumerable<T> DetachAll<T>(this IEnumerable<T> nodes) where T : AstNode
 		{
 			return nodes.Select(e => e.Detach());

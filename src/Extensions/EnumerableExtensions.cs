@@ -6,14 +6,6 @@ namespace cil2as.Extensions
 {
 	public static class EnumerableExtensions
 	{
-		/// <summary>
-		/// Yields prefix first, then items; items is enumerated lazily by Concat.
-		/// </summary>
-		public static IEnumerable<T> Prepend<T> (this IEnumerable<T> items, T prefix)
-		{
-			return new[] { prefix }.Concat (items);
-		}
-
 		public static string CommaSeparatedListOf<T> (this IEnumerable<T> items, Func<T, string> selector)
 		{
 			return items.Select (selector).CommaSeparatedList ();

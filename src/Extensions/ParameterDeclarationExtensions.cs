@@ -3,6 +3,7 @@ using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Transforms;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
+using ReferenceKind = ICSharpCode.Decompiler.TypeSystem.ReferenceKind;
 
 namespace cil2as.Extensions
 {

@@ -361,7 +361,7 @@ namespace cil2as.Decompiler.Transforms
                    {
                        // Uses the definition's original name as the key, while the values use the
                        // declaration names, which may have been renamed.
-                       Identifier = candidate.OriginalName,
+                       Name = candidate.OriginalName,
                        Expression = candidate.Methods.Count > 1 ?
                                     ListLiteralWith(candidate.Methods.Select(pair => selector(pair.Declaration))) :
                                     selector(candidate.Methods[0].Declaration)

@@ -12,6 +12,7 @@ using Unity.CecilTools;
 using Unity.CecilTools.Extensions;
 
 using Mono.Cecil;
+using ReferenceKind = ICSharpCode.Decompiler.TypeSystem.ReferenceKind;
 using PrimitiveType = ICSharpCode.Decompiler.CSharp.Syntax.PrimitiveType;
 
 namespace cil2as.Decompiler.Transforms

@@ -7,6 +7,7 @@ using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.TypeSystem;
 using Mono.Cecil;
+using ArrayType = Mono.Cecil.ArrayType;
 using ICSharpCode.Decompiler;
 using ICSharpCode.Decompiler.ILAst;
 
