@@ -25,12 +25,13 @@ namespace ICSharpCode.Decompiler.Ast
 		}
 
 		/// <summary>
-		/// The declaration of the type, nested types included, detached from any tree.
+		/// The declaration of the type (of a delegate, for a delegate type), nested types included,
+		/// detached from any tree.
 		/// </summary>
 		public EntityDeclaration CreateType(TypeDefinition type)
 		{
 			var tree = Decompilation.Decompile(type, _context);
-			var declaration = tree.Descendants.OfType<TypeDeclaration>().First(d => d.Annotation<TypeDefinition>() == type);
+			var declaration = tree.Descendants.OfType<EntityDeclaration>().First(d => d.Annotation<TypeDefinition>() == type);
 			return declaration.Detach();
 		}
 

@@ -123,7 +123,7 @@ namespace ICSharpCode.Decompiler.Ast
 		private void AddMethodReference(AstNode node, InvocationResolveResult invocation)
 		{
 			if (invocation != null)
-				AddAnnotation(node, _references.OperandFor<MethodReference>(InstructionsOf(node), invocation.Member.Name));
+				AddAnnotation(node, _references.OperandFor<MethodReference>(InstructionsAround(node), invocation.Member.Name));
 		}
 
 		/// <summary>
@@ -136,7 +136,7 @@ namespace ICSharpCode.Decompiler.Ast
 			var invocation = resolveResult as InvocationResolveResult;
 			var method = operatorResult != null ? operatorResult.UserDefinedOperatorMethod : invocation != null ? invocation.Member as IMethod : null;
 			if (method != null && method.IsOperator)
-				AddAnnotation(expression, _references.OperandFor<MethodReference>(InstructionsOf(expression), method.Name));
+				AddAnnotation(expression, _references.OperandFor<MethodReference>(InstructionsAround(expression), method.Name));
 		}
 
 		/// <summary>
@@ -148,7 +148,7 @@ namespace ICSharpCode.Decompiler.Ast
 			var field = member as IField;
 			if (field != null)
 			{
-				AddAnnotation(expression, _references.OperandFor<FieldReference>(InstructionsOfAccess(expression), field.Name));
+				AddAnnotation(expression, _references.OperandFor<FieldReference>(InstructionsAround(expression), field.Name));
 				return;
 			}
 			var property = member as IProperty;
@@ -157,7 +157,7 @@ namespace ICSharpCode.Decompiler.Ast
 				AddAnnotation(expression, _references.DefinitionFor(property));
 				var accessor = IsAssignedTo(expression) ? property.Setter : property.Getter;
 				if (accessor != null)
-					AddAnnotation(expression, _references.OperandFor<MethodReference>(InstructionsOfAccess(expression), accessor.Name) ?? _references.MethodReferenceFor(accessor));
+					AddAnnotation(expression, _references.OperandFor<MethodReference>(InstructionsAround(expression), accessor.Name) ?? _references.MethodReferenceFor(accessor));
 				return;
 			}
 			var @event = member as IEvent;
@@ -212,7 +212,7 @@ namespace ICSharpCode.Decompiler.Ast
 		private void AddTypeInformation(Expression expression)
 		{
 			var resolveResult = expression.Annotation<ResolveResult>();
-			if (resolveResult == null || resolveResult is TypeResolveResult)
+			if (resolveResult == null || expression is TypeReferenceExpression)
 				return;
 
 			var conversion = resolveResult as ConversionResolveResult;
@@ -267,13 +267,14 @@ namespace ICSharpCode.Decompiler.Ast
 		}
 
 		/// <summary>
-		/// 10.1 puts the instruction that stores into a field, or calls a setter or an event
-		/// accessor, on the assignment rather than on its left-hand side.
+		/// 10.1 puts some instructions on the parent rather than on the node: the store into a
+		/// field, the call of a setter or event accessor (on the assignment), the call of a struct
+		/// constructor (on the store of the new value).
 		/// </summary>
-		private static IEnumerable<ILInstruction> InstructionsOfAccess(Expression expression)
+		private static IEnumerable<ILInstruction> InstructionsAround(AstNode node)
 		{
-			var instructions = InstructionsOf(expression);
-			return IsAssignedTo(expression) ? instructions.Concat(InstructionsOf(expression.Parent)) : instructions;
+			var instructions = InstructionsOf(node);
+			return node.Parent != null ? instructions.Concat(InstructionsOf(node.Parent)) : instructions;
 		}
 
 		private static bool IsAssignedTo(Expression expression)

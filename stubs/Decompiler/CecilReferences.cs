@@ -72,14 +72,15 @@ namespace ICSharpCode.Decompiler.Ast
 
 		/// <summary>
 		/// The operand of the first IL instruction, within the ranges of the given decompiled
-		/// instructions, that is a T named <paramref name="name"/>.
+		/// instructions, that is a T named <paramref name="name"/> (or, being an explicit interface
+		/// implementation, named after the interface and <paramref name="name"/>).
 		/// </summary>
 		public T OperandFor<T>(IEnumerable<ILInstruction> instructions, string name) where T : MemberReference
 		{
 			return instructions
 				.SelectMany(CecilInstructionsOf)
 				.Select(instruction => instruction.Operand as T)
-				.FirstOrDefault(operand => operand != null && operand.Name == name);
+				.FirstOrDefault(operand => operand != null && (operand.Name == name || operand.Name.EndsWith("." + name)));
 		}
 
 		public TypeReference TypeReferenceFor(IType type)

@@ -10,15 +10,15 @@ namespace ICSharpCode.Decompiler
 {
 	/// <summary>
 	/// What a decompilation works on: the module, the type, the settings and the cancellation token.
-	/// Member accesses are always written with their target (this.x, Type.x), as the old decompiler
-	/// wrote them.
+	/// Member accesses are always written with their target (this.x, Type.x), and no ref locals are
+	/// introduced, as the old decompiler wrote them.
 	/// </summary>
 	public class DecompilerContext
 	{
 		public DecompilerContext(ModuleDefinition currentModule)
 		{
 			CurrentModule = currentModule;
-			Settings = new DecompilerSettings(LanguageVersion.CSharp4) { AlwaysQualifyMemberReferences = true };
+			Settings = new DecompilerSettings(LanguageVersion.CSharp4) { AlwaysQualifyMemberReferences = true, UseRefLocalsForAccurateOrderOfEvaluation = false };
 		}
 
 		internal ModuleDefinition CurrentModule { get; private set; }
