@@ -79,7 +79,7 @@ namespace ICSharpCode.Decompiler.Ast
 			}
 			var parameters = ParametersOf(declaration.Parent);
 			var index = declaration.Parent.GetChildrenByRole(Roles.Parameter).ToList().IndexOf(declaration);
-			if (parameters != null && index < parameters.Count)
+			if (parameters != null && index >= 0 && index < parameters.Count)
 				AddAnnotation(declaration, parameters[index]);
 		}
 
@@ -170,9 +170,13 @@ namespace ICSharpCode.Decompiler.Ast
 			}
 		}
 
+		/// <summary>
+		/// The method a delegate is made of is the operand of the ldftn within the delegate
+		/// creation.
+		/// </summary>
 		private void AddMethodGroupReference(Expression expression, MethodGroupResolveResult methodGroup)
 		{
-			var instructions = InstructionsOf(expression).SelectMany(i => i.Descendants);
+			var instructions = InstructionsAround(expression).SelectMany(i => i.Descendants);
 			AddAnnotation(expression, _references.OperandFor<MethodReference>(instructions, methodGroup.MethodName));
 		}
 

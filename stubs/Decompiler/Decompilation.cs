@@ -16,7 +16,7 @@ using Mono.Cecil;
 namespace ICSharpCode.Decompiler.Ast
 {
 	/// <summary>
-	/// 10.1 runs its own syntax-tree steps but three: the ones TransformationPipeline hands out
+	/// 10.1 runs its own syntax-tree steps except the ones TransformationPipeline hands out
 	/// instead (ReplaceMethodCallsWithOperators, with its assignment part PrettifyAssignments;
 	/// AddCheckedBlocks; IntroduceExtensionMethods). FixNameCollisions is left out as well, so
 	/// declarations keep the names the module gives them. Each module's type system is built once.

@@ -27,7 +27,7 @@ namespace ICSharpCode.Decompiler
 
 		public CancellationToken CancellationToken { get; set; }
 
-		public DecompilerSettings Settings { get; set; }
+		public DecompilerSettings Settings { get; private set; }
 
 		/// <summary>
 		/// The context of 10.1's last run for this context, for the steps held back from that run.
