@@ -54,7 +54,7 @@ namespace cil2as.Decompiler.Transforms
 
 		private static AstType IMarshallable()
 		{
-			return ActionScriptAstNodeBuilder.AstTypeFor("UnityEngine.Marshalling", "IMarshallable", isOutside: true);
+			return ActionScriptAstNodeBuilder.AstTypeFor("UnityEngine.Marshalling", "IMarshallable", isInterface: true);
 		}
 
 		private static IEnumerable<FieldDeclaration> MarshallableFieldsOf(TypeDeclaration typeDeclaration)

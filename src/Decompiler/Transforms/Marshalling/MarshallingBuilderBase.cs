@@ -301,7 +301,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 				UnityNativeFree(sourceVar.Reference()).ToStatement()
 			};
 
-			return new[]
+			return new Statement[]
 			{
 				arrayPtr,
 				arrayPtrVariable,
