@@ -612,9 +612,14 @@ namespace cil2as.Decompiler
 			throw Unsupported(tupleExpression);
 		}
 
+		/// <summary>
+		/// The steps leave typeof(T) where the class object itself is meant, so it is written as
+		/// the type.
+		/// </summary>
 		public virtual object VisitTypeOfExpression(TypeOfExpression typeOfExpression, object data)
 		{
-			throw Unsupported(typeOfExpression);
+			WriteType(typeOfExpression.Type);
+			return null;
 		}
 
 		public virtual object VisitUncheckedExpression(UncheckedExpression uncheckedExpression, object data)

@@ -35,6 +35,24 @@ namespace ICSharpCode.Decompiler.Ast
 		{
 			foreach (var node in root.DescendantsAndSelf)
 				Annotate(node);
+			foreach (var memberType in root.Descendants.OfType<MemberType>().ToList())
+				DropNamespaceOf(memberType);
+		}
+
+		/// <summary>
+		/// The old decompiler wrote a type by its own name, and only a nested type as a member of
+		/// its declaring type; 10.1 qualifies each type with its namespace.
+		/// </summary>
+		private static void DropNamespaceOf(MemberType memberType)
+		{
+			var type = memberType.Annotation<TypeReference>();
+			if (type == null || type.IsNested)
+				return;
+			var simpleType = new SimpleType(memberType.MemberName);
+			foreach (var typeArgument in memberType.TypeArguments.ToList())
+				simpleType.TypeArguments.Add(typeArgument.Detach());
+			simpleType.CopyAnnotationsFrom(memberType);
+			memberType.ReplaceWith(simpleType);
 		}
 
 		private void Annotate(AstNode node)

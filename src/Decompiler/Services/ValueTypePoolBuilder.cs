@@ -94,7 +94,7 @@ namespace cil2as.Decompiler.Services
                // An explicit field initializer takes precedence over the type's default value.
                if (!variable.Initializer.IsNull)
                {
-                  initializer = variable.Initializer.ToExpression();
+                  initializer = variable.Initializer.Clone();
                }
                else if (field.HasAnnotation<FieldDefinition>())
                {
