@@ -37,9 +37,15 @@ namespace cil2as.Configuration
 			get { return _types[0].Module; }
 		}
 
+		/// <summary>
+		/// A type of the running corlib is taken from the corlib the module references.
+		/// </summary>
 		public TypeReference TypeReferenceFor(Type runtimeType)
 		{
-			return Module.Import(runtimeType);
+			var reference = Module.Import(runtimeType);
+			if (runtimeType.Assembly == typeof(object).Assembly)
+				reference.Scope = TypeSystem.Corlib;
+			return reference;
 		}
 
 		public IEnumerable<TypeDefinition> Types

@@ -118,11 +118,18 @@ namespace ICSharpCode.Decompiler.Ast
 			return method != null && variable.Index < method.Parameters.Count ? method.Parameters[variable.Index.Value] : null;
 		}
 
+		/// <summary>
+		/// A named generic type carries its generic definition, as the old decompiler's did; its
+		/// type arguments are nodes of their own.
+		/// </summary>
 		private void AddTypeReference(AstNode type)
 		{
 			var resolveResult = type.Annotation<TypeResolveResult>();
-			if (resolveResult != null)
-				AddAnnotation(type, _references.TypeReferenceFor(resolveResult.Type));
+			if (resolveResult == null)
+				return;
+			var reference = _references.TypeReferenceFor(resolveResult.Type);
+			var instance = reference as GenericInstanceType;
+			AddAnnotation(type, instance != null && (type is SimpleType || type is MemberType) ? instance.ElementType : reference);
 		}
 
 		private void AddMemberReferences(Expression expression)
