@@ -390,11 +390,12 @@ namespace cil2as.Decompiler
 		}
 
 		/// <summary>
-		/// Written as an object literal slot.
+		/// Written as an object literal slot; a name that is no identifier (.ctor, I.M) is quoted.
 		/// </summary>
 		public virtual object VisitNamedArgumentExpression(NamedArgumentExpression namedArgumentExpression, object data)
 		{
-			Write(namedArgumentExpression.Name);
+			var name = namedArgumentExpression.Name;
+			Write(name.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '$') ? name : QuotedStringFor(name));
 			Write(": ");
 			Visit(namedArgumentExpression.Expression);
 			return null;

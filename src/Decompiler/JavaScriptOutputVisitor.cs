@@ -6,6 +6,7 @@ using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
+using ICSharpCode.Decompiler.ILAst;
 
 namespace cil2as.Decompiler
 {
@@ -23,7 +24,8 @@ namespace cil2as.Decompiler
 
 		/// <summary>
 		/// Writes the constructor function and then chains the prototype to the first base type
-		/// that is not an interface.
+		/// that is not an interface. An interface, which has none, gets the constructor function
+		/// alone.
 		/// </summary>
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
@@ -38,7 +40,9 @@ namespace cil2as.Decompiler
 				WriteLine();
 			}
 			Write(FullNameOf(typeDeclaration));
-			WriteLine(" = function () { return this; };");
+			WriteConstructorFunction(typeDeclaration, baseType);
+			if (baseType == null)
+				return null;
 			Write(PrototypeOf(typeDeclaration));
 			Write(" = new ");
 			WriteType(baseType);
@@ -46,7 +50,7 @@ namespace cil2as.Decompiler
 			Write(PrototypeOf(typeDeclaration));
 			Write(".constructor");
 			Write(" = ");
-			WriteType(baseType);
+			Write(FullNameOf(typeDeclaration));
 			WriteLine(";");
 			Write(PrototypeOf(typeDeclaration));
 			Write(".base");
@@ -61,8 +65,8 @@ namespace cil2as.Decompiler
 		}
 
 		/// <summary>
-		/// First throws when the type lists no base class, including types whose base references
-		/// cannot be resolved.
+		/// Null when the type lists no base class, including types whose base references cannot be
+		/// resolved.
 		/// </summary>
 		private static AstType BaseTypeOf(TypeDeclaration typeDeclaration)
 		{
@@ -74,7 +78,53 @@ namespace cil2as.Decompiler
 					})
 				.Where(t => t.TypeRef != null && !t.TypeRef.CheckedResolve().IsInterface)
 				.Select(t => t.AstType)
-				.First();
+				.FirstOrDefault();
+		}
+
+		/// <summary>
+		/// A constructor that the steps keep (enums, generic types) is the constructor function
+		/// itself. Otherwise the function of a class calls the base one and gives the new object
+		/// its own values of the fields whose initializer makes an object, which on the prototype
+		/// every instance would share.
+		/// </summary>
+		private void WriteConstructorFunction(TypeDeclaration typeDeclaration, AstType baseType)
+		{
+			var constructor = typeDeclaration.Members.OfType<ConstructorDeclaration>().SingleOrDefault();
+			if (constructor == null)
+			{
+				if (baseType == null)
+				{
+					WriteLine(" = function () { return this; };");
+					return;
+				}
+				Write(" = function () ");
+				BeginBlock();
+				WriteType(baseType);
+				WriteLine(".call(this);");
+				foreach (var field in typeDeclaration.Fields().Where(f => !f.IsStatic() && !f.IsConst() && f.HasInitializer() && !(f.Initializer() is PrimitiveExpression || f.Initializer() is NullReferenceExpression)))
+				{
+					Write("this.{0} = ", field.FieldName());
+					Visit(field.Initializer());
+					WriteLine(";");
+				}
+				WriteLine("return this;");
+				EndBlock(false);
+				WriteLine(";");
+				return;
+			}
+			Write(" = function ");
+			WriteParenthesizedCommaSeparatedListOf(constructor.Parameters);
+			Write(" ");
+			WriteBlockOf(constructor.Body, false);
+			WriteLine(";");
+		}
+
+		/// <summary>
+		/// Written as the constructor function by VisitTypeDeclaration.
+		/// </summary>
+		public override object VisitConstructorDeclaration(ConstructorDeclaration constructorDeclaration, object data)
+		{
+			return null;
 		}
 
 		private static string PrototypeOf(TypeDeclaration typeDeclaration)
@@ -90,8 +140,8 @@ namespace cil2as.Decompiler
 
 		protected override void WriteMethodDeclaration(MethodDeclaration methodDeclaration)
 		{
-			// Methods carrying a MethodSemantic annotation are written as getter-only properties
-			// through Object.defineProperty.
+			// Methods carrying a MethodSemantic annotation are written as a property's getter or
+			// setter through Object.defineProperty.
 			if (methodDeclaration.HasAnnotation<MethodSemantic>())
 			{
 				WritePropertyDeclaration(methodDeclaration);
@@ -117,7 +167,11 @@ namespace cil2as.Decompiler
 		{
 			Write("Object.defineProperty({0}, '{1}', ", DeclaringTypeOf(methodDeclaration), methodDeclaration.Name);
 			BeginBlock();
-			Write("get: function () ");
+			// Configurable, so that the setter can be added to the property the getter defined.
+			WriteLine("configurable: true,");
+			Write(methodDeclaration.Annotation<MethodSemantic>() == MethodSemantic.Setter ? "set: function " : "get: function ");
+			WriteParenthesizedCommaSeparatedListOf(methodDeclaration.Parameters);
+			Write(" ");
 			WriteBlockOf(methodDeclaration.Body);
 			// Keeps the closing brace on the same line so that ");" can follow it directly.
 			EndBlock(false);
@@ -178,8 +232,118 @@ namespace cil2as.Decompiler
 
 		public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
 		{
+			WriteOwnerOf(identifierExpression);
 			Write(identifierExpression.Identifier);
 
+			return null;
+		}
+
+		/// <summary>
+		/// The steps that add members name the type's own members bare, as ActionScript's class
+		/// scope allows; JavaScript needs the constructor function or this before them.
+		/// </summary>
+		private void WriteOwnerOf(IdentifierExpression identifierExpression)
+		{
+			var type = identifierExpression.GetParent<TypeDeclaration>();
+			if (type == null || identifierExpression.HasAnnotation<ILVariable>())
+				return;
+			var member = type.Members.FirstOrDefault(m => NameOf(m) == identifierExpression.Identifier);
+			if (member != null)
+				Write(member.IsStatic() || member.IsConst() ? FullNameOf(type) + "." : "this.");
+		}
+
+		private static string NameOf(EntityDeclaration member)
+		{
+			var field = member as FieldDeclaration;
+			return field != null ? field.FieldName() : member.Name;
+		}
+
+		/// <summary>
+		/// JavaScript has no super: the base constructor function, or the method on the base
+		/// prototype, is called on this.
+		/// </summary>
+		public override object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
+		{
+			var target = invocationExpression.Target;
+			var method = target as MemberReferenceExpression;
+			if (!(target is BaseReferenceExpression) && (method == null || !(method.Target is BaseReferenceExpression)))
+				return base.VisitInvocationExpression(invocationExpression, data);
+			var type = invocationExpression.GetParent<TypeDeclaration>();
+			if (method == null)
+				WriteType(BaseTypeOf(type));
+			else
+				Write("{0}.base.{1}", PrototypeOf(type), method.MemberName);
+			Write(".call");
+			WriteParenthesizedCommaSeparatedListOf(new AstNode[] { new ThisReferenceExpression() }.Concat(invocationExpression.Arguments));
+			return null;
+		}
+
+		/// <summary>
+		/// A cast to one of these converts the value, as in ActionScript; int and uint are the
+		/// runtime's, the others JavaScript's own.
+		/// </summary>
+		private static readonly string[] Conversions = { "int", "uint", "Number", "String", "Boolean" };
+
+		/// <summary>
+		/// Any other cast leaves its operand as it is.
+		/// </summary>
+		public override object VisitCastExpression(CastExpression castExpression, object data)
+		{
+			var primitive = castExpression.Type as PrimitiveType;
+			if (castExpression.Expression is AnonymousMethodExpression || (primitive != null && Conversions.Contains(primitive.Keyword)))
+				return base.VisitCastExpression(castExpression, data);
+			Write("(");
+			Visit(castExpression.Expression);
+			Write(")");
+			return null;
+		}
+
+		public override object VisitIsExpression(IsExpression isExpression, object data)
+		{
+			Visit(isExpression.Expression);
+			Write(" instanceof ");
+			WriteType(isExpression.Type);
+			return null;
+		}
+
+		public override object VisitAsExpression(AsExpression asExpression, object data)
+		{
+			Write("(");
+			Visit(asExpression.Expression);
+			Write(" instanceof ");
+			WriteType(asExpression.Type);
+			Write(" ? ");
+			Visit(asExpression.Expression);
+			Write(" : null)");
+			return null;
+		}
+
+		/// <summary>
+		/// An array of a given length is filled as an ActionScript vector is: numbers with 0,
+		/// booleans with false, anything else with null.
+		/// </summary>
+		public override object VisitArrayCreateExpression(ArrayCreateExpression arrayCreateExpression, object data)
+		{
+			base.VisitArrayCreateExpression(arrayCreateExpression, data);
+			if (arrayCreateExpression.Initializer.IsNull)
+				Write(".fill({0})", FillValueFor(arrayCreateExpression.Type));
+			return null;
+		}
+
+		private static string FillValueFor(AstType elementType)
+		{
+			var primitive = elementType as PrimitiveType;
+			var keyword = primitive == null ? null : primitive.Keyword;
+			return keyword == "Boolean" ? "false" : keyword == "int" || keyword == "uint" || keyword == "Number" ? "0" : "null";
+		}
+
+		/// <summary>
+		/// JavaScript has no type arguments; ActionScript's Vector, which the steps name for a
+		/// list of values, is an Array.
+		/// </summary>
+		public override object VisitSimpleType(SimpleType simpleType, object data)
+		{
+			Write(simpleType.Identifier == "Vector" ? "Array" : simpleType.Identifier);
 			return null;
 		}
 

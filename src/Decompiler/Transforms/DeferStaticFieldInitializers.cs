@@ -31,7 +31,8 @@ namespace cil2as.Decompiler.Transforms
 			var fieldVariable = fieldDeclaration.Variables.Single();
 
 			var initializer = fieldVariable.Initializer;
-			if (initializer.IsNull)
+			// A null, the default that JavaScript writes out, needs no deferring.
+			if (initializer.IsNull || initializer is NullReferenceExpression)
 				return null;
 			var name = fieldVariable.Name;
 			// The field is renamed with a leading underscore so the accessors can take its old
