@@ -390,12 +390,12 @@ namespace cil2as.Decompiler
 		}
 
 		/// <summary>
-		/// Written as an object literal slot; a name that is no identifier (.ctor, I.M) is quoted.
+		/// Written as an object literal slot, its name quoted, since a member name such as .ctor or
+		/// IFoo.Bar is no identifier.
 		/// </summary>
 		public virtual object VisitNamedArgumentExpression(NamedArgumentExpression namedArgumentExpression, object data)
 		{
-			var name = namedArgumentExpression.Name;
-			Write(name.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '$') ? name : QuotedStringFor(name));
+			Write(QuotedStringFor(namedArgumentExpression.Name));
 			Write(": ");
 			Visit(namedArgumentExpression.Expression);
 			return null;
