@@ -46,7 +46,7 @@ namespace cil2as.Configuration
 			var rest = options.Parse(args);
 			// Only the output directory is required, so Assemblies can be empty.
 			if (rest.Count < 1)
-				throw new ArgumentException("Usage:\n\tcil2as [assemblies] <output directory> [--libid:LibId] [--types:type1,type2] [--with-class-index] [--baseclasslibraries-directory] [--filter-by-attribute:AttributeTypeName] [--auto] [--blacklist:/path/to/blacklist] [--disable-transforms:<simpleTypeName1>,<simpleTypeName2>] [--cherry-pick:Foo.Bar(System.Int32) --cherry-pick:Foo.Bar(Baz)] [--generate-whitelist:/path/to/whitelist]");
+				throw new ArgumentException("Usage:\n\tcil2as [assemblies] <output directory> [--libid:LibId] [--types:type1,type2] [--with-class-index] [--baseclasslibraries-directory] [--filter-by-attribute:AttributeTypeName] [--auto] [--blacklist:/path/to/blacklist] [--disable-transforms:<simpleTypeName1>,<simpleTypeName2>] [--cherry-pick:Foo::Bar(System.Int32) --cherry-pick:Foo::Bar(Baz)] [--generate-whitelist:/path/to/whitelist]");
 
 			var lastIndex = rest.Count - 1;
 			result.Assemblies = rest.Take(lastIndex).ToArray();
