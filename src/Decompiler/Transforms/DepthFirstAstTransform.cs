@@ -15,6 +15,22 @@ namespace cil2as.Decompiler.Transforms
 			node.AcceptVisitor(this, null);
 		}
 
+		/// <summary>
+		/// ICSharpCode.Decompiler 10.1 keeps the name of a namespace as a type node, which no step
+		/// is meant to meet; only the members are visited.
+		/// </summary>
+		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
+		{
+			AstNode next;
+			for (var child = namespaceDeclaration.FirstChild; child != null; child = next)
+			{
+				next = child.NextSibling;
+				if (child.Role != NamespaceDeclaration.NamespaceNameRole)
+					child.AcceptVisitor(this, data);
+			}
+			return null;
+		}
+
 		public void VisitRawTextExpression(RawTextExpression rawTextExpression)
 		{
 			foreach (var expression in rawTextExpression.Arguments)
