@@ -300,21 +300,77 @@ namespace cil2as.Decompiler
 
 		public override object VisitIsExpression(IsExpression isExpression, object data)
 		{
-			Visit(isExpression.Expression);
-			Write(" instanceof ");
-			WriteType(isExpression.Type);
+			WriteTypeTest(isExpression.Expression, isExpression.Type);
 			return null;
 		}
 
 		public override object VisitAsExpression(AsExpression asExpression, object data)
 		{
 			Write("(");
-			Visit(asExpression.Expression);
-			Write(" instanceof ");
-			WriteType(asExpression.Type);
+			WriteTypeTest(asExpression.Expression, asExpression.Type);
 			Write(" ? ");
 			Visit(asExpression.Expression);
 			Write(" : null)");
+			return null;
+		}
+
+		/// <summary>
+		/// A string, number or boolean value is no instance of a class in JavaScript; typeof tells
+		/// it.
+		/// </summary>
+		private void WriteTypeTest(Expression expression, AstType type)
+		{
+			var primitive = type as PrimitiveType;
+			var keyword = primitive == null ? null : primitive.Keyword;
+			var typeofName = keyword == "String" ? "string" : keyword == "Boolean" ? "boolean" : keyword == "int" || keyword == "uint" || keyword == "Number" ? "number" : null;
+			if (typeofName == null)
+			{
+				Visit(expression);
+				Write(" instanceof ");
+				WriteType(type);
+				return;
+			}
+			Write("(typeof ");
+			Visit(expression);
+			Write(" == \"{0}\")", typeofName);
+		}
+
+		/// <summary>
+		/// JavaScript has one catch, of any value: the clauses become a chain of ifs on the type
+		/// of what was caught, and what no clause takes is thrown again.
+		/// </summary>
+		public override object VisitCatchClause(CatchClause catchClause, object data)
+		{
+			var clauses = ((TryCatchStatement) catchClause.Parent).CatchClauses;
+			if (catchClause == clauses.First())
+			{
+				Write("catch ($exception) ");
+				BeginBlock();
+			}
+			else
+				Write("else ");
+			if (!catchClause.Type.IsNull)
+			{
+				Write("if ($exception instanceof ");
+				WriteType(catchClause.Type);
+				Write(") ");
+			}
+			BeginBlock();
+			if (!string.IsNullOrEmpty(catchClause.VariableName))
+				WriteLine("var {0} = $exception;", catchClause.VariableName);
+			Visit(catchClause.Body.Statements);
+			EndBlock(false);
+			if (catchClause != clauses.Last())
+				return null;
+			if (!catchClause.Type.IsNull)
+			{
+				Write(" else ");
+				BeginBlock();
+				WriteLine("throw $exception;");
+				EndBlock(false);
+			}
+			WriteLine();
+			EndBlock(false);
 			return null;
 		}
 
