@@ -17,7 +17,8 @@ namespace cil2as.Tests
 			Assert.Contains("Sample.Square.prototype.constructor = Sample.Square;", square);
 			Assert.Contains("Sample.Square.prototype.base = Sample.Shape.prototype;", square);
 			var shape = converter.File("Sample/Shape.js");
-			Assert.Contains("\tSample.Base.call(this);\n\tthis._sides = new Array(4).fill(0);\n", shape);
+			Assert.Contains("Sample.Shape = function () {\n\tSample.Base.call(this);\n\tthis.", shape);
+			Assert.Contains(" = new Array(4).fill(0);\n\treturn this;\n};", shape);
 			Assert.Contains("Sample.Shape.prototype.base.Base_Describe.call(this)", shape);
 			Assert.Contains("Object.defineProperty(Sample.Shape, '$Type', {", shape);
 			Assert.Contains("}, Sample.Shape.$GenerateFieldInfo, Sample.Shape.$GenerateMethodInfo));", shape);
