@@ -52,7 +52,10 @@ namespace ICSharpCode.Decompiler.Ast
 			var writer = new StringWriter();
 			var visitor = new CSharpOutputVisitor(writer, _context.Settings.CSharpFormattingOptions);
 			foreach (var tree in _trees)
+			{
+				tree.AcceptVisitor(new InsertParenthesesVisitor { InsertParenthesesForReadability = true });
 				tree.AcceptVisitor(visitor);
+			}
 			output.Write(writer.ToString());
 		}
 	}

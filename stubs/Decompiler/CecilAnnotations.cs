@@ -19,7 +19,8 @@ namespace ICSharpCode.Decompiler.Ast
 	/// Reads what 10.1 left on each node (its resolve result and the IL instructions it came from)
 	/// and adds the Cecil definition of each declaration, the Cecil reference of each type, member
 	/// access and call, the variable of each local or parameter, the type of each expression and
-	/// the IL ranges of each statement and expression.
+	/// the IL ranges of each statement and expression. The parentheses 10.1 puts in at the end of
+	/// its run are taken out: the old decompiler put them in only when printing.
 	/// </summary>
 	internal class CecilAnnotations
 	{
@@ -37,6 +38,8 @@ namespace ICSharpCode.Decompiler.Ast
 				Annotate(node);
 			foreach (var memberType in root.Descendants.OfType<MemberType>().ToList())
 				DropNamespaceOf(memberType);
+			foreach (var parenthesized in root.Descendants.OfType<ParenthesizedExpression>().ToList())
+				parenthesized.ReplaceWith(parenthesized.Expression.Detach());
 		}
 
 		/// <summary>

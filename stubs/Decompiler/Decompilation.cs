@@ -49,7 +49,26 @@ namespace ICSharpCode.Decompiler.Ast
 				? decompiler.DecompileTypes(new[] { (TypeDefinitionHandle) handle })
 				: decompiler.Decompile(handle);
 			new CecilAnnotations(module).AddTo(tree);
+			InlineRefLocalsOf(tree);
 			return tree;
+		}
+
+		/// <summary>
+		/// Where a field of a local is both read and written, 10.1 keeps the local's address in a
+		/// ref local (ref Point reference = ref point;); the old decompiler wrote the local itself.
+		/// </summary>
+		private static void InlineRefLocalsOf(AstNode tree)
+		{
+			foreach (var variable in tree.Descendants.OfType<VariableInitializer>().Where(v => v.Initializer is DirectionExpression).ToList())
+			{
+				var local = ((DirectionExpression) variable.Initializer).Expression as IdentifierExpression;
+				var declaration = variable.Parent as VariableDeclarationStatement;
+				if (local == null || declaration == null || declaration.Variables.Count != 1)
+					continue;
+				foreach (var use in declaration.Parent.Descendants.OfType<IdentifierExpression>().Where(i => i.Identifier == variable.Name).ToList())
+					use.ReplaceWith(local.Clone());
+				declaration.Remove();
+			}
 		}
 
 		private static DecompilerTypeSystem TypeSystemOf(ModuleDefinition module, DecompilerSettings settings)

@@ -11,14 +11,14 @@ namespace ICSharpCode.Decompiler
 	/// <summary>
 	/// What a decompilation works on: the module, the type, the settings and the cancellation token.
 	/// Member accesses are always written with their target (this.x, Type.x), and no ref locals are
-	/// introduced, as the old decompiler wrote them.
+	/// introduced, and params arguments stay in their array, as the old decompiler wrote them.
 	/// </summary>
 	public class DecompilerContext
 	{
 		public DecompilerContext(ModuleDefinition currentModule)
 		{
 			CurrentModule = currentModule;
-			Settings = new DecompilerSettings(LanguageVersion.CSharp4) { AlwaysQualifyMemberReferences = true, UseRefLocalsForAccurateOrderOfEvaluation = false };
+			Settings = new DecompilerSettings(LanguageVersion.CSharp4) { AlwaysQualifyMemberReferences = true, UseRefLocalsForAccurateOrderOfEvaluation = false, ExpandParamsArguments = false };
 		}
 
 		internal ModuleDefinition CurrentModule { get; private set; }

@@ -9,11 +9,12 @@ namespace Unity.CecilTools.Extensions
 	{
 		/// <summary>
 		/// Resolves the type, throwing a ResolutionException that names it when it cannot be
-		/// resolved. Like Resolve, an array, pointer or by-ref type resolves to its element type.
+		/// resolved, as is a type known only by name, which belongs to no module. Like Resolve, an
+		/// array, pointer or by-ref type resolves to its element type.
 		/// </summary>
 		public static TypeDefinition CheckedResolve(this TypeReference type)
 		{
-			var definition = type.Resolve();
+			var definition = type.Module != null ? type.Resolve() : null;
 			if (definition == null)
 				throw new ResolutionException(type);
 			return definition;
@@ -62,11 +63,12 @@ namespace Unity.CecilTools.Extensions
 
 		/// <summary>
 		/// Arrays, pointers and by-ref types resolve to their element type and generic parameters
-		/// to nothing, so questions about the type itself cannot be answered by resolving them.
+		/// to nothing, so questions about the type itself cannot be answered by resolving them;
+		/// a type known only by name belongs to no module and cannot be resolved at all.
 		/// </summary>
 		static bool HasDefinitionOfItsOwn(TypeReference type)
 		{
-			return !type.IsGenericParameter && (!(type is TypeSpecification) || type.IsGenericInstance);
+			return type.Module != null && !type.IsGenericParameter && (!(type is TypeSpecification) || type.IsGenericInstance);
 		}
 	}
 }

@@ -26,6 +26,14 @@ namespace cil2as.Decompiler.Transforms
 		}
 
 		/// <summary>
+		/// Constraint clauses are not written out, and their type parameter may take no built-in type.
+		/// </summary>
+		public override object VisitConstraint (Constraint constraint, object data)
+		{
+			return null;
+		}
+
+		/// <summary>
 		/// Qualified type syntax is not expected at this stage, so any occurrence is reported as an
 		/// error.
 		/// </summary>
