@@ -562,9 +562,14 @@ namespace cil2as.Decompiler
 			throw Unsupported(defaultValueExpression);
 		}
 
+		/// <summary>
+		/// A struct is an object here, and any other by-ref argument is a ByRef object by now, so
+		/// ref and out pass what they hold.
+		/// </summary>
 		public virtual object VisitDirectionExpression(DirectionExpression directionExpression, object data)
 		{
-			throw Unsupported(directionExpression);
+			Visit(directionExpression.Expression);
+			return null;
 		}
 
 		public virtual object VisitInterpolatedStringExpression(InterpolatedStringExpression interpolatedStringExpression, object data)

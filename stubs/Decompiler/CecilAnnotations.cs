@@ -19,8 +19,7 @@ namespace ICSharpCode.Decompiler.Ast
 	/// Reads what 10.1 left on each node (its resolve result and the IL instructions it came from)
 	/// and adds the Cecil definition of each declaration, the Cecil reference of each type, member
 	/// access and call, the variable of each local or parameter, the type of each expression and
-	/// the IL ranges of each statement and expression. The parentheses 10.1 puts in at the end of
-	/// its run are taken out: the old decompiler put them in only when printing.
+	/// the IL ranges of each statement and expression.
 	/// </summary>
 	internal class CecilAnnotations
 	{
@@ -32,6 +31,10 @@ namespace ICSharpCode.Decompiler.Ast
 			_references = new CecilReferences(module);
 		}
 
+		/// <summary>
+		/// Also drops the parentheses 10.1 puts in, as the old decompiler's tree had none: the
+		/// output writes them where they are needed.
+		/// </summary>
 		public void AddTo(AstNode root)
 		{
 			foreach (var node in root.DescendantsAndSelf)
@@ -76,8 +79,23 @@ namespace ICSharpCode.Decompiler.Ast
 				AddVariable(expression);
 				AddTypeInformation(expression);
 			}
+			if (node is NullReferenceExpression)
+				AddNullableTypeInformation((NullReferenceExpression) node);
 			if (node is Expression || node is Statement)
 				AddILRanges(node);
+		}
+
+		/// <summary>
+		/// A null that stands for a value of a nullable type, converted or cast to it, has that
+		/// type, as the old decompiler's null for default(T?) had.
+		/// </summary>
+		private void AddNullableTypeInformation(NullReferenceExpression expression)
+		{
+			var conversion = expression.Annotation<ResolveResult>() as ConversionResolveResult;
+			var cast = expression.Parent as CastExpression;
+			var target = conversion != null ? conversion.Type : cast != null ? cast.Annotation<ResolveResult>()?.Type : null;
+			if (target != null && NullableType.IsNullable(target))
+				expression.AddAnnotation(new TypeInformation(_references.TypeReferenceFor(target)));
 		}
 
 		private void AddDefinition(AstNode declaration)

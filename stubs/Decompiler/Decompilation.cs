@@ -42,6 +42,7 @@ namespace ICSharpCode.Decompiler.Ast
 				CancellationToken = context.CancellationToken
 			};
 			LeaveOutSteps(decompiler.AstTransforms);
+			decompiler.AstTransforms.Add(new ParameterListKeeper());
 			decompiler.AstTransforms.Add(new RunRecorder(context));
 
 			var handle = MetadataTokens.EntityHandle(definition.MetadataToken.ToInt32());
@@ -80,6 +81,33 @@ namespace ICSharpCode.Decompiler.Ast
 		{
 			foreach (var step in steps.Where(s => StepsLeftOut.Contains(s.GetType().Name)).ToList())
 				steps.Remove(step);
+		}
+
+		/// <summary>
+		/// 10.1 writes an anonymous method that uses none of its parameters without them
+		/// (delegate { }); the old decompiler kept them, and the function they become must take
+		/// them.
+		/// </summary>
+		private class ParameterListKeeper : IAstTransform
+		{
+			public void Run(AstNode rootNode, TransformContext context)
+			{
+				foreach (var method in rootNode.Descendants.OfType<AnonymousMethodExpression>().Where(m => !m.HasParameterList))
+				{
+					var function = method.Annotation<IL.ILFunction>();
+					if (function == null)
+						continue;
+					foreach (var parameter in function.Parameters)
+					{
+						var declaration = context.TypeSystemAstBuilder.ConvertParameter(parameter);
+						var variable = function.Variables.FirstOrDefault(v => v.Kind == IL.VariableKind.Parameter && v.Index == method.Parameters.Count);
+						if (variable != null)
+							declaration.AddAnnotation(new ILVariableResolveResult(variable, parameter.Type));
+						method.Parameters.Add(declaration);
+					}
+					method.HasParameterList = method.Parameters.Count > 0;
+				}
+			}
 		}
 
 		/// <summary>

@@ -228,11 +228,13 @@ namespace cil2as.Decompiler.Transforms
     	}
 
     	/// <summary>
-    	/// GetType becomes a call to ForObject on the System type, passing the receiver.
+    	/// GetType becomes a call to ForObject on the System type, passing the receiver; base (a
+    	/// non-virtual call on this) is passed as this, since super is no value.
     	/// </summary>
     	private static void RewriteAsSystemTypeForObject(InvocationExpression expression)
     	{
-    		expression.ReplaceWith(ActionScriptAstNodeBuilder.SystemType().Invoke("ForObject", expression.TargetObject().Detach()));
+    		var target = expression.TargetObject().Detach();
+    		expression.ReplaceWith(ActionScriptAstNodeBuilder.SystemType().Invoke("ForObject", target is BaseReferenceExpression ? new ThisReferenceExpression() : target));
     	}
 
     	/// <summary>

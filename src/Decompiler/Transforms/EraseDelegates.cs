@@ -35,8 +35,8 @@ namespace cil2as.Decompiler.Transforms
 
 			var fieldDefinition = fieldDeclaration.Definition();
 			// Compiler-generated delegate fields, such as cached lambda instances, are dropped;
-			// user fields keep their declaration.
-			if (fieldDefinition != null && fieldDefinition.IsCompilerGenerated())
+			// user fields and the fields behind events keep their declaration.
+			if (fieldDefinition != null && fieldDefinition.IsCompilerGenerated() && fieldDefinition.DeclaringType.Events.All(e => e.Name != fieldDefinition.Name))
 			{
 				fieldDeclaration.Detach();
 				return null;

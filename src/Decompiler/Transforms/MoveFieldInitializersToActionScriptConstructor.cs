@@ -7,7 +7,8 @@ using ICSharpCode.Decompiler.CSharp.Syntax;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Moves field initializers into the single constructor, for generic type definitions only.
+	/// Moves instance field initializers into the single constructor, for generic type definitions
+	/// only.
 	/// </summary>
 	class MoveFieldInitializersToActionScriptConstructor : ErrorLoggingDepthFirstAstTransform
 	{
@@ -33,9 +34,9 @@ namespace cil2as.Decompiler.Transforms
 
 		static IEnumerable<FieldDeclaration> UserFieldsWithInitializerFrom(TypeDeclaration typeDeclaration)
 		{
-			// Only fields with a Cecil FieldDefinition annotation count as user fields.
-			// Synthesized fields are left alone.
-			return typeDeclaration.Fields().Where(f => f.HasAnnotation<Mono.Cecil.FieldDefinition>() && f.HasInitializer());
+			// Only instance fields with a Cecil FieldDefinition annotation count as user fields.
+			// Synthesized fields are left alone, and static ones keep their initializers.
+			return typeDeclaration.Fields().Where(f => !f.IsStatic() && f.HasAnnotation<Mono.Cecil.FieldDefinition>() && f.HasInitializer());
 		}
 
 		ConstructorDeclaration ActionScriptConstructorFor(TypeDeclaration typeDeclaration)
