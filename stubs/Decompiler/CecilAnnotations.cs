@@ -86,12 +86,51 @@ namespace ICSharpCode.Decompiler.Ast
 		}
 
 		/// <summary>
+		/// 10.1 leaves a user-defined conversion unwritten, or writes it as a cast; the old
+		/// decompiler wrote the call of its operator method (Point.op_Implicit(p)), as for the
+		/// nodes of the tree annotated by AddTo.
+		/// </summary>
+		public void WriteConversionsAsCalls(AstNode root)
+		{
+			foreach (var expression in root.Descendants.OfType<Expression>().ToList())
+			{
+				var conversion = ConversionOf(expression);
+				if (conversion == null || !conversion.Conversion.IsUserDefined)
+					continue;
+				var method = _references.OperandFor<MethodReference>(InstructionsAround(expression), conversion.Conversion.Method.Name) ?? _references.MethodReferenceFor(conversion.Conversion.Method);
+				var call = new InvocationExpression(new MemberReferenceExpression(new TypeReferenceExpression(TypeNodeFor(method.DeclaringType)), method.Name));
+				call.AddAnnotation(method);
+				call.AddAnnotation(new TypeInformation(method.ReturnType));
+				var cast = expression as CastExpression;
+				expression.ReplaceWith(call);
+				call.Arguments.Add(cast != null ? cast.Expression.Detach() : expression);
+			}
+		}
+
+		/// <summary>
+		/// The conversion 10.1 noted on the expression: an implicit one in its own annotation, an
+		/// explicit one (a cast) as its resolve result.
+		/// </summary>
+		private static ConversionResolveResult ConversionOf(Expression expression)
+		{
+			var implicitConversion = expression.Annotation<ImplicitConversionAnnotation>();
+			return implicitConversion != null ? implicitConversion.ConversionResolveResult : expression.Annotation<ResolveResult>() as ConversionResolveResult;
+		}
+
+		private static AstType TypeNodeFor(TypeReference type)
+		{
+			var node = type.IsNested ? (AstType) new MemberType(TypeNodeFor(type.DeclaringType), type.Name) : new SimpleType(type.Name);
+			node.AddAnnotation(type);
+			return node;
+		}
+
+		/// <summary>
 		/// A null that stands for a value of a nullable type, converted or cast to it, has that
 		/// type, as the old decompiler's null for default(T?) had.
 		/// </summary>
 		private void AddNullableTypeInformation(NullReferenceExpression expression)
 		{
-			var conversion = expression.Annotation<ResolveResult>() as ConversionResolveResult;
+			var conversion = ConversionOf(expression);
 			var cast = expression.Parent as CastExpression;
 			var target = conversion != null ? conversion.Type : cast != null ? cast.Annotation<ResolveResult>()?.Type : null;
 			if (target != null && NullableType.IsNullable(target))

@@ -49,7 +49,9 @@ namespace ICSharpCode.Decompiler.Ast
 			var tree = definition is TypeDefinition
 				? decompiler.DecompileTypes(new[] { (TypeDefinitionHandle) handle })
 				: decompiler.Decompile(handle);
-			new CecilAnnotations(module).AddTo(tree);
+			var annotations = new CecilAnnotations(module);
+			annotations.AddTo(tree);
+			annotations.WriteConversionsAsCalls(tree);
 			InlineRefLocalsOf(tree);
 			return tree;
 		}

@@ -35,7 +35,7 @@ namespace cil2as.Decompiler.Transforms
 		};	
 
 		/// <summary>
-		/// Supplies the int type used by the rewritten CompareExchange.
+		/// Supplies the int (or object) type used by the rewritten CompareExchange.
 		/// </summary>
 		private readonly PrimitiveTypeBuilder _primitiveTypeBuilder;
 		private InvocationRewriter _invocationRewriter;
@@ -64,6 +64,7 @@ namespace cil2as.Decompiler.Transforms
 			{ FullNameMatcher("System.Object System.Delegate::DynamicInvoke(System.Object[])"), RewriteAsCil2asExtension},
 			{ FullNameMatcher("System.Delegate System.Delegate::Remove(System.Delegate,System.Delegate)"), RewriteAsCil2asExtension},
 			{ FullNameMatcher("System.Int32 System.Threading.Interlocked::CompareExchange(System.Int32&,System.Int32,System.Int32)"), RewriteCompareExchange},
+			{ FullNameMatcher("T System.Threading.Interlocked::CompareExchange(T&,T,T)"), RewriteCompareExchange},
 			{ FullNameMatcher("System.String System.String::ToUpper()"), invocation => RewriteInvocationTargetMember(invocation, "toUpperCase")},
 			{ FullNameMatcher("System.String System.String::ToLower()"), invocation => RewriteInvocationTargetMember(invocation, "toLowerCase")},
 			{ FullNameMatcher("System.Boolean System.MulticastDelegate::op_Equality(System.MulticastDelegate,System.MulticastDelegate)"), RewriteAsEqualityOperator},
@@ -371,7 +372,9 @@ namespace cil2as.Decompiler.Transforms
     	/// </summary>
     	private void RewriteCompareExchange(InvocationExpression invocation)
     	{
-    		// The call must have exactly three arguments in the order location, value, comparand.
+    		// The call must have three arguments in the order location, value, comparand (and the
+    		// type argument EraseGenerics added to the generic one, which is of no use here).
+    		var type = invocation.Annotation<MethodReference>().IsGenericInstance ? _primitiveTypeBuilder.Object() : _primitiveTypeBuilder.Int();
     		var arguments = invocation.Arguments.DetachAll().ToArray();
 			var location_ref = arguments[0];
 			var value = arguments[1];
@@ -379,7 +382,7 @@ namespace cil2as.Decompiler.Transforms
 
 			var statements = new BlockStatement
 			{
-			  new VariableDeclarationStatement(_primitiveTypeBuilder.Int(), "original", location_ref),
+			  new VariableDeclarationStatement(type, "original", location_ref),
 			  new IfElseStatement("original".ToIdentifier().Equal(comparand), new BlockStatement
 			  {
 			    location_ref.Clone().Assign(value)
@@ -389,7 +392,7 @@ namespace cil2as.Decompiler.Transforms
 
 			// The cast to int gives the anonymous function's result a type where the original call
 			// returned Int32.
-			var expression = new AnonymousMethodExpression(statements).CastTo(_primitiveTypeBuilder.Int());
+			var expression = new AnonymousMethodExpression(statements).CastTo(type.Clone());
 			invocation.ReplaceWith(expression.Invoke());
     	}
 

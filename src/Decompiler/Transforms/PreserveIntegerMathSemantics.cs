@@ -7,7 +7,8 @@ namespace cil2as.Decompiler.Transforms
 	/// <summary>
 	/// ActionScript computes +, -, * and / on numbers, so an int or uint result can be fractional
 	/// or out of range. Each such operation typed int or uint in C# is wrapped in int(...) or
-	/// uint(...), which truncates and wraps around as C# does: a / b becomes int(a / b).
+	/// uint(...), which truncates and wraps around as C# does: a / b becomes int(a / b). A uint
+	/// shifted right takes &gt;&gt;&gt;.
 	/// </summary>
 	internal class PreserveIntegerMathSemantics : DepthFirstAstTransform
 	{
@@ -22,12 +23,16 @@ namespace cil2as.Decompiler.Transforms
 		{
 			// Operands are wrapped first, so a / b + c becomes int(int(a / b) + c).
 			base.VisitBinaryOperatorExpression(expression, data);
-			if (!IsArithmetic(expression.Operator))
-				return null;
-
 			// Operations of unknown type are left as they are.
 			var type = _typeInference.TypeOf(expression);
 			if (type == null)
+				return null;
+
+			// >> shifts the sign in, >>> zeros, which is what C# shifts into a uint.
+			if (expression.Operator == BinaryOperatorType.ShiftRight && type.MetadataType == MetadataType.UInt32)
+				expression.Operator = BinaryOperatorType.UnsignedShiftRight;
+
+			if (!IsArithmetic(expression.Operator))
 				return null;
 
 			var coercion = IntegerCoercionFor(type);

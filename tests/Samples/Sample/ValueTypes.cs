@@ -104,6 +104,11 @@ namespace Sample
 			return copy + _origin;
 		}
 
+		public int Measure(Point p)
+		{
+			return p;
+		}
+
 		public void Swap(ref int a, out int b, ref Point p)
 		{
 			b = a;
@@ -118,7 +123,7 @@ namespace Sample
 			{
 				case Color.Red:
 					return "red";
-				case Color.Blue | Color.Green:
+				case Color.White:
 					return (color & Color.Green).ToString();
 				default:
 					return color.ToString();
@@ -137,6 +142,29 @@ namespace Sample
 			}
 			int? maybe = a > 0 ? (int?) a : null;
 			return q + w + (int) x + (maybe ?? -1);
+		}
+
+		public int Settle(int a, int b)
+		{
+			var r = 0;
+			if (a > 0)
+			{
+				if (b > 0)
+					goto both;
+				r = 1;
+			}
+			else
+			{
+				if (b < 0)
+					goto both;
+				r = 2;
+			}
+			r += a;
+			return r;
+		both:
+			while (r < a)
+				r += b;
+			return r;
 		}
 
 		public decimal Price(decimal unit, int count)
