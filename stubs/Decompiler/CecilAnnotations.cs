@@ -236,7 +236,7 @@ namespace ICSharpCode.Decompiler.Ast
 
 		/// <summary>
 		/// The type of the expression itself, before any implicit conversion 10.1 noted on it; a
-		/// type written as an expression has none.
+		/// type written as an expression has none, a lambda has the delegate type it is made for.
 		/// </summary>
 		private void AddTypeInformation(Expression expression)
 		{
@@ -246,6 +246,9 @@ namespace ICSharpCode.Decompiler.Ast
 
 			var conversion = resolveResult as ConversionResolveResult;
 			var type = conversion != null && !(expression is CastExpression) ? conversion.Input.Type : resolveResult.Type;
+			var lambda = expression.Annotation<ILFunction>();
+			if (lambda != null && lambda.DelegateType != null)
+				type = lambda.DelegateType;
 			if (type.Kind == TypeKind.Unknown || type.Kind == TypeKind.Null || type.Kind == TypeKind.None)
 				return;
 

@@ -18,14 +18,15 @@ namespace ICSharpCode.Decompiler.Ast
 	/// <summary>
 	/// 10.1 runs its own syntax-tree steps except the ones TransformationPipeline hands out
 	/// instead (ReplaceMethodCallsWithOperators, with its assignment part PrettifyAssignments;
-	/// AddCheckedBlocks; IntroduceExtensionMethods). FixNameCollisions is left out as well, so
-	/// declarations keep the names the module gives them. Each module's type system is built once.
+	/// IntroduceExtensionMethods). AddCheckedBlocks runs here, as checked(...) is then written
+	/// from the IL; FixNameCollisions is left out, so declarations keep the names the module
+	/// gives them. Each module's type system is built once.
 	/// </summary>
 	internal static class Decompilation
 	{
 		private static readonly HashSet<string> StepsLeftOut = new HashSet<string>
 		{
-			"ReplaceMethodCallsWithOperators", "PrettifyAssignments", "AddCheckedBlocks", "IntroduceExtensionMethods", "FixNameCollisions"
+			"ReplaceMethodCallsWithOperators", "PrettifyAssignments", "IntroduceExtensionMethods", "FixNameCollisions"
 		};
 
 		private static readonly ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem> TypeSystems = new ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem>();

@@ -15,6 +15,17 @@ namespace cil2as.Decompiler.Transforms
 			node.AcceptVisitor(this, null);
 		}
 
+		/// <summary>
+		/// The namespace's dotted name is a type node in the tree but names no type, so only the
+		/// members are visited.
+		/// </summary>
+		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
+		{
+			foreach (var member in namespaceDeclaration.Members)
+				member.AcceptVisitor(this, data);
+			return null;
+		}
+
 		public void VisitRawTextExpression(RawTextExpression rawTextExpression)
 		{
 			foreach (var expression in rawTextExpression.Arguments)
