@@ -108,7 +108,8 @@ namespace cil2as.Tests
 			var file = Converted("Statics");
 
 			Assert.Contains("private static function $StaticConstructor(): Boolean {", file);
-			Assert.Contains("= DateTime.Now.Second;\n\t\t\treturn true;\n\t\t}\n\t\t\n\t\tprivate static var $StaticConstructorInvoked: Boolean = $StaticConstructor();", file);
+			Assert.Contains("== 3) {\n\t\t\t\t\treturn true;", file);
+			Assert.Contains("= 0;\n\t\t\treturn true;\n\t\t}\n\t\t\n\t\tprivate static var $StaticConstructorInvoked: Boolean = $StaticConstructor();", file);
 		}
 
 		[Fact]

@@ -6,8 +6,8 @@ namespace ICSharpCode.Decompiler.Ast.Transforms
 	{
 		/// <summary>
 		/// The decompiler's syntax-tree steps that its own run leaves out, in the order it would
-		/// have run them; every other step has already run inside AstBuilder and
-		/// AstMethodBodyBuilder.
+		/// have run them, and AddCheckedBlocks, which the project leaves out; every other step,
+		/// AddCheckedBlocks too, has already run inside AstBuilder and AstMethodBodyBuilder.
 		/// </summary>
 		public static IAstTransform[] CreatePipeline(DecompilerContext context)
 		{

@@ -90,11 +90,19 @@ namespace Sample.Steps
 
 	public class Statics
 	{
+		public static int Seed = 7;
 		public static int Ready;
 
 		static Statics()
 		{
 			Ready = DateTime.Now.Second;
+			while (Ready < Seed)
+			{
+				if (Ready == 3)
+					return;
+				Ready++;
+			}
+			Seed = 0;
 		}
 	}
 
