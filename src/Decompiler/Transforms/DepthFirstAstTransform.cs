@@ -16,13 +16,18 @@ namespace cil2as.Decompiler.Transforms
 		}
 
 		/// <summary>
-		/// The namespace's dotted name is a type node in the tree but names no type, so only the
-		/// members are visited.
+		/// ICSharpCode.Decompiler 10.1 keeps the name of a namespace as a type node, which no step
+		/// is meant to meet; only the members are visited.
 		/// </summary>
 		public override object VisitNamespaceDeclaration(NamespaceDeclaration namespaceDeclaration, object data)
 		{
-			foreach (var member in namespaceDeclaration.Members)
-				member.AcceptVisitor(this, data);
+			AstNode next;
+			for (var child = namespaceDeclaration.FirstChild; child != null; child = next)
+			{
+				next = child.NextSibling;
+				if (child.Role != NamespaceDeclaration.NamespaceNameRole)
+					child.AcceptVisitor(this, data);
+			}
 			return null;
 		}
 
