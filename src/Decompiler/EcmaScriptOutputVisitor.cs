@@ -390,11 +390,12 @@ namespace cil2as.Decompiler
 		}
 
 		/// <summary>
-		/// Written as an object literal slot.
+		/// Written as an object literal slot, its name quoted, since a member name such as .ctor or
+		/// IFoo.Bar is no identifier.
 		/// </summary>
 		public virtual object VisitNamedArgumentExpression(NamedArgumentExpression namedArgumentExpression, object data)
 		{
-			Write(namedArgumentExpression.Name);
+			Write(QuotedStringFor(namedArgumentExpression.Name));
 			Write(": ");
 			Visit(namedArgumentExpression.Expression);
 			return null;

@@ -31,12 +31,18 @@ namespace ICSharpCode.Decompiler.Ast
 			_references = new CecilReferences(module);
 		}
 
+		/// <summary>
+		/// Also drops the parentheses 10.1 puts in, as the old decompiler's tree had none: the
+		/// output writes them where they are needed.
+		/// </summary>
 		public void AddTo(AstNode root)
 		{
 			foreach (var node in root.DescendantsAndSelf)
 				Annotate(node);
 			foreach (var memberType in root.Descendants.OfType<MemberType>().ToList())
 				DropNamespaceOf(memberType);
+			foreach (var parenthesized in root.Descendants.OfType<ParenthesizedExpression>().ToList())
+				parenthesized.ReplaceWith(parenthesized.Expression.Detach());
 		}
 
 		/// <summary>
@@ -236,7 +242,8 @@ namespace ICSharpCode.Decompiler.Ast
 
 		/// <summary>
 		/// The type of the expression itself, before any implicit conversion 10.1 noted on it; a
-		/// type written as an expression has none.
+		/// type written as an expression has none; a lambda or an anonymous method has the type
+		/// of the delegate it is made into.
 		/// </summary>
 		private void AddTypeInformation(Expression expression)
 		{
@@ -245,7 +252,8 @@ namespace ICSharpCode.Decompiler.Ast
 				return;
 
 			var conversion = resolveResult as ConversionResolveResult;
-			var type = conversion != null && !(expression is CastExpression) ? conversion.Input.Type : resolveResult.Type;
+			var function = IsFunction(expression) ? expression.Annotation<ILFunction>() : null;
+			var type = function != null ? function.DelegateType : conversion != null && !(expression is CastExpression) ? conversion.Input.Type : resolveResult.Type;
 			if (type.Kind == TypeKind.Unknown || type.Kind == TypeKind.Null || type.Kind == TypeKind.None)
 				return;
 

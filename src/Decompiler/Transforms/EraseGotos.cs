@@ -290,7 +290,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			if (_namespaceDeclaration == null) return;
 
-			_namespaceDeclaration.Members.Add(new UsingDeclaration("upp.UPPReplace"));
+			_namespaceDeclaration.Members.Add(new UsingDeclaration { Import = new SimpleType("upp.UPPReplace") });
 			_namespaceDeclaration = null;
 		}
 	}

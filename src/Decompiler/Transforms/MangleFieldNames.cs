@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.CSharp.Syntax;
@@ -7,11 +8,17 @@ using Mono.Cecil;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Renames every reference to a field to DeclaringType$Field$, so that fields of a base type
-	/// and a derived type cannot clash.
+	/// Renames every field and every reference to it to DeclaringType$Field$, so that fields of a
+	/// base type and a derived type cannot clash.
 	/// </summary>
 	class MangleFieldNames : DepthFirstAstTransform
 	{
+		public override object VisitFieldDeclaration(FieldDeclaration fieldDeclaration, object data)
+		{
+			MangleFieldName(fieldDeclaration, mangled => fieldDeclaration.Variables.Single().Name = mangled);
+			return base.VisitFieldDeclaration(fieldDeclaration, data);
+		}
+
 		public override object VisitMemberReferenceExpression(MemberReferenceExpression memberReferenceExpression, object data)
 		{
 			// Children are visited before the member is renamed. Identifier expressions have no

@@ -25,7 +25,9 @@ namespace cil2as.Decompiler.Transforms
             if (catchClause == null)
                 return null;
 
-            // Assumes the catch clause names its variable; the nearest enclosing catch is used.
+            // The nearest enclosing catch is used; one without a variable is given one to throw.
+            if (string.IsNullOrEmpty(catchClause.VariableName))
+                catchClause.VariableName = catchClause.Enclosing<EntityDeclaration>().UniqueName();
             throwStatement.Expression = catchClause.VariableName.ToIdentifier();
 
             return null;

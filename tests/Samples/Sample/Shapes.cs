@@ -122,6 +122,8 @@ namespace Sample
 				sum += value;
 			for (var i = 0; i < values.Count; i++)
 				sum = sum + values[i];
+			while (sum > 1000)
+				sum /= 2;
 			return sum;
 		}
 
@@ -154,12 +156,13 @@ namespace Sample
 					if (row[j] > limit)
 					{
 						found = i * 100 + j;
-						goto done;
+						break;
 					}
 					j++;
 				}
+				if (found >= 0)
+					break;
 			}
-			done:
 			var k = 0;
 			do
 			{
