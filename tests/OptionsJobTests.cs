@@ -42,7 +42,7 @@ namespace cil2as.Tests
 
 			Assert.Equal(new[] { "Selection/Listing.as", "Selection/Picked.as" }, run.Files());
 			var picked = run.File("Selection/Picked.as");
-			Assert.Contains("public var Kept: int;", picked);
+			Assert.Contains("public var Picked$Kept$: int;", picked);
 			Assert.DoesNotContain("Dropped", picked);
 			Assert.DoesNotContain("(s: String)", picked);
 			Assert.Contains("Ignoring type 'Loose' because it hasn't been annotated with Selection.ConvertAttribute.", run.Errors);
@@ -65,7 +65,7 @@ namespace cil2as.Tests
 
 			Assert.Equal(new[] { "Selection/Money.as" }, run.Files());
 			var money = run.File("Selection/Money.as");
-			Assert.Contains("public var Count: int;", money);
+			Assert.Contains("public var Money$Count$: int;", money);
 			Assert.DoesNotContain("Amount", money);
 			Assert.DoesNotContain("Rounded", money);
 			Assert.DoesNotContain("Doubled", money);
@@ -102,7 +102,7 @@ namespace cil2as.Tests
 		{
 			var run = Converter.RunOnSample("--types:Selection.Picked", "--disable-transforms:MakePrivateMembersPublic,RenameReservedNames");
 
-			Assert.Contains("private var _Size_k__BackingField: int;", run.File("Selection/Picked.as"));
+			Assert.Contains("private var Picked$_Size_k__BackingField$: int;", run.File("Selection/Picked.as"));
 		}
 
 		[Fact]
@@ -117,7 +117,7 @@ namespace cil2as.Tests
 		public void BaseClassLibrariesResolveFromTheGivenDirectory()
 		{
 			Assert.Equal(1, Converter.Run(Converter.SampleAssembly, "{out}", "--types:Loose").ExitCode);
-			Assert.Contains("public var Value: int;", Converter.RunOnSample("--types:Loose").File("Loose.as"));
+			Assert.Contains("public var Loose$Value$: int;", Converter.RunOnSample("--types:Loose").File("Loose.as"));
 		}
 	}
 }
