@@ -31,12 +31,18 @@ namespace ICSharpCode.Decompiler.Ast
 			_references = new CecilReferences(module);
 		}
 
+		/// <summary>
+		/// Also drops the parentheses 10.1 puts in, as the old decompiler's tree had none: the
+		/// output writes them where they are needed.
+		/// </summary>
 		public void AddTo(AstNode root)
 		{
 			foreach (var node in root.DescendantsAndSelf)
 				Annotate(node);
 			foreach (var memberType in root.Descendants.OfType<MemberType>().ToList())
 				DropNamespaceOf(memberType);
+			foreach (var parenthesized in root.Descendants.OfType<ParenthesizedExpression>().ToList())
+				parenthesized.ReplaceWith(parenthesized.Expression.Detach());
 		}
 
 		/// <summary>
