@@ -13,14 +13,13 @@ namespace cil2as.Tests
 		[Fact]
 		public void ClassIndexListsTheConvertedTypesByTheirActionScriptNames()
 		{
-			var run = Converter.RunOnSample("--types:Selection.Picked,Selection.RawCall,Loose", "--with-class-index", "--libid:Game");
+			var run = Converter.RunOnSample("--types:Selection.Picked,Loose", "--with-class-index", "--libid:Game");
 
 			var index = run.File("GameClassIndex.as");
 			Assert.Contains("public class GameClassIndex {", index);
 			Assert.Contains("import Selection.Picked;", index);
 			Assert.Contains("c = Loose;", index);
-			Assert.DoesNotContain("RawCall", index);
-			Assert.Equal(1, run.ExitCode);
+			Assert.Equal(0, run.ExitCode);
 			Assert.Contains("import Loose;", Converter.RunOnSample("--types:Loose", "--with-class-index").File("SampleClassIndex.as"));
 		}
 

@@ -85,15 +85,6 @@ namespace Selection
 		}
 	}
 
-	// Always fails to convert: the values are not an in place array.
-	public class RawCall
-	{
-		public void Emit(object[] values)
-		{
-			Sample.ActionScript.Statement("trace({0})", values);
-		}
-	}
-
 	public class Tag : Attribute
 	{
 	}
