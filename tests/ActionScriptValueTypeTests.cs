@@ -33,7 +33,7 @@ namespace cil2as.Tests
 
 			// generic class with a static field, generic method with a constraint
 			var box = run.File("Sample/Box$1.as");
-			Assert.Contains("Instances: TypeLocalVariable = new TypeLocalVariable(null);", box);
+			Assert.Contains("public static var Box$1$Instances$: TypeLocalVariable = new TypeLocalVariable(null);", box);
 			Assert.Contains("public static function Box$1_Pick$1_U_U(first: Object, second: Object, U: Type, $$genericInstanceType: Type): Object {", box);
 			Assert.Contains("Box$1.Box$1$Instances$.SetValueFor(Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)), int(Box$1.Box$1_Pick$1_U_U(1, 2, Type.ForClass(int), Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)))));", machine);
 

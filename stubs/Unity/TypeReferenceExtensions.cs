@@ -26,15 +26,15 @@ namespace Unity.CecilTools.Extensions
 		}
 
 		/// <summary>
-		/// A value type that is neither primitive, enum nor void, such as DateTime or a user
-		/// struct. A by-ref struct is not a struct.
+		/// A value type that is neither primitive, enum, decimal (a number, like the primitives)
+		/// nor void, such as DateTime or a user struct. A by-ref struct is not a struct.
 		/// </summary>
 		public static bool IsStruct(this TypeReference type)
 		{
 			if (!HasDefinitionOfItsOwn(type))
 				return false;
 			var definition = type.CheckedResolve();
-			return definition.IsValueType && !definition.IsEnum && !definition.IsPrimitive && definition.FullName != "System.Void";
+			return definition.IsValueType && !definition.IsEnum && !definition.IsPrimitive && definition.FullName != "System.Void" && definition.FullName != "System.Decimal";
 		}
 
 		/// <summary>
