@@ -38,6 +38,8 @@ namespace cil2as.Tests
 			Assert.Contains("Box$1.Box$1$Instances$.SetValueFor(Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)), int(Box$1.Box$1_Pick$1_U_U(1, 2, Type.ForClass(int), Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)))));", machine);
 
 			// event add and remove, raise, Action field
+			Assert.Contains("public var Machine$OnChanged$: Function;", machine);
+			Assert.Contains("var value2: Function = function (v: int): void {", machine);
 			Assert.Contains("public function Machine_add_OnChanged_Changed(value: Function): void {", machine);
 			Assert.Contains("Machine$OnChanged$ = value2;", machine);
 			Assert.Contains("this.Machine_remove_OnChanged_Changed(value2);", machine);
