@@ -390,8 +390,8 @@ namespace cil2as.Decompiler.Transforms
 			  new ReturnStatement("original".ToIdentifier())
 			};
 
-			// The cast to int gives the anonymous function's result a type where the original call
-			// returned Int32.
+			// The cast to int (or object) gives the anonymous function's result a type where the
+			// original call returned Int32 (or T).
 			var expression = new AnonymousMethodExpression(statements).CastTo(type.Clone());
 			invocation.ReplaceWith(expression.Invoke());
     	}
