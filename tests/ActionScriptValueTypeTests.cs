@@ -7,9 +7,7 @@ namespace cil2as.Tests
 		[Fact]
 		public void ConvertsValueTypesEnumsGenericsAndDelegates()
 		{
-			var run = Converter.RunOnSample("--types:Sample.Point,Sample.Color,Sample.Changed,Sample.Box`1,Sample.Native,Sample.Settings,Sample.Settings/Entry,Sample.Machine");
-			Assert.Equal(0, run.ExitCode);
-			Assert.DoesNotContain("ERROR", run.Errors);
+			var run = Sample;
 			var machine = run.File("Sample/Machine.as");
 
 			// struct: copied on assignment and when passed to a method that changes it, pooled

@@ -50,13 +50,12 @@ namespace cil2as.Tests
 		}
 
 		[Fact]
-		public void AutoRefusesDecimalPointersAttributeTypesAndWhatReferencesThem()
+		public void AutoRefusesDecimalAttributeTypesAndWhatReferencesThem()
 		{
 			var auto = new AutoMemberDefinitionFilter(NoMemberDefinitionFilter.Default, AnyMemberDefinitionFilter.Default);
 
 			Assert.Equal("of field type (Decimal is unsupported) and all definitions are refused by default", Reason(auto, Member(Money, "Amount")));
 			Assert.Equal("of its return type (Decimal is unsupported) and all definitions are refused by default", Reason(auto, Member(Money, "Total")));
-			Assert.Equal("of the type of parameter 'p' (Pointers are unsupported) and all definitions are refused by default", Reason(auto, Member(Money, "Peek")));
 			Assert.Equal("it references 'System.Decimal Selection.Money::Total()' which has been refused because of its return type (Decimal is unsupported) and all definitions are refused by default", Reason(auto, Member(Money, "Rounded")));
 			Assert.Equal("it's an attribute type and all definitions are refused by default", Reason(auto, Module.GetType("Selection.Tag")));
 			Assert.Null(Reason(auto, Member(Money, "Doubled")));

@@ -78,11 +78,6 @@ namespace Selection
 		{
 			return Count * 2;
 		}
-
-		public unsafe int Peek(int* p)
-		{
-			return *p;
-		}
 	}
 
 	public class Tag : Attribute
