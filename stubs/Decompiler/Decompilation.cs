@@ -18,14 +18,15 @@ namespace ICSharpCode.Decompiler.Ast
 	/// <summary>
 	/// 10.1 runs its own syntax-tree steps except the ones TransformationPipeline hands out
 	/// instead (ReplaceMethodCallsWithOperators, with its assignment part PrettifyAssignments;
-	/// AddCheckedBlocks; IntroduceExtensionMethods). FixNameCollisions is left out as well, so
-	/// declarations keep the names the module gives them. Each module's type system is built once.
+	/// IntroduceExtensionMethods). AddCheckedBlocks runs here, as checked(...) is then written
+	/// from the IL; FixNameCollisions is left out, so declarations keep the names the module
+	/// gives them. Each module's type system is built once.
 	/// </summary>
 	internal static class Decompilation
 	{
 		private static readonly HashSet<string> StepsLeftOut = new HashSet<string>
 		{
-			"ReplaceMethodCallsWithOperators", "PrettifyAssignments", "AddCheckedBlocks", "IntroduceExtensionMethods", "FixNameCollisions"
+			"ReplaceMethodCallsWithOperators", "PrettifyAssignments", "IntroduceExtensionMethods", "FixNameCollisions"
 		};
 
 		private static readonly ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem> TypeSystems = new ConditionalWeakTable<ModuleDefinition, DecompilerTypeSystem>();
@@ -42,14 +43,36 @@ namespace ICSharpCode.Decompiler.Ast
 				CancellationToken = context.CancellationToken
 			};
 			LeaveOutSteps(decompiler.AstTransforms);
+			decompiler.AstTransforms.Add(new ParameterListKeeper());
 			decompiler.AstTransforms.Add(new RunRecorder(context));
 
 			var handle = MetadataTokens.EntityHandle(definition.MetadataToken.ToInt32());
 			var tree = definition is TypeDefinition
 				? decompiler.DecompileTypes(new[] { (TypeDefinitionHandle) handle })
 				: decompiler.Decompile(handle);
-			new CecilAnnotations(module).AddTo(tree);
+			var annotations = new CecilAnnotations(module);
+			annotations.AddTo(tree);
+			annotations.WriteConversionsAsCalls(tree);
+			InlineRefLocalsOf(tree);
 			return tree;
+		}
+
+		/// <summary>
+		/// Where a field of a local is both read and written, 10.1 keeps the local's address in a
+		/// ref local (ref Point reference = ref point;); the old decompiler wrote the local itself.
+		/// </summary>
+		private static void InlineRefLocalsOf(AstNode tree)
+		{
+			foreach (var variable in tree.Descendants.OfType<VariableInitializer>().Where(v => v.Initializer is DirectionExpression).ToList())
+			{
+				var local = ((DirectionExpression) variable.Initializer).Expression as IdentifierExpression;
+				var declaration = variable.Parent as VariableDeclarationStatement;
+				if (local == null || declaration == null || declaration.Variables.Count != 1)
+					continue;
+				foreach (var use in declaration.Parent.Descendants.OfType<IdentifierExpression>().Where(i => i.Identifier == variable.Name).ToList())
+					use.ReplaceWith(local.Clone());
+				declaration.Remove();
+			}
 		}
 
 		private static DecompilerTypeSystem TypeSystemOf(ModuleDefinition module, DecompilerSettings settings)
@@ -61,6 +84,33 @@ namespace ICSharpCode.Decompiler.Ast
 		{
 			foreach (var step in steps.Where(s => StepsLeftOut.Contains(s.GetType().Name)).ToList())
 				steps.Remove(step);
+		}
+
+		/// <summary>
+		/// 10.1 writes an anonymous method that uses none of its parameters without them
+		/// (delegate { }); the old decompiler kept them, and the function they become must take
+		/// them.
+		/// </summary>
+		private class ParameterListKeeper : IAstTransform
+		{
+			public void Run(AstNode rootNode, TransformContext context)
+			{
+				foreach (var method in rootNode.Descendants.OfType<AnonymousMethodExpression>().Where(m => !m.HasParameterList))
+				{
+					var function = method.Annotation<IL.ILFunction>();
+					if (function == null)
+						continue;
+					foreach (var parameter in function.Parameters)
+					{
+						var declaration = context.TypeSystemAstBuilder.ConvertParameter(parameter);
+						var variable = function.Variables.FirstOrDefault(v => v.Kind == IL.VariableKind.Parameter && v.Index == method.Parameters.Count);
+						if (variable != null)
+							declaration.AddAnnotation(new ILVariableResolveResult(variable, parameter.Type));
+						method.Parameters.Add(declaration);
+					}
+					method.HasParameterList = method.Parameters.Count > 0;
+				}
+			}
 		}
 
 		/// <summary>

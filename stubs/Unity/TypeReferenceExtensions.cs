@@ -9,11 +9,12 @@ namespace Unity.CecilTools.Extensions
 	{
 		/// <summary>
 		/// Resolves the type, throwing a ResolutionException that names it when it cannot be
-		/// resolved. Like Resolve, an array, pointer or by-ref type resolves to its element type.
+		/// resolved, as is a type known only by name, which belongs to no module. Like Resolve, an
+		/// array, pointer or by-ref type resolves to its element type.
 		/// </summary>
 		public static TypeDefinition CheckedResolve(this TypeReference type)
 		{
-			var definition = type.Resolve();
+			var definition = type.Module != null ? type.Resolve() : null;
 			if (definition == null)
 				throw new ResolutionException(type);
 			return definition;
@@ -25,15 +26,15 @@ namespace Unity.CecilTools.Extensions
 		}
 
 		/// <summary>
-		/// A value type that is neither primitive, enum nor void, such as DateTime or a user
-		/// struct. A by-ref struct is not a struct.
+		/// A value type that is neither primitive, enum, decimal (a number, like the primitives)
+		/// nor void, such as DateTime or a user struct. A by-ref struct is not a struct.
 		/// </summary>
 		public static bool IsStruct(this TypeReference type)
 		{
 			if (!HasDefinitionOfItsOwn(type))
 				return false;
 			var definition = type.CheckedResolve();
-			return definition.IsValueType && !definition.IsEnum && !definition.IsPrimitive && definition.FullName != "System.Void";
+			return definition.IsValueType && !definition.IsEnum && !definition.IsPrimitive && definition.FullName != "System.Void" && definition.FullName != "System.Decimal";
 		}
 
 		/// <summary>
@@ -62,11 +63,12 @@ namespace Unity.CecilTools.Extensions
 
 		/// <summary>
 		/// Arrays, pointers and by-ref types resolve to their element type and generic parameters
-		/// to nothing, so questions about the type itself cannot be answered by resolving them.
+		/// to nothing, so questions about the type itself cannot be answered by resolving them;
+		/// a type known only by name belongs to no module and cannot be resolved at all.
 		/// </summary>
 		static bool HasDefinitionOfItsOwn(TypeReference type)
 		{
-			return !type.IsGenericParameter && (!(type is TypeSpecification) || type.IsGenericInstance);
+			return type.Module != null && !type.IsGenericParameter && (!(type is TypeSpecification) || type.IsGenericInstance);
 		}
 	}
 }

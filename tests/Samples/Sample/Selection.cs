@@ -78,20 +78,6 @@ namespace Selection
 		{
 			return Count * 2;
 		}
-
-		public unsafe int Peek(int* p)
-		{
-			return *p;
-		}
-	}
-
-	// Always fails to convert: the values are not an in place array.
-	public class RawCall
-	{
-		public void Emit(object[] values)
-		{
-			Sample.ActionScript.Statement("trace({0})", values);
-		}
 	}
 
 	public class Tag : Attribute
