@@ -28,7 +28,7 @@ namespace cil2as.Tests
 			Assert.Contains("Sample.Point.op_Addition_Point_Point = function (a, b) {", point);
 			Assert.Contains("if (other instanceof Sample.Point == false) {", point);
 			var color = converter.File("Sample/Color.js");
-			Assert.Contains("Sample.Color = function ($name, $value) {\n\tSystem.Enum.call(this, $name, $value);\n};", color);
+			Assert.Contains("Sample.Color = function ($name, $value) {\n\tSystem.Enum.call(this, $name, $value);\n\treturn this;\n};", color);
 			Assert.Contains("Sample.Color.Red = new Sample.Color(\"Red\", 1);", color);
 			Assert.Equal("$namespace('Sample');\n\nSample.IShape = function () { return this; };\n", converter.File("Sample/IShape.js"));
 			foreach (var file in converter.Files())

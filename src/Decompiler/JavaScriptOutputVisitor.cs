@@ -82,40 +82,38 @@ namespace cil2as.Decompiler
 		}
 
 		/// <summary>
-		/// A constructor that the steps keep (enums, generic types) is the constructor function
-		/// itself. Otherwise the function of a class calls the base one and gives the new object
-		/// its own values of the fields whose initializer makes an object, which on the prototype
-		/// every instance would share.
+		/// The constructor function of a class calls the base one, unless the constructor that the
+		/// steps keep (enums, generic types) does, gives the new object its own values of the
+		/// fields whose initializer makes an object, which on the prototype every instance would
+		/// share, and then runs that constructor's body.
 		/// </summary>
 		private void WriteConstructorFunction(TypeDeclaration typeDeclaration, AstType baseType)
 		{
-			var constructor = typeDeclaration.Members.OfType<ConstructorDeclaration>().SingleOrDefault();
-			if (constructor == null)
+			if (baseType == null)
 			{
-				if (baseType == null)
-				{
-					WriteLine(" = function () { return this; };");
-					return;
-				}
-				Write(" = function () ");
-				BeginBlock();
-				WriteType(baseType);
-				WriteLine(".call(this);");
-				foreach (var field in typeDeclaration.Fields().Where(f => !f.IsStatic() && !f.IsConst() && f.HasInitializer() && !(f.Initializer() is PrimitiveExpression || f.Initializer() is NullReferenceExpression)))
-				{
-					Write("this.{0} = ", field.FieldName());
-					Visit(field.Initializer());
-					WriteLine(";");
-				}
-				WriteLine("return this;");
-				EndBlock(false);
-				WriteLine(";");
+				WriteLine(" = function () { return this; };");
 				return;
 			}
+			var constructor = typeDeclaration.Members.OfType<ConstructorDeclaration>().SingleOrDefault();
 			Write(" = function ");
-			WriteParenthesizedCommaSeparatedListOf(constructor.Parameters);
+			WriteParenthesizedCommaSeparatedListOf(constructor == null ? Enumerable.Empty<AstNode>() : constructor.Parameters);
 			Write(" ");
-			WriteBlockOf(constructor.Body, false);
+			BeginBlock();
+			if (constructor == null || !constructor.Body.Descendants.OfType<InvocationExpression>().Any(i => i.Target is BaseReferenceExpression))
+			{
+				WriteType(baseType);
+				WriteLine(".call(this);");
+			}
+			foreach (var field in typeDeclaration.Fields().Where(f => !f.IsStatic() && !f.IsConst() && f.HasInitializer() && !(f.Initializer() is PrimitiveExpression || f.Initializer() is NullReferenceExpression)))
+			{
+				Write("this.{0} = ", field.FieldName());
+				Visit(field.Initializer());
+				WriteLine(";");
+			}
+			if (constructor != null)
+				Visit(constructor.Body.Statements);
+			WriteLine("return this;");
+			EndBlock(false);
 			WriteLine(";");
 		}
 
@@ -265,6 +263,16 @@ namespace cil2as.Decompiler
 		public override object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
 		{
 			var target = invocationExpression.Target;
+			var coercion = target as IdentifierExpression;
+			// ActionScript's Vector.<T>(e), which the steps write for a cast to an array, leaves the
+			// array as it is, as other casts do.
+			if (coercion != null && coercion.Identifier == "Vector" && coercion.TypeArguments.Count == 1)
+			{
+				Write("(");
+				Visit(invocationExpression.Arguments.Single());
+				Write(")");
+				return null;
+			}
 			var method = target as MemberReferenceExpression;
 			if (!(target is BaseReferenceExpression) && (method == null || !(method.Target is BaseReferenceExpression)))
 				return base.VisitInvocationExpression(invocationExpression, data);
@@ -285,12 +293,15 @@ namespace cil2as.Decompiler
 		private static readonly string[] Conversions = { "int", "uint", "Number", "String", "Boolean" };
 
 		/// <summary>
-		/// Any other cast leaves its operand as it is.
+		/// Any other cast leaves its operand as it is, and an anonymous method typed by a cast is
+		/// the method alone.
 		/// </summary>
 		public override object VisitCastExpression(CastExpression castExpression, object data)
 		{
+			if (castExpression.Expression is AnonymousMethodExpression)
+				return castExpression.Expression.AcceptVisitor(this, data);
 			var primitive = castExpression.Type as PrimitiveType;
-			if (castExpression.Expression is AnonymousMethodExpression || (primitive != null && Conversions.Contains(primitive.Keyword)))
+			if (primitive != null && Conversions.Contains(primitive.Keyword))
 				return base.VisitCastExpression(castExpression, data);
 			Write("(");
 			Visit(castExpression.Expression);
@@ -300,17 +311,33 @@ namespace cil2as.Decompiler
 
 		public override object VisitIsExpression(IsExpression isExpression, object data)
 		{
-			WriteTypeTest(isExpression.Expression, isExpression.Type);
+			WriteTypeTest(() => Visit(isExpression.Expression), isExpression.Type);
 			return null;
 		}
 
+		/// <summary>
+		/// The value is passed to a function that tests it, so that it is computed once.
+		/// </summary>
 		public override object VisitAsExpression(AsExpression asExpression, object data)
 		{
-			Write("(");
-			WriteTypeTest(asExpression.Expression, asExpression.Type);
-			Write(" ? ");
+			Write("(function ($value) { return ");
+			WriteTypeTest(() => Write("$value"), asExpression.Type);
+			Write(" ? $value : null; })(");
 			Visit(asExpression.Expression);
-			Write(" : null)");
+			Write(")");
+			return null;
+		}
+
+		/// <summary>
+		/// An ActionScript closure finds the members of its object by scope; a JavaScript one in
+		/// an instance member is bound to the object.
+		/// </summary>
+		public override object VisitAnonymousMethodExpression(AnonymousMethodExpression anonymousMethodExpression, object data)
+		{
+			base.VisitAnonymousMethodExpression(anonymousMethodExpression, data);
+			var member = anonymousMethodExpression.GetParent<EntityDeclaration>();
+			if (member != null && !member.IsStatic())
+				Write(".bind(this)");
 			return null;
 		}
 
@@ -318,20 +345,20 @@ namespace cil2as.Decompiler
 		/// A string, number or boolean value is no instance of a class in JavaScript; typeof tells
 		/// it.
 		/// </summary>
-		private void WriteTypeTest(Expression expression, AstType type)
+		private void WriteTypeTest(Action writeValue, AstType type)
 		{
 			var primitive = type as PrimitiveType;
 			var keyword = primitive == null ? null : primitive.Keyword;
 			var typeofName = keyword == "String" ? "string" : keyword == "Boolean" ? "boolean" : keyword == "int" || keyword == "uint" || keyword == "Number" ? "number" : null;
 			if (typeofName == null)
 			{
-				Visit(expression);
+				writeValue();
 				Write(" instanceof ");
 				WriteType(type);
 				return;
 			}
 			Write("(typeof ");
-			Visit(expression);
+			writeValue();
 			Write(" == \"{0}\")", typeofName);
 		}
 
