@@ -300,8 +300,7 @@ namespace cil2as.Decompiler
 		{
 			if (castExpression.Expression is AnonymousMethodExpression)
 				return castExpression.Expression.AcceptVisitor(this, data);
-			var primitive = castExpression.Type as PrimitiveType;
-			if (primitive != null && Conversions.Contains(primitive.Keyword))
+			if (Conversions.Contains(KeywordOf(castExpression.Type)))
 				return base.VisitCastExpression(castExpression, data);
 			Write("(");
 			Visit(castExpression.Expression);
@@ -347,8 +346,7 @@ namespace cil2as.Decompiler
 		/// </summary>
 		private void WriteTypeTest(Action writeValue, AstType type)
 		{
-			var primitive = type as PrimitiveType;
-			var keyword = primitive == null ? null : primitive.Keyword;
+			var keyword = KeywordOf(type);
 			var typeofName = keyword == "String" ? "string" : keyword == "Boolean" ? "boolean" : keyword == "int" || keyword == "uint" || keyword == "Number" ? "number" : null;
 			if (typeofName == null)
 			{
@@ -415,9 +413,17 @@ namespace cil2as.Decompiler
 
 		private static string FillValueFor(AstType elementType)
 		{
-			var primitive = elementType as PrimitiveType;
-			var keyword = primitive == null ? null : primitive.Keyword;
+			var keyword = KeywordOf(elementType);
 			return keyword == "Boolean" ? "false" : keyword == "int" || keyword == "uint" || keyword == "Number" ? "0" : "null";
+		}
+
+		/// <summary>
+		/// Null unless the type is one of ActionScript's own (int, Number, String...).
+		/// </summary>
+		private static string KeywordOf(AstType type)
+		{
+			var primitive = type as PrimitiveType;
+			return primitive == null ? null : primitive.Keyword;
 		}
 
 		/// <summary>
