@@ -121,6 +121,19 @@ namespace cil2as.Extensions
 			return node.Descendants.OfType<T>();
 		}
 
+		/// <summary>
+		/// A member or an anonymous method, whose body is a function of its own in ActionScript.
+		/// </summary>
+		public static AstNode EnclosingFunction(this AstNode node)
+		{
+			return node.Ancestors.First(ancestor => ancestor is EntityDeclaration || ancestor is AnonymousMethodExpression);
+		}
+
+		public static bool IsFunctionBody(this BlockStatement blockStatement)
+		{
+			return blockStatement.Parent is EntityDeclaration || blockStatement.Parent is AnonymousMethodExpression;
+		}
+
 		public static bool IsInsideAnonymousMethod(this AstNode node)
 		{
 			// Only AnonymousMethodExpression is matched; lambda nodes are a different type and

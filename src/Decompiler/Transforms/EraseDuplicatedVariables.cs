@@ -14,7 +14,7 @@ namespace cil2as.Decompiler.Transforms
 	{
 		public override object VisitBlockStatement(BlockStatement blockStatement, object data)
 		{
-			if (IsFunctionBody(blockStatement))
+			if (blockStatement.IsFunctionBody())
 				EraseDuplicatedDeclarationsIn(blockStatement);
 			return base.VisitBlockStatement(blockStatement, data);
 		}
@@ -44,17 +44,7 @@ namespace cil2as.Decompiler.Transforms
 		/// </summary>
 		static IEnumerable<VariableDeclarationStatement> DeclarationsIn(BlockStatement body)
 		{
-			return body.Descendants<VariableDeclarationStatement>().Where(declaration => FunctionOf(declaration) == body.Parent);
-		}
-
-		static bool IsFunctionBody(BlockStatement blockStatement)
-		{
-			return blockStatement.Parent is EntityDeclaration || blockStatement.Parent is AnonymousMethodExpression;
-		}
-
-		static AstNode FunctionOf(AstNode node)
-		{
-			return node.Ancestors.First(ancestor => ancestor is EntityDeclaration || ancestor is AnonymousMethodExpression);
+			return body.Descendants<VariableDeclarationStatement>().Where(declaration => declaration.EnclosingFunction() == body.Parent);
 		}
 	}
 }

@@ -14,7 +14,7 @@ namespace cil2as.Decompiler.Transforms
 	{
 		public override object VisitBlockStatement(BlockStatement blockStatement, object data)
 		{
-			if (IsFunctionBody(blockStatement))
+			if (blockStatement.IsFunctionBody())
 				UniquifyVariablesDeclaredIn(blockStatement);
 			return base.VisitBlockStatement(blockStatement, data);
 		}
@@ -42,7 +42,7 @@ namespace cil2as.Decompiler.Transforms
 		/// </summary>
 		static IEnumerable<Identifier> VariableNamesDeclaredIn(BlockStatement body)
 		{
-			return body.Descendants<Identifier>().Where(identifier => IsVariableName(identifier) && FunctionOf(identifier) == body.Parent);
+			return body.Descendants<Identifier>().Where(identifier => IsVariableName(identifier) && identifier.EnclosingFunction() == body.Parent);
 		}
 
 		static bool IsVariableName(Identifier identifier)
@@ -58,16 +58,6 @@ namespace cil2as.Decompiler.Transforms
 		static AstNode ScopeOf(Identifier variableName)
 		{
 			return variableName.Parent.Parent is ForeachStatement ? variableName.Parent.Parent : variableName.Parent.Parent.Parent;
-		}
-
-		static bool IsFunctionBody(BlockStatement blockStatement)
-		{
-			return blockStatement.Parent is EntityDeclaration || blockStatement.Parent is AnonymousMethodExpression;
-		}
-
-		static AstNode FunctionOf(AstNode node)
-		{
-			return node.Ancestors.First(ancestor => ancestor is EntityDeclaration || ancestor is AnonymousMethodExpression);
 		}
 	}
 }
