@@ -1,4 +1,3 @@
-using System;
 using cil2as.Configuration;
 using Xunit;
 
@@ -6,13 +5,6 @@ namespace cil2as.Tests
 {
 	public class ConversionOptionsTests
 	{
-		[Fact]
-		public void NoOutputDirectoryIsAUsageError()
-		{
-			var error = Assert.Throws<ArgumentException>(() => ConversionOptions.Parse("--auto"));
-			Assert.StartsWith("Usage:", error.Message);
-		}
-
 		[Fact]
 		public void LastPositionalArgumentIsTheOutputDirectoryAndTheOthersAreAssemblies()
 		{

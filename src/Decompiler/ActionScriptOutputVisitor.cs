@@ -5,7 +5,6 @@ using cil2as.Decompiler.Ast;
 using cil2as.Decompiler.Transforms;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using cil2as.Decompiler.Core;
 using ICSharpCode.Decompiler.Ast;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using JetBrains.Annotations;
 using Mono.Cecil;
 using Unity.CecilTools;

@@ -1,5 +1,4 @@
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Extensions
 {

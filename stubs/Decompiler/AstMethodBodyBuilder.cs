@@ -12,18 +12,12 @@ namespace ICSharpCode.Decompiler.Ast
 	{
 		/// <summary>
 		/// The body of the method (of its accessor declaration, for a property or event accessor),
-		/// detached from any tree. Parameter declarations given along get the ParameterDefinition of
-		/// the method's parameter at their position.
+		/// detached from any tree.
 		/// </summary>
 		public static BlockStatement CreateMethodBody(MethodDefinition method, DecompilerContext context, IEnumerable<ParameterDeclaration> parameters)
 		{
 			var tree = Decompilation.Decompile(method, context);
 			var declaration = tree.Descendants.OfType<EntityDeclaration>().First(d => d.Annotation<MethodDefinition>() == method);
-			if (parameters != null)
-			{
-				foreach (var pair in parameters.Zip(method.Parameters, (declared, parameter) => new { declared, parameter }))
-					pair.declared.AddAnnotation(pair.parameter);
-			}
 			return declaration.GetChildByRole(Roles.Body).Detach();
 		}
 	}

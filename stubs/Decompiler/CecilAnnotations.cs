@@ -288,7 +288,6 @@ namespace ICSharpCode.Decompiler.Ast
 			var parameter = ParameterFor(variable);
 			return new ILVariable
 			{
-				Name = variable.Name,
 				OriginalParameter = parameter,
 				Type = parameter != null ? parameter.ParameterType : _references.TypeReferenceFor(variable.Type)
 			};

@@ -10,8 +10,6 @@ namespace ICSharpCode.Decompiler.ILAst
 	/// </summary>
 	public class ILVariable
 	{
-		public string Name { get; set; }
-
 		public TypeReference Type { get; set; }
 
 		/// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 
 namespace cil2as.Decompiler.Ast
 {

@@ -1,5 +1,4 @@
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;

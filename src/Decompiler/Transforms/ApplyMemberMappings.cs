@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 using cil2as.Extensions;

@@ -4,7 +4,6 @@ using cil2as.Decompiler.Core;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools;
 using Unity.CecilTools.Extensions;

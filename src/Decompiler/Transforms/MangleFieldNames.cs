@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 using Unity.CecilTools.Extensions;
 

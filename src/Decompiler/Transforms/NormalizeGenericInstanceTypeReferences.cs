@@ -6,7 +6,6 @@ using cil2as.Decompiler.Ast;
 using cil2as.Decompiler.Core;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using Mono.Cecil;
 
 namespace cil2as.Decompiler.Transforms

@@ -4,7 +4,6 @@ using System.Linq;
 using cil2as.Decompiler.Services;
 using cil2as.Extensions;
 using ICSharpCode.Decompiler.CSharp.Syntax;
-using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.TypeSystem;
 using Mono.Cecil;
 using ArrayType = Mono.Cecil.ArrayType;
