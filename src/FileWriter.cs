@@ -14,7 +14,7 @@ namespace cil2as
 
 		private static void EnsureDirectoryExists(string directory)
 		{
-			if (Directory.Exists(directory))
+			if (directory == "" || Directory.Exists(directory))
 				return;
 
 			// Recurses upward so that every missing ancestor directory is created, starting from

@@ -14,7 +14,7 @@ namespace cil2as.Tests
 	/// </summary>
 	public class Converter
 	{
-		public readonly string OutputDir = Path.Combine(Path.GetTempPath(), "cil2as-tests", Guid.NewGuid().ToString("N"));
+		public readonly string OutputDir = "out-" + Guid.NewGuid().ToString("N");
 		public int ExitCode;
 		public string Errors;
 
