@@ -13,7 +13,7 @@ namespace cil2as.Tests
 
 			var square = converter.File("Sample/Square.js");
 			Assert.StartsWith("$namespace('Sample');", square);
-			Assert.Contains("Sample.Square.prototype = new Sample.Shape();", square);
+			Assert.Contains("Sample.Titles.prototype = Object.create(Sample.Box$1.prototype);", converter.File("Sample/Titles.js"));
 			Assert.Contains("Sample.Square.prototype.constructor = Sample.Square;", square);
 			Assert.Contains("Sample.Square.prototype.base = Sample.Shape.prototype;", square);
 			var shape = converter.File("Sample/Shape.js");

@@ -44,9 +44,9 @@ namespace cil2as.Decompiler
 			if (baseType == null)
 				return null;
 			Write(PrototypeOf(typeDeclaration));
-			Write(" = new ");
+			Write(" = Object.create(");
 			WriteType(baseType);
-			WriteLine("();");
+			WriteLine(".prototype);");
 			Write(PrototypeOf(typeDeclaration));
 			Write(".constructor");
 			Write(" = ");

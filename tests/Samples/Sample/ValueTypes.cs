@@ -53,6 +53,10 @@ namespace Sample
 		}
 	}
 
+	public class Titles : Box<string>
+	{
+	}
+
 	[StructLayout(LayoutKind.Sequential)]
 	public struct Native
 	{
