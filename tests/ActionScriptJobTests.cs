@@ -17,7 +17,7 @@ namespace cil2as.Tests
 
 			Assert.Equal(0, run.ExitCode);
 			Assert.DoesNotContain("ERROR", run.Errors);
-			Assert.Subset(new HashSet<string>(run.Files()), new HashSet<string> { "Sample/Base.as", "Sample/Everyday.as", "Sample/INamed.as", "Sample/IShape.as", "Sample/Shape.as", "Sample/Shape_Corner.as", "Sample/Square.as" });
+			Assert.Subset(new HashSet<string>(run.Files()), new HashSet<string> { "Sample/Base.as", "Sample/Everyday.as", "Sample/Everyday__Countdown_d__6.as", "Sample/INamed.as", "Sample/IShape.as", "Sample/Shape.as", "Sample/Shape_Corner.as", "Sample/Square.as" });
 
 			var shape = run.File("Sample/Shape.as");
 			Assert.StartsWith("package Sample {", shape);
@@ -63,6 +63,8 @@ namespace cil2as.Tests
 			Assert.Contains("} finally {\n\t\t\t\tthis.Everyday$_total$ = int(this.Everyday$_total$ + 1);", everyday);
 			Assert.Contains("var $$this: Everyday = this;\n\t\t\tvar add: Function = function (x: int): int {\n\t\t\t\treturn int(int(x + step) + $$this.Everyday$_total$);", everyday);
 			Assert.Contains("return function (y: int): int {\n\t\t\t\treturn int(add(int(add(y))));", everyday);
+			Assert.Contains("var obj: Everyday__Countdown_d__6 = new Everyday__Countdown_d__6()._Countdown_d__6_Constructor_Int32(-2);", everyday);
+			Assert.Contains("public function IEnumerator_MoveNext(): Boolean {", run.File("Sample/Everyday__Countdown_d__6.as"));
 		}
 	}
 }

@@ -10,6 +10,7 @@ using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.CSharp.Transforms;
 using ICSharpCode.Decompiler.CSharp.TypeSystem;
 using ICSharpCode.Decompiler.Metadata;
+using ICSharpCode.Decompiler.Semantics;
 using ICSharpCode.Decompiler.TypeSystem;
 using Mono.Cecil;
 
@@ -50,11 +51,23 @@ namespace ICSharpCode.Decompiler.Ast
 			var tree = definition is TypeDefinition
 				? decompiler.DecompileTypes(new[] { (TypeDefinitionHandle) handle })
 				: decompiler.Decompile(handle);
+			LeaveOutMadeUpMembersOf(tree);
 			var annotations = new CecilAnnotations(module);
 			annotations.AddTo(tree);
 			annotations.WriteConversionsAsCalls(tree);
 			InlineRefLocalsOf(tree);
 			return tree;
+		}
+
+		/// <summary>
+		/// For a method whose .override names another method (the MoveNext of an iterator's state
+		/// machine), 10.1 makes up an explicit interface implementation that calls it, a member the
+		/// module does not have and 10.1 gives no symbol; the old decompiler wrote none.
+		/// </summary>
+		private static void LeaveOutMadeUpMembersOf(AstNode tree)
+		{
+			foreach (var member in tree.Descendants.OfType<EntityDeclaration>().Where(d => d.Annotation<ResolveResult>() == null).ToList())
+				member.Remove();
 		}
 
 		/// <summary>

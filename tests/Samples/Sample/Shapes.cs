@@ -204,5 +204,11 @@ namespace Sample
 			Func<int, int> twice = delegate(int y) { return add(add(y)); };
 			return twice;
 		}
+
+		public IEnumerable<int> Countdown(int from)
+		{
+			for (var i = from; i > 0; i--)
+				yield return i;
+		}
 	}
 }
