@@ -34,6 +34,7 @@ namespace cil2as.Tests
 			Assert.Contains("public static var Box$1$Instances$: TypeLocalVariable = new TypeLocalVariable(null);", box);
 			Assert.Contains("public static function Box$1_Pick$1_U_U(first: Object, second: Object, U: Type, $$genericInstanceType: Type): Object {", box);
 			Assert.Contains("Box$1.Box$1$Instances$.SetValueFor(Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)), int(Box$1.Box$1_Pick$1_U_U(1, 2, Type.ForClass(int), Type.ForClass(Box$1).MakeGenericType(Type.ForClass(String)))));", machine);
+			Assert.Contains("return int(Ranking_Rank$1_IComparable_U(IComparable(item), 1, Type.ForClass(int)));", run.File("Sample/Ranking.as"));
 
 			// event add and remove, raise, Action field
 			Assert.Contains("public var Machine$OnChanged$: Function;", machine);

@@ -213,4 +213,17 @@ namespace Sample
 		[DllImport("native")]
 		private static extern void Write(ref Native data);
 	}
+
+	public class Ranking
+	{
+		public static U Rank<U>(IComparable key, U value)
+		{
+			return value;
+		}
+
+		public int Score<T>(T item) where T : IComparable
+		{
+			return Rank(item, 1);
+		}
+	}
 }

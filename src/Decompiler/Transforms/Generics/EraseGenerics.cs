@@ -64,12 +64,12 @@ namespace cil2as.Decompiler.Transforms.Generics
 				return base.VisitInvocationExpression(invocationExpression, data);
 
 			// Generic arguments are appended before the children are visited, so the added typeof
-			// arguments are visited too. The return type is erased afterwards, because that
+			// arguments are visited too. The return type is erased last, because that
 			// replaces the invocation node itself.
 			EraseGenericMethodInvocation(invocationExpression, method);
 			base.VisitInvocationExpression(invocationExpression, data);
-			EraseReturnTypeOf(invocationExpression, method);
 			IntroduceCastForArgumentsOfGenericType(invocationExpression, method);
+			EraseReturnTypeOf(invocationExpression, method);
 			return null;
 		}
 
@@ -438,7 +438,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 			if (null == typeReference)
 				return;
 
-			ReplaceByCastToErasedType(memberReferenceExpression, returnType, typeReference);
+			ReplaceByCastToErasedType(memberReferenceExpression, returnType ?? typeReference, typeReference);
 		}
 
 		static TypeReference OriginalReturnTypeFor(Expression memberReferenceExpression)

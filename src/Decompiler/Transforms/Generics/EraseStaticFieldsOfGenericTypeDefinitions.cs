@@ -53,6 +53,9 @@ namespace cil2as.Decompiler.Transforms.Generics
       // ValueFor call that cannot be assigned to.
       if (IsReferenceToStaticFieldOfGenericType(assignmentExpression.Left))
       {
+        // A compound assignment becomes field = field op value, so the field is read too.
+        if (assignmentExpression.Operator != AssignmentOperatorType.Assign)
+          assignmentExpression.Right = new BinaryOperatorExpression(assignmentExpression.Left.Clone(), BinaryOperator.ForAssignmentOperator(assignmentExpression.Operator), assignmentExpression.Right.Detach()).WithAnnotations(assignmentExpression);
         // Only the right side is visited, so reads of such fields inside the assigned value still
         // become ValueFor calls.
         assignmentExpression.Right.AcceptVisitor(this, data);
@@ -103,8 +106,8 @@ namespace cil2as.Decompiler.Transforms.Generics
     {
       FieldReference fieldReference = expression.Annotation<FieldReference>();
 
-      // Fields declared outside the processed module may resolve to null, which this call does not
-      // guard against.
+      // Fields declared outside the processed module may resolve to null, which counts as no such
+      // field.
       return fieldReference != null && IsStaticFieldOfGenericType(fieldReference.Resolve());
     }
 
@@ -116,7 +119,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 
     private static bool IsStaticFieldOfGenericType(FieldDefinition definition)
     {
-      return definition.IsStatic && definition.DeclaringType.HasGenericParameters;
+      return definition != null && definition.IsStatic && definition.DeclaringType.HasGenericParameters;
     }
 
     private void TransformFieldIntoTypeLocalVariable(FieldDeclaration fieldDeclaration)
