@@ -18,6 +18,7 @@ namespace cil2as.Tests
 			Assert.Contains("point.X = int(point.X + dx);", machine);
 			Assert.Contains("this.Machine$_origin$.cil2as_Assign(point);", machine);
 			Assert.Contains("var data: Native = Native.cil2as_InstanceFromPool();", machine);
+			Assert.Contains("return this.Corners$_points$[0].cil2as_CopyFromPool();", run.File("Sample/Corners.as"));
 
 			// operator overload and implicit conversion
 			Assert.Contains("return Point.op_Addition_Point_Point(point, this.Machine$_origin$);", machine);

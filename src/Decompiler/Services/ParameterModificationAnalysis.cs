@@ -84,7 +84,7 @@ namespace cil2as.Decompiler.Services
 
         /// <summary>
         /// Records a parameter as modified when it is the root of an assignment target, of an
-        /// invocation target, or of a by-ref argument.
+        /// increment or decrement, of an invocation target, or of a by-ref argument.
         /// </summary>
         private class ParameterModificationVisitor : DepthFirstAstVisitor<object, object>
         {
@@ -106,6 +106,16 @@ namespace cil2as.Decompiler.Services
                 base.VisitAssignmentExpression(assignmentExpression, data);
                 CheckIfReferencesParameter(assignmentExpression.Left);
 
+                return null;
+            }
+
+            public override object VisitUnaryOperatorExpression(UnaryOperatorExpression unaryOperatorExpression, object data)
+            {
+                base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
+                // ++ and -- write to their operand as an assignment does.
+                var op = unaryOperatorExpression.Operator;
+                if (op == UnaryOperatorType.Increment || op == UnaryOperatorType.Decrement || op == UnaryOperatorType.PostIncrement || op == UnaryOperatorType.PostDecrement)
+                    CheckIfReferencesParameter(unaryOperatorExpression.Expression);
                 return null;
             }
 

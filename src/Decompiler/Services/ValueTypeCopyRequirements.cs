@@ -117,7 +117,9 @@ namespace cil2as.Decompiler.Services
             if (IsPropertyGetterOrMethodInvocation(fromExpression))
                 return CopyRequirement.None;
 
-            if (fromExpression.IsField())
+            // A struct that a variable, this or an array element still holds is shared unless it
+            // is copied.
+            if (IsFieldLocalOrParameter(fromExpression) || fromExpression is ThisReferenceExpression || fromExpression is IndexerExpression)
 				return CopyRequirement.Temporary;
             
 			if (fromExpression is ObjectCreateExpression)

@@ -214,3 +214,16 @@ namespace Sample
 		private static extern void Write(ref Native data);
 	}
 }
+
+namespace Sample
+{
+	public class Corners
+	{
+		private Point[] _points = new Point[4];
+
+		public Point First()
+		{
+			return _points[0];
+		}
+	}
+}
