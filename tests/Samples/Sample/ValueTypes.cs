@@ -227,3 +227,16 @@ namespace Sample
 		}
 	}
 }
+
+namespace Sample
+{
+	public class Corners
+	{
+		private Point[] _points = new Point[4];
+
+		public Point First()
+		{
+			return _points[0];
+		}
+	}
+}
