@@ -32,14 +32,13 @@ namespace cil2as
 			if (ranges != null)
 			{
 				var instructionSymbol = methodSymbols.Instructions.FirstOrDefault(i => ranges.Any(range=>range.Contains(i.Offset)));
-				// FirstOrDefault returns null when no instruction falls in those ranges, and this
-				// line would then throw.
+				// InstructionSymbol is a struct: when no instruction falls in those ranges,
+				// FirstOrDefault returns an empty one, whose SequencePoint is null.
 				if (instructionSymbol.SequencePoint != null)
 					return SourceLocationFor(instructionSymbol.SequencePoint);
 			}
 
-			// Falls back to the first instruction that has a sequence point; this throws too when
-			// the method has no instructions.
+			// Falls back to the first instruction that has a sequence point, or to none.
 			var sequencePoint = methodSymbols.Instructions.FirstOrDefault(i => i.SequencePoint != null).SequencePoint;
 			return sequencePoint != null ? SourceLocationFor(sequencePoint) : null;
 		}
