@@ -62,12 +62,15 @@ namespace cil2as.Tests
 			Assert.Contains("data.MarshalTo(data_ptr);", machine);
 			Assert.Contains("UnityNative.Machine_CUSTOM_Write(argsPtr);", machine);
 
-			// deserialization of a serializable class, its list and its nested type
+			// deserialization of a serializable class, its list and its nested type; a list of bytes
 			var settings = run.File("Sample/Settings.as");
 			Assert.Contains("public function Deserialize(reader: SerializedStateReader): void {", settings);
 			Assert.Contains("this.Settings$Scores$ = reader.ReadList(new List$1(Type.ForClass(List$1).MakeGenericType(Type.ForClass(int))).List$1_Constructor(), reader.ReadInt);", settings);
 			Assert.Contains("this.Settings$Main$ = Settings_Entry(reader.ReadIDeserializable(new Settings_Entry().Entry_Constructor()));", settings);
 			Assert.Contains("this.Entry$Amount$ = reader.ReadFloat();", run.File("Sample/Settings_Entry.as"));
+			var packet = run.File("Sample/Packet.as");
+			Assert.Contains("this.Packet$Bytes$ = reader.ReadList(new List$1(Type.ForClass(List$1).MakeGenericType(Type.ForClass(uint))).List$1_Constructor(), reader.ReadByte);", packet);
+			Assert.Contains("writer.WriteList(this.Packet$Bytes$, writer.WriteByte);", packet);
 
 			// goto, the marker methods, type information at run time
 			Assert.Contains("UPPReplace.UJump(\"IL_", machine);

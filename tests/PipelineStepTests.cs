@@ -14,7 +14,7 @@ namespace cil2as.Tests
 	/// </summary>
 	public class PipelineStepTests
 	{
-		static readonly string[] Types = { "Publisher", "Lambdas", "INamed2", "BaseNamed", "Named", "Arrays", "IntegerMath", "Dynamic", "Statics", "Checked" };
+		static readonly string[] Types = { "Publisher", "Lambdas", "INamed2", "BaseNamed", "Named", "Arrays", "IntegerMath", "Dynamic", "Statics", "Checked", "Fallbacks", "Counting" };
 
 		static readonly Lazy<Converter> Conversion = new Lazy<Converter>(() => Converter.RunOnSample("--types:" + string.Join(",", Types.Select(t => "Sample.Steps." + t))));
 
@@ -119,6 +119,24 @@ namespace cil2as.Tests
 
 			Assert.Contains("return int(a + b);", file);
 			Assert.Contains("{\n\t\t\t\tvar num: int = int(a * b);\n\t\t\t\tvar num2: int = int(num * int(a * b));", file);
+		}
+
+		[Fact]
+		public void NullCoalescingInAFieldInitializerKeepsItsOperandInAStaticField()
+		{
+			var file = Converted("Fallbacks");
+
+			Assert.Contains("public var Fallbacks$Home$: String = (_0 = Environment.Environment_GetEnvironmentVariable_String(\"HOME\")) != null ? _0 : \"none\";", file);
+			Assert.Contains("private static var _0: String;", file);
+		}
+
+		[Fact]
+		public void StaticPropertiesOfGenericTypesAreReadAndWrittenThroughTheirAccessors()
+		{
+			var file = Converted("Counting");
+
+			Assert.Contains("this.Counting$_last$ = Counter$1.Counter$1_Count_Get(Type.ForClass(Counter$1).MakeGenericType(Type.ForClass(String)));", file);
+			Assert.Contains("Counter$1.Counter$1_Count_Int32_Set(2, Type.ForClass(Counter$1).MakeGenericType(Type.ForClass(String)));", file);
 		}
 	}
 }

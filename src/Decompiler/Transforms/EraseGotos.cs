@@ -172,7 +172,7 @@ namespace cil2as.Decompiler.Transforms
 		{
 			return method.Body
 				.Descendants<ReturnStatement>()
-				.Where(rs => !rs.Ancestors.OfType<AnonymousMethodExpression>().Any());
+				.Where(rs => !rs.Ancestors.Any(a => a is AnonymousMethodExpression || a is LambdaExpression));
 		}
 
 		void IntroduceReturnLabel(MethodDeclaration method, VariableDeclarationStatement returnValue)

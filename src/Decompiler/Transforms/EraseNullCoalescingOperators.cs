@@ -57,6 +57,13 @@ namespace cil2as.Decompiler.Transforms
             // The temporary is declared as a statement placed before the statement enclosing lhs,
             // so it exists before the conditional runs.
             var enclosingStatement = lhs.Enclosing<Statement>();
+            // A field initializer has no statement: the temporary becomes a static field of the
+            // type instead.
+            if (enclosingStatement == null)
+            {
+                lhs.EnclosingType().Members.Add(new FieldDeclaration { Modifiers = Modifiers.Private | Modifiers.Static, ReturnType = varDecl.Type.Clone(), Variables = { new VariableInitializer(varDecl.VariableName()) } });
+                return varDecl;
+            }
             enclosingStatement.Parent.InsertChildBefore<Statement>(enclosingStatement, varDecl, BlockStatement.StatementRole);
 
 

@@ -261,7 +261,7 @@ namespace cil2as.Decompiler.Transforms
 			if (ShouldCollectionCodePathsUseIDeserializable(elementType))
 				return ReadIdeserializableCollectionInvocation(elementType, readerRef, collectionType);
 
-			if (IsByteArray(elementType))
+			if (collectionType == "Array" && IsByteArray(elementType))
 				return ReadByteArrayInvocation(readerRef);
 
 			// For plain elements, the per-element reader method is passed as a function, for

@@ -31,10 +31,11 @@ namespace cil2as.Decompiler.Transforms
 			if (!constructorDeclaration.IsExtern())
 				return null;
 
-			// A constructor with arguments keeps its extern modifier and gets a body that only
+			// A constructor with arguments loses its extern modifier and gets a body that only
 			// reports it as unsupported, with a warning logged.
 			if (constructorDeclaration.Parameters.Count > 0)
 			{
+				RemoveExternModifierFrom(constructorDeclaration);
 				constructorDeclaration.Body = ExternMethodBodyBuilder.UnsupportedMethodBody();
 				_logger.Warning(constructorDeclaration, "Extern constructor [with arguments] won't be invoked: {0}", constructorDeclaration.Annotation<MethodDefinition>());
 				return null;

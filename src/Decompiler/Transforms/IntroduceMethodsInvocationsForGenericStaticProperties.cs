@@ -60,7 +60,7 @@ namespace cil2as.Decompiler.Transforms
 			// For a setter, the whole assignment is replaced, with the right-hand side becoming
 			// the first argument.
 			var parentAssignment = memberReferenceExpression.Parent as AssignmentExpression;
-			if (parentAssignment != null)
+			if (parentAssignment != null && parentAssignment.Left == memberReferenceExpression)
 			{
 				ReplaceAssignmentWithInvocation(parentAssignment, target.Type);
 				return null;

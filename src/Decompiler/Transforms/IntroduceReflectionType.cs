@@ -262,7 +262,7 @@ namespace cil2as.Decompiler.Transforms
             {
                 Variables = { new VariableInitializer("_$Type") },
                 ReturnType = SystemType(),
-                Modifiers = Modifiers.Public | Modifiers.Static | Modifiers.Readonly
+                Modifiers = Modifiers.Public | Modifiers.Static
             };
 
             // The reference is built before the field is added; the field is added after the

@@ -136,4 +136,30 @@ namespace Sample.Steps
 			}
 		}
 	}
+
+	public class Fallbacks
+	{
+		public string Home = Environment.GetEnvironmentVariable("HOME") ?? "none";
+	}
+
+	public class Counter<T>
+	{
+		public static int Count
+		{
+			get { return 1; }
+			set { }
+		}
+	}
+
+	public class Counting
+	{
+		int _last;
+
+		public int Read()
+		{
+			_last = Counter<string>.Count;
+			Counter<string>.Count = 2;
+			return _last;
+		}
+	}
 }

@@ -213,4 +213,10 @@ namespace Sample
 		[DllImport("native")]
 		private static extern void Write(ref Native data);
 	}
+
+	[Serializable]
+	public class Packet
+	{
+		public List<byte> Bytes;
+	}
 }
