@@ -226,10 +226,7 @@ namespace Sample
 			return Rank(item, 1);
 		}
 	}
-}
 
-namespace Sample
-{
 	public class Corners
 	{
 		private Point[] _points = new Point[4];
@@ -238,5 +235,11 @@ namespace Sample
 		{
 			return _points[0];
 		}
+	}
+
+	[Serializable]
+	public class Packet
+	{
+		public List<byte> Bytes;
 	}
 }
