@@ -21,7 +21,7 @@ namespace cil2as.Tests
 
 			var shape = run.File("Sample/Shape.as");
 			Assert.StartsWith("package Sample {", shape);
-			Assert.Contains("import System.StringOperations;", shape);
+			Assert.Contains("import System.StringOperations2;", shape);
 			Assert.Contains("public class Shape extends Base implements IShape, INamed {", shape);
 			Assert.Contains("public static var Shape$_created$: int;", shape);
 			Assert.Contains("public var Shape$_width$: Number = 1.5;", shape);
@@ -35,7 +35,7 @@ namespace cil2as.Tests
 			Assert.Contains("public function Shape_set_Item_Int32_Int32(index: int, value: int): void {\n\t\t\tthis.Shape$_sides$[index] = value;", shape);
 			Assert.Contains("return this.Shape_Scale_Double(Number(times));", shape);
 			Assert.Contains("override public function Base_Area(): Number {", shape);
-			Assert.Contains("return StringOperations.String_Format_String_Object_Object(\"{0}: {1}\", this.Shape$_name$, super.Base_Describe());", shape);
+			Assert.Contains("return StringOperations2.String_Format_String_Object_Object(\"{0}: {1}\", this.Shape$_name$, super.Base_Describe());", shape);
 			Assert.Contains("public function INamed_Describe(): String {\n\t\t\treturn \"named \" + this.Shape$_name$;", shape);
 			Assert.Contains("public function IShape_Area(): Number {\n\t\t\treturn this.Base_Area();", shape);
 			Assert.Contains("\"Sample.INamed.Describe\": \"INamed_Describe\", \"Scale\": [\"Shape_Scale_Double\", \"Shape_Scale_Int32\"], \".ctor\": \"Shape_Constructor\"}", shape);
@@ -55,7 +55,7 @@ namespace cil2as.Tests
 			Assert.Contains("num = int(int(i * 100) + j);\n\t\t\t\t\t\tbreak;\n\t\t\t\t\t}\n\t\t\t\t}\n\t\t\t\tif (num >= 0) {\n\t\t\t\t\tbreak;", everyday);
 			Assert.Contains("} while (num2 < 3);", everyday);
 			Assert.Contains("throw new ArgumentNullException().ArgumentNullException_Constructor_String(\"o\").WithStackTrace();", everyday);
-			Assert.Contains("return StringOperations2.String_Substring_Int32(text, 1) + CharOperations.toString(text.charCodeAt(0));", everyday);
+			Assert.Contains("return StringOperations.String_Substring_Int32(text, 1) + CharOperations.toString(text.charCodeAt(0));", everyday);
 			Assert.Contains("var text: String = o as String;", everyday);
 			Assert.Contains("if (o is Shape) {\n\t\t\t\t\treturn Shape(o).IShape_Name;", everyday);
 			Assert.Contains("return (_0 = obj != null ? obj.IShape_Name : null) != null ? _0 : Type.ForClass(Shape)._MemberInfo_Name;", everyday);

@@ -28,6 +28,7 @@ namespace cil2as.Tests
 			Assert.Contains("color = Color.ValueOf(color.value + 1);", machine);
 			Assert.Contains("case Color.White:", machine);
 			Assert.Contains("return Color.ValueOf(color.value & Color.Green.value).toString();", machine);
+			Assert.Contains("return Color.ValueOf(-n);", run.File("Sample/Shades.as"));
 
 			// generic class with a static field, generic method with a constraint
 			var box = run.File("Sample/Box$1.as");

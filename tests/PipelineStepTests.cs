@@ -14,7 +14,7 @@ namespace cil2as.Tests
 	/// </summary>
 	public class PipelineStepTests
 	{
-		static readonly string[] Types = { "Publisher", "Lambdas", "INamed2", "BaseNamed", "Named", "Arrays", "IntegerMath", "Dynamic", "Statics", "Checked" };
+		static readonly string[] Types = { "Publisher", "Lambdas", "INamed2", "BaseNamed", "Named", "Arrays", "IntegerMath", "Dynamic", "Statics", "Checked", "Mappings", "Cache`1", "Storeys" };
 
 		static readonly Lazy<Converter> Conversion = new Lazy<Converter>(() => Converter.RunOnSample("--types:" + string.Join(",", Types.Select(t => "Sample.Steps." + t))));
 
@@ -119,6 +119,24 @@ namespace cil2as.Tests
 
 			Assert.Contains("return int(a + b);", file);
 			Assert.Contains("{\n\t\t\t\tvar num: int = int(a * b);\n\t\t\t\tvar num2: int = int(num * int(a * b));", file);
+		}
+
+		[Fact]
+		public void ABooOperatorCallBecomesItsOperator()
+		{
+			Assert.Contains("return a ^ b;", Converted("Mappings"));
+		}
+
+		[Fact]
+		public void AnInitializedStaticFieldOfAStaticClassIsReadThroughALazyGetter()
+		{
+			Assert.Contains("public static function get Name(): TypeLocalVariable {", Converted("Cache$1"));
+		}
+
+		[Fact]
+		public void AStoreyFieldReadOnTheRightOfAnAssignmentKeepsTheAssignment()
+		{
+			Assert.Contains("this.Storeys$_copy$ = storey.", Converted("Storeys"));
 		}
 	}
 }

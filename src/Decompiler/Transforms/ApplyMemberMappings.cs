@@ -472,8 +472,8 @@ namespace cil2as.Decompiler.Transforms
     	}
 
     	/// <summary>
-    	/// Returns true when the method is not in the list, which means it is routed to
-    	/// StringOperations2.
+    	/// Returns true when the method is in the list, which means it is routed to
+    	/// StringOperations.
     	/// </summary>
     	private static bool IsStringExtensionStillImplementedInActionScript(MethodReference method)
     	{
@@ -494,7 +494,7 @@ namespace cil2as.Decompiler.Transforms
 													FullNameMatcher("System.Boolean System.String::EndsWith(System.String)"),
 		};
 
-    		return !implementedInActionScript.Any(matcher => matcher(method));
+    		return implementedInActionScript.Any(matcher => matcher(method));
     	}
 
     	private static string ExtensionTypeNameFor(TypeReference declaringType)

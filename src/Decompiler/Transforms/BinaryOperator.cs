@@ -61,7 +61,7 @@ namespace cil2as.Decompiler.Transforms
 					return BinaryOpType.BitwiseAnd;
 				case "op_BitwiseOr":
 					return BinaryOpType.BitwiseOr;
-				case "op_ExlusiveOr":
+				case "op_ExclusiveOr":
 					return BinaryOpType.ExclusiveOr;
 				case "op_LeftShift":
 					return BinaryOpType.ShiftLeft;
@@ -101,7 +101,7 @@ namespace cil2as.Decompiler.Transforms
 				case BinaryOpType.Divide:
 					return "op_Division";
 				case BinaryOpType.ExclusiveOr:
-					return "op_ExlusiveOr";
+					return "op_ExclusiveOr";
 				case BinaryOpType.Modulus:
 					return "op_Modulus";
 				case BinaryOpType.Multiply:

@@ -12,8 +12,9 @@ namespace cil2as.Decompiler.Transforms
 	{
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
-			// Sealed types are skipped along with all their members.
-			if (typeDeclaration.Definition().IsSealed)
+			// Sealed types, static classes (abstract and sealed) aside, are skipped along with all
+			// their members.
+			if (typeDeclaration.Definition().IsSealed && !typeDeclaration.Definition().IsAbstract)
 				return null;
 			return base.VisitTypeDeclaration(typeDeclaration, data);
 		}

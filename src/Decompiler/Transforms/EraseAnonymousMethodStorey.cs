@@ -32,8 +32,8 @@ namespace cil2as.Decompiler.Transforms
 			var type = TypeOf(memberReferenceExpression);
 			if (type == null || !IsAnonymousMethodStorey(type))
 				return base.VisitMemberReferenceExpression(memberReferenceExpression, data);
-			// An assignment through a storey is removed as a whole statement.
-			if (memberReferenceExpression.Parent is AssignmentExpression)
+			// An assignment to a storey field is removed as a whole statement.
+			if (memberReferenceExpression.Parent is AssignmentExpression && memberReferenceExpression.Role == AssignmentExpression.LeftRole)
 			{
 				memberReferenceExpression.EnclosingStatement().Detach();
 				return null;

@@ -51,9 +51,9 @@ namespace cil2as.Decompiler.Transforms
 			base.VisitCastExpression(castExpression, data);
 
 			var targetExpressionToCastToEnum = castExpression.Expression;
-			// A cast applied to a negation is dropped entirely, leaving the negated expression as
-			// it stands.
-			if (IsUnaryNegation(targetExpressionToCastToEnum))
+			// A cast to a type other than an enum applied to a negation is dropped entirely, leaving
+			// the negated expression as it stands.
+			if (IsUnaryNegation(targetExpressionToCastToEnum) && !castExpression.Type.IsEnum())
 			{
 				castExpression.ReplaceWith(targetExpressionToCastToEnum);
 				return null;
@@ -397,7 +397,7 @@ namespace cil2as.Decompiler.Transforms
 					new SwitchSection
 						{
 							CaseLabels = {new CaseLabel {Expression = field.Item1.Constant.ToExpression()}},
-							Statements = {new ReturnStatement{Expression = field.Item2.Reference().WithAnnotation(field)}}
+							Statements = {new ReturnStatement{Expression = field.Item2.Reference().WithAnnotation(field.Item1)}}
 						});
 			return switchStatement;
 		}

@@ -137,3 +137,45 @@ namespace Sample.Steps
 		}
 	}
 }
+
+namespace Sample.Steps
+{
+	public class Mappings
+	{
+		public object Xor(object a, object b)
+		{
+			return Boo.Lang.Runtime.RuntimeServices.InvokeBinaryOperator("op_ExclusiveOr", a, b);
+		}
+	}
+
+	public static class Cache<T>
+	{
+		public static string Name;
+	}
+
+	public class Holder__AnonStorey0
+	{
+		public int Value;
+	}
+
+	public class Storeys
+	{
+		int _copy;
+
+		public void Copy(Holder__AnonStorey0 storey)
+		{
+			_copy = storey.Value;
+		}
+	}
+}
+
+namespace Boo.Lang.Runtime
+{
+	public static class RuntimeServices
+	{
+		public static object InvokeBinaryOperator(string operatorName, object lhs, object rhs)
+		{
+			return null;
+		}
+	}
+}

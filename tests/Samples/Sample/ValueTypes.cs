@@ -214,3 +214,14 @@ namespace Sample
 		private static extern void Write(ref Native data);
 	}
 }
+
+namespace Sample
+{
+	public class Shades
+	{
+		public Color Negated(int n)
+		{
+			return (Color)(-n);
+		}
+	}
+}
