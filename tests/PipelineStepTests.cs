@@ -14,7 +14,7 @@ namespace cil2as.Tests
 	/// </summary>
 	public class PipelineStepTests
 	{
-		static readonly string[] Types = { "Publisher", "Lambdas", "INamed2", "BaseNamed", "Named", "Arrays", "IntegerMath", "Dynamic", "Statics", "Checked", "Fallbacks", "Counting" };
+		static readonly string[] Types = { "Publisher", "Lambdas", "INamed2", "BaseNamed", "Named", "Arrays", "IntegerMath", "Dynamic", "Statics", "Checked", "Fallbacks", "Counting", "Mappings", "Cache`1", "Storeys" };
 
 		static readonly Lazy<Converter> Conversion = new Lazy<Converter>(() => Converter.RunOnSample("--types:" + string.Join(",", Types.Select(t => "Sample.Steps." + t))));
 
@@ -137,6 +137,24 @@ namespace cil2as.Tests
 
 			Assert.Contains("this.Counting$_last$ = Counter$1.Counter$1_Count_Get(Type.ForClass(Counter$1).MakeGenericType(Type.ForClass(String)));", file);
 			Assert.Contains("Counter$1.Counter$1_Count_Int32_Set(2, Type.ForClass(Counter$1).MakeGenericType(Type.ForClass(String)));", file);
+		}
+
+		[Fact]
+		public void ABooOperatorCallBecomesItsOperator()
+		{
+			Assert.Contains("return a ^ b;", Converted("Mappings"));
+		}
+
+		[Fact]
+		public void AnInitializedStaticFieldOfAStaticClassIsReadThroughALazyGetter()
+		{
+			Assert.Contains("public static function get Name(): TypeLocalVariable {", Converted("Cache$1"));
+		}
+
+		[Fact]
+		public void AStoreyFieldReadOnTheRightOfAnAssignmentKeepsTheAssignment()
+		{
+			Assert.Contains("this.Storeys$_copy$ = storey.", Converted("Storeys"));
 		}
 	}
 }

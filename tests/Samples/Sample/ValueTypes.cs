@@ -242,4 +242,12 @@ namespace Sample
 	{
 		public List<byte> Bytes;
 	}
+
+	public class Shades
+	{
+		public Color Negated(int n)
+		{
+			return (Color)(-n);
+		}
+	}
 }
