@@ -56,6 +56,7 @@ namespace cil2as.Tests
 			Assert.Contains("} while (num2 < 3);", everyday);
 			Assert.Contains("throw new ArgumentNullException().ArgumentNullException_Constructor_String(\"o\").WithStackTrace();", everyday);
 			Assert.Contains("return StringOperations2.String_Substring_Int32(text, 1) + CharOperations.toString(text.charCodeAt(0));", everyday);
+			Assert.Contains("return table[uint(s.charCodeAt(0))];", run.File("Sample/Steps/Strings.as"));
 			Assert.Contains("var text: String = o as String;", everyday);
 			Assert.Contains("if (o is Shape) {\n\t\t\t\t\treturn Shape(o).IShape_Name;", everyday);
 			Assert.Contains("return (_0 = obj != null ? obj.IShape_Name : null) != null ? _0 : Type.ForClass(Shape)._MemberInfo_Name;", everyday);

@@ -28,6 +28,8 @@ namespace cil2as.Tests
 			Assert.Contains("color = Color.ValueOf(color.value + 1);", machine);
 			Assert.Contains("case Color.White:", machine);
 			Assert.Contains("return Color.ValueOf(color.value & Color.Green.value).toString();", machine);
+			Assert.Contains("function IPainter_Fill_Color(color: Color = null): void;", run.File("Sample/IPainter.as"));
+			Assert.Contains("public function IPainter_Fill_Color(color: Color = null): void {\n\t\t\tif (color == null) {\n\t\t\t\tcolor = Color.Red;\n\t\t\t}", run.File("Sample/Painter.as"));
 
 			// generic class with a static field, generic method with a constraint
 			var box = run.File("Sample/Box$1.as");

@@ -1,8 +1,12 @@
 using System;
+using System.IO;
 using System.Linq;
+using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;
+using cil2as.Extensions;
 using ICSharpCode.Decompiler.Ast.Transforms;
 using ICSharpCode.Decompiler.CSharp.Syntax;
+using Mono.Cecil;
 using Xunit;
 using static cil2as.Tests.OutputVisitorTests;
 
@@ -71,6 +75,43 @@ namespace cil2as.Tests
 				new VariableDeclarationStatement(new PrimitiveType("int"), "x", new PrimitiveExpression(value)),
 				Statement(new InvocationExpression(Id("f"), Id("x")))
 			};
+		}
+
+		/// <summary>
+		/// a + b > c, each operator with its decimal method (the decompiler writes such calls as calls).
+		/// </summary>
+		[Fact]
+		public void OperatorsWithAMethodBecomeCallsOnTheDeclaringTypeInnerOnesToo()
+		{
+			var decimalType = ModuleDefinition.ReadModule(Path.Combine(Converter.ReferenceFolder, "mscorlib.dll")).GetType("System.Decimal");
+			var sum = new BinaryOperatorExpression(Id("a"), BinaryOperatorType.Add, Id("b")).WithAnnotation(decimalType.Methods.First(m => m.Name == "op_Addition"));
+			var type = ClassWith(Statement(new BinaryOperatorExpression(sum, BinaryOperatorType.GreaterThan, Id("c")).WithAnnotation(decimalType.Methods.First(m => m.Name == "op_GreaterThan"))));
+
+			new RecoverOperatorMethods().Run(type);
+
+			Assert.Contains("\nDecimal.op_GreaterThan(Decimal.op_Addition(a, b), c);\n", Printed(type));
+		}
+
+		/// <summary>
+		/// package Sample { class Shape { class Corner {} var named: BaseNamed; } } (the pipeline moves
+		/// nested classes out before these steps).
+		/// </summary>
+		[Fact]
+		public void ClassesNestedInAClassAreVisitedAndTheMembersAfterThemBelongToTheClassAgain()
+		{
+			var resolver = new DefaultAssemblyResolver();
+			resolver.AddSearchDirectory(Converter.ReferenceFolder);
+			var module = ModuleDefinition.ReadModule(Converter.SampleAssembly, new ReaderParameters { AssemblyResolver = resolver });
+			var corner = new TypeDeclaration { Name = "Corner" }.WithAnnotation(module.GetType("Sample.Shape/Corner"));
+			var named = new FieldDeclaration { ReturnType = new SimpleType("BaseNamed").WithAnnotation(module.GetType("Sample.Steps.BaseNamed")), Variables = { new VariableInitializer("named") } };
+			var package = new NamespaceDeclaration { Name = "Sample", Members = { new TypeDeclaration { Name = "Shape", Members = { corner, named } }.WithAnnotation(module.GetType("Sample.Shape")) } };
+			new SyntaxTree().AddChild(package, SyntaxTree.MemberRole);
+
+			new IntroduceCLIObjectBaseType().Run(package);
+			new OrganizeImports(new PackageNameProvider(new GlobalPackage(""))).Run(package);
+
+			Assert.Equal("CLIObject", corner.BaseTypes.Single().ToString());
+			Assert.Equal(new[] { "Sample.Steps.BaseNamed", "System.CLIObject" }, package.Children.OfType<UsingDeclaration>().Select(u => u.Namespace));
 		}
 
 		[Fact]

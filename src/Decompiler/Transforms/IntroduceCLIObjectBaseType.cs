@@ -15,6 +15,7 @@ namespace cil2as.Decompiler.Transforms
 	{
 		public override object VisitTypeDeclaration( TypeDeclaration typeDeclaration, object data )
 		{
+			base.VisitTypeDeclaration(typeDeclaration, data);
 			if (typeDeclaration.ClassType != ClassType.Class) return null;
 
 		    // CLIObject itself is skipped so it does not become its own base.

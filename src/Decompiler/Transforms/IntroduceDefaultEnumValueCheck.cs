@@ -42,16 +42,20 @@ namespace cil2as.Decompiler.Transforms
 				{
 					var parameterName = parameterDeclaration.Name.ToIdentifier();
 					// Each check goes first in the body, so with several enum parameters the last
-					// one's check ends up at the top.
-					body.InsertFirst(
-						new IfElseStatement(parameterName.ToExpression().Equal(Null()),
-						                    new BlockStatement
-						                    {
-						                    	parameterName.ToExpression().Assign(parameterDeclaration.DefaultExpression.Detach()).ToStatement()
-                                            }));
+					// one's check ends up at the top. A method without a body (abstract or of an
+					// interface) has no place for a check; its implementations have their own.
+					if (!body.IsNull)
+					{
+						body.InsertFirst(
+							new IfElseStatement(parameterName.Equal(Null()),
+							                    new BlockStatement
+							                    {
+							                    	parameterName.Clone().Assign(parameterDeclaration.DefaultExpression.Detach()).ToStatement()
+							                    }));
+					}
 
-					// The original default has already been moved into the check, so null now
-					// stands for "not supplied".
+					// The original default has already been moved into the check (or, without a
+					// body, dropped), so null now stands for "not supplied".
 					parameterDeclaration.DefaultExpression = Null();
 				}
 			}

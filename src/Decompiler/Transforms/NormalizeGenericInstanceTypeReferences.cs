@@ -66,12 +66,12 @@ namespace cil2as.Decompiler.Transforms
 			if (!composedType.HasNullableSpecifier)
 				return null;
 			
-			// This needs BaseType to carry a type reference. When ArraySpecifiers are present, the
-			// nullable result is wrapped in one array type.
+			// This needs BaseType to carry a type reference. Each array specifier wraps the
+			// nullable result in one array type of its rank, the last (innermost) first.
 			var elementType = composedType.BaseType.MandatoryTypeReference();
 			
 			var nullableType = AstTypeFor(_nullableTypeDefinition.InstantiateGenericType(new TypeReference[] { elementType }));
-			composedType.ReplaceWith(composedType.ArraySpecifiers.Count > 0 ? nullableType.MakeArrayType() : nullableType);
+			composedType.ReplaceWith(composedType.ArraySpecifiers.Reverse().Aggregate(nullableType, (t, s) => t.MakeArrayType(s.Dimensions)));
 			
 			return null;
 		}

@@ -64,6 +64,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
+			var enclosingTypeDefinition = _currentTypeDefinition;
 			_currentTypeDefinition = typeDeclaration.Definition();
 			try
 			{
@@ -72,8 +73,9 @@ namespace cil2as.Decompiler.Transforms
 			finally
 			{
 				// Reset even when an exception is thrown, so a failed type does not leak its
-				// hierarchy into name checks for later code.
-				_currentTypeDefinition = null;
+				// hierarchy into name checks for later code; the members after a nested type
+				// are checked against the enclosing type again.
+				_currentTypeDefinition = enclosingTypeDefinition;
 			}
 			return null;
 		}

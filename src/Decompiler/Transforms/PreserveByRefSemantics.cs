@@ -35,8 +35,14 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitConstructorDeclaration(ConstructorDeclaration ctorDeclaration, object data)
 		{
-			// The body is visited before the parameters, because it looks up by-ref parameters by
-			// their IL variable types, which retyping the declarations does not change.
+			// The initializer and the body are visited before the parameters, because they look
+			// up by-ref parameters by their IL variable types, which retyping the declarations
+			// does not change.
+			var initializerMethod = ctorDeclaration.Initializer.Annotation<MethodReference>();
+			if (initializerMethod != null)
+			{
+				PreserveSemanticsForArgumentsOf(initializerMethod, ctorDeclaration.Initializer.Arguments);
+			}
 			ctorDeclaration.Body.AcceptVisitor(this, data);
 			foreach (var p in ctorDeclaration.Parameters)
 			{
@@ -100,11 +106,15 @@ namespace cil2as.Decompiler.Transforms
 
 		private void PreserveSemanticsForArgumentsOf(MethodReference method, AstNodeCollection<Expression> arguments)
 		{
-			// Zip stops at the shorter sequence, so surplus arguments or parameters are not
-			// handled here.
+			// Zip stops at the shorter sequence; surplus arguments (more values for a params
+			// parameter) are only visited normally.
 			foreach (var tuple in arguments.Zip(method.ParameterTypes(), Tuple.Create))
 			{
 				PreserveSemanticsForInvocationArgument(tuple.Item1, tuple.Item2);
+			}
+			foreach (var argument in arguments.Skip(method.Parameters.Count))
+			{
+				argument.AcceptVisitor(this, null);
 			}
 		}
 

@@ -15,7 +15,7 @@ namespace cil2as.Decompiler.Transforms
 	
 	/// <summary>
 	/// Turns binary operators that carry a method annotation back into static calls on the
-	/// operator's return type.
+	/// operator's declaring type.
 	/// </summary>
 	class RecoverOperatorMethods : DepthFirstAstTransform
 	{
@@ -25,6 +25,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitBinaryOperatorExpression(BinaryOperatorExpression binaryOperatorExpression, object data)
 		{
+			base.VisitBinaryOperatorExpression(binaryOperatorExpression, data);
 			var method = binaryOperatorExpression.Annotation<MethodReference>();
 			if (method == null)
 				return null;
@@ -32,7 +33,7 @@ namespace cil2as.Decompiler.Transforms
 			// Both operands are detached before being passed as arguments, since a node can have
 			// only one parent.
 			binaryOperatorExpression.ReplaceWith(
-				FullTypeNameOf(method.ReturnType)
+				FullTypeNameOf(method.DeclaringType)
 				.ToIdentifier()
 				.Member(method.Name)
 				.WithAnnotation(new OriginalMethod(OriginalMethodFinder.OriginalMethodFor(method)))

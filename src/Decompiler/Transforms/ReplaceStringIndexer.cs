@@ -13,6 +13,7 @@ namespace cil2as.Decompiler.Transforms
         {}
         public override object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
         {
+            base.VisitIndexerExpression(indexerExpression, data);
             var property = indexerExpression.Annotation<Mono.Cecil.PropertyDefinition>();
             if (property == null)
                 return null;

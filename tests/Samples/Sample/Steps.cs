@@ -137,3 +137,14 @@ namespace Sample.Steps
 		}
 	}
 }
+
+namespace Sample.Steps
+{
+	public class Strings
+	{
+		public int Lookup(int[] table, string s)
+		{
+			return table[s[0]];
+		}
+	}
+}

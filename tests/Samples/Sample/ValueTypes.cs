@@ -214,3 +214,21 @@ namespace Sample
 		private static extern void Write(ref Native data);
 	}
 }
+
+namespace Sample
+{
+	public interface IPainter
+	{
+		void Fill(Color color = Color.Red);
+	}
+
+	public class Painter : IPainter
+	{
+		public int Strokes;
+
+		public void Fill(Color color = Color.Red)
+		{
+			Strokes++;
+		}
+	}
+}
