@@ -190,6 +190,14 @@ namespace Sample.Steps
 			_copy = storey.Value;
 		}
 	}
+
+	public class Strings
+	{
+		public int Lookup(int[] table, string s)
+		{
+			return table[s[0]];
+		}
+	}
 }
 
 namespace Boo.Lang.Runtime

@@ -250,4 +250,19 @@ namespace Sample
 			return (Color)(-n);
 		}
 	}
+
+	public interface IPainter
+	{
+		void Fill(Color color = Color.Red);
+	}
+
+	public class Painter : IPainter
+	{
+		public int Strokes;
+
+		public void Fill(Color color = Color.Red)
+		{
+			Strokes++;
+		}
+	}
 }
