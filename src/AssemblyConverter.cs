@@ -65,21 +65,20 @@ namespace cil2as
 		private List<TypeDefinition> ConvertTypesToActionScript()
 		{
 			var failedTypes = new List<TypeDefinition>();
-			var generateActionScriptCode = _ecmaScriptGenerator;
 			var conversionSet = new HashSet<string>();
 			foreach (var type in _memberDefinitionProvider.Types)
 			{
 				try
 				{
-					var t = type.FullName;
+					var typeName = type.FullName;
 					// Two types with the same full name would write to the same output file, so
 					// the second one fails.
-					if (conversionSet.Contains(t))
-						throw new ApplicationException(string.Format("Type '{0}' is defined in multiple scripts. Please rename one of them.", t));
-					generateActionScriptCode.GenerateActionScriptCodeFor(type);
+					if (conversionSet.Contains(typeName))
+						throw new ApplicationException(string.Format("Type '{0}' is defined in multiple scripts. Please rename one of them.", typeName));
+					_ecmaScriptGenerator.GenerateActionScriptCodeFor(type);
 					// Marked as converted only after generation succeeds, so a failed type does
 					// not block a later type with the same name.
-					conversionSet.Add(t);
+					conversionSet.Add(typeName);
 					AddTypeToWhiteList(type);
 					// Skips the failure bookkeeping below; only the catch paths reach
 					// failedTypes.Add.
@@ -123,8 +122,7 @@ namespace cil2as
 			var generator = new ClassIndexGenerator(className);
 			foreach (var type in AllTypesExcept(failedTypes))
 			{
-				var typeName = ActionScriptNameFor(type);
-				generator.Add(typeName);
+				generator.Add(ActionScriptNameFor(type));
 			}
 
 			FileWriter.WriteFile(_outputDir.Combine(className + ".as"), generator.ToString());
