@@ -36,9 +36,9 @@ namespace cil2as.Configuration
 			{
 				return service;
 			}
-			var serviceActivator = Activate(serviceType);
-			_services.Add(serviceActivator);
-			return serviceActivator;
+			var activatedService = Activate(serviceType);
+			_services.Add(activatedService);
+			return activatedService;
 		}
 
 		private object Activate(Type serviceType)

@@ -86,9 +86,9 @@ namespace cil2as.Configuration
 			return modules;
 		}
 
-		private static IMemberDefinitionFilter GetEffectiveFilter(string attributeName, bool auto, string blacklistFile, IEnumerable<ModuleDefinition> module)
+		private static IMemberDefinitionFilter GetEffectiveFilter(string attributeName, bool auto, string blacklistFile, IEnumerable<ModuleDefinition> modules)
 		{
-			var attributeFilter = attributeName == null ? null : new AttributeFilter(GetAttributeTypeFrom(module, attributeName));
+			var attributeFilter = attributeName == null ? null : new AttributeFilter(GetAttributeTypeFrom(modules, attributeName));
 			// Without auto filtering the attribute alone decides; with no attribute every member
 			// passes.
 			if(auto == false) return attributeFilter ?? AnyMemberDefinitionFilter.Default;

@@ -64,8 +64,8 @@ namespace cil2as.Extensions
 		public static bool IsSubclassOfGenericType(this TypeDeclaration typeDeclaration)
 		{
 			var declaration = typeDeclaration.Definition();
-			var fakeBase = declaration.BaseType;
-			return fakeBase != null && fakeBase.IsGenericInstance;
+			var baseType = declaration.BaseType;
+			return baseType != null && baseType.IsGenericInstance;
 		}
 
 		public static IEnumerable<ConstructorDeclaration> ConstructorDeclarations(this TypeDeclaration typeDeclaration)
