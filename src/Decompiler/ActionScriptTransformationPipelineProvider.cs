@@ -2,7 +2,6 @@ using ICSharpCode.Decompiler.Ast.Transforms;
 using cil2as.Configuration;
 using cil2as.Decompiler.Transforms;
 using cil2as.Decompiler.Transforms.Generics;
-using ICSharpCode.Decompiler.Ast.Transforms;
 
 namespace cil2as.Decompiler
 {
