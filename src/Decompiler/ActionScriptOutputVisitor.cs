@@ -222,7 +222,7 @@ namespace cil2as.Decompiler
 			if (!CollapseNameSpaces) return variable.Name;
 			// The namespace annotation lives on the parent declaration, not on the variable
 			// itself.
-			var ns = ((AstNode) variable).Parent.Namespace();
+			var ns = variable.Parent.Namespace();
 			var prefix = ns != null ? ns.Name + "_" : string.Empty;
 			return prefix + variable.Name;
 		}
@@ -279,9 +279,9 @@ namespace cil2as.Decompiler
 			return null;
 		}
 
-		void WriteNamespaceOf(AbstractAnnotatable memberReferenceExpression)
+		void WriteNamespaceOf(AbstractAnnotatable node)
 		{
-			var ns = memberReferenceExpression.Namespace();
+			var ns = node.Namespace();
 			if (ns == null) return;
 			Write(ns.Name);
 			// Must match NameFor so references use the same prefixed names as the declarations.
