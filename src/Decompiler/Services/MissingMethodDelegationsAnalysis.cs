@@ -63,9 +63,9 @@ namespace cil2as.Decompiler.Services
 			var typeHierarchy = CecilUtils.TypeAndBaseTypesOf(type).ToList();
 
 			return type.Interfaces.SelectMany(@interface => @interface.CheckedResolve().Methods, (@interface, method) => new {@interface, method})
-				.Select(a => new {a, implementation = ImplementationFor(a.method, typeHierarchy)})
+				.Select(interfaceMethod => new {interfaceMethod, implementation = ImplementationFor(interfaceMethod.method, typeHierarchy)})
 				.Where(a => a.implementation != null)
-				.Select(a => new DeclarationImplementationPair(a.a.method, a.implementation));
+				.Select(a => new DeclarationImplementationPair(a.interfaceMethod.method, a.implementation));
 		}
 
 		private IEnumerable<DeclarationImplementationPair> MissingOverridenMethodDelegations()
@@ -92,9 +92,9 @@ namespace cil2as.Decompiler.Services
 		{
 			return _declarationImplementationPairs
 				.Select(pair => new { pair, declaringType = pair.Declaration.DeclaringType })
-				.Select(a => new { a, implementation = a.pair.Implementation })
-				.Where(a => IsDelegationMissingFor(a.implementation, a.a.declaringType, _typeDefinition))
-				.Select(a => a.a.pair);
+				.Select(pairAndType => new { pairAndType, implementation = pairAndType.pair.Implementation })
+				.Where(a => IsDelegationMissingFor(a.implementation, a.pairAndType.declaringType, _typeDefinition))
+				.Select(a => a.pairAndType.pair);
 		}
 
 		private static bool IsOverride(MethodDefinition implementation)

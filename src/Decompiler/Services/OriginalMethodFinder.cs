@@ -60,10 +60,10 @@ namespace cil2as.Decompiler.Services
 
 		private static bool IsImplementationOfInterfaceMethod(MethodDefinition method, MethodDefinition interfaceMethod)
 		{
-			var type = CecilUtils.FindInTypeExplicitImplementationFor(interfaceMethod, method.DeclaringType);
+			var explicitImplementation = CecilUtils.FindInTypeExplicitImplementationFor(interfaceMethod, method.DeclaringType);
 			// True when the type has no explicit implementation for the interface method, or when
 			// that explicit implementation is this very method.
-			return type == null || type == method;
+			return explicitImplementation == null || explicitImplementation == method;
 		}
 	}
 }

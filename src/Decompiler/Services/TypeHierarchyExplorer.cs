@@ -28,7 +28,7 @@ namespace cil2as.Decompiler.Services
             if (DoesMethodHidesBase(method))
                 return null;
 
-            MethodDefinition found = type.BaseTypesOf().Select(b => MethodMatcher.MethodMatching(method, b)).FirstOrDefault(found1 => found1 != null);
+            MethodDefinition found = type.BaseTypesOf().Select(b => MethodMatcher.MethodMatching(method, b)).FirstOrDefault(m => m != null);
             if (found == null)
                 return null;
 
@@ -72,7 +72,7 @@ namespace cil2as.Decompiler.Services
 	
         private static bool HasOverridenInBaseClassHierarchy(TypeDefinition type, MethodDefinition method)
         {
-            var found = type.BaseTypesOf().Select(b => MethodMatcher.MethodMatching(method, b)).FirstOrDefault(found1 => found1 != null);
+            var found = type.BaseTypesOf().Select(b => MethodMatcher.MethodMatching(method, b)).FirstOrDefault(m => m != null);
             return found != null;
         }
 	

@@ -148,10 +148,10 @@ namespace cil2as.Decompiler.Services
       /// </summary>
       private static FieldDeclaration ConstructPoolMarkerField()
       {
-         var returnType = new FieldDeclaration { ReturnType = ActionScriptAstNodeBuilder.AstTypeFor("System", "Int32") };
-         returnType.Variables.Add(new VariableInitializer("_poolMarker", 0.ToExpression()));
-         returnType.Modifiers = Modifiers.Static;
-         return returnType.InCil2AsNamespace();
+         var fieldDeclaration = new FieldDeclaration { ReturnType = ActionScriptAstNodeBuilder.AstTypeFor("System", "Int32") };
+         fieldDeclaration.Variables.Add(new VariableInitializer("_poolMarker", 0.ToExpression()));
+         fieldDeclaration.Modifiers = Modifiers.Static;
+         return fieldDeclaration.InCil2AsNamespace();
       }
 
       /// <summary>
