@@ -66,8 +66,7 @@ namespace cil2as.Decompiler.Services
             if (!definition.IsVirtual || !definition.HasThis)
                 return false;
 
-            var overrides = HasOverridenInBaseClassHierarchy(definition.DeclaringType, definition);
-            return overrides  && definition.IsNewSlot;
+            return HasOverridenInBaseClassHierarchy(definition.DeclaringType, definition) && definition.IsNewSlot;
         }
 	
         private static bool HasOverridenInBaseClassHierarchy(TypeDefinition type, MethodDefinition method)

@@ -223,8 +223,7 @@ namespace cil2as.Decompiler.Services
             if (!typeDefinition.IsByReference)
                 return false;
 
-            var elementTypeDefinition = typeDefinition.GetElementType();
-            return elementTypeDefinition.IsStruct();
+            return typeDefinition.GetElementType().IsStruct();
         }
 
         private bool IsStruct(Expression expression)
@@ -243,8 +242,7 @@ namespace cil2as.Decompiler.Services
 
 	        // Any expression carrying a method annotation counts as a call, including property
 	        // getters.
-	        var parentMethod = expression.Annotation<MethodReference>();
-            return (parentMethod != null);
+            return expression.Annotation<MethodReference>() != null;
         }
 	}
 }

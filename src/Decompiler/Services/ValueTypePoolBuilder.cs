@@ -171,7 +171,7 @@ namespace cil2as.Decompiler.Services
 
 
 
-         var block = new BlockStatement
+         return new BlockStatement
          {
             new IfElseStatement(
                poolVectorDeclaration.Reference().InCil2AsNamespace().Member("length").Equal(indexInitializer.Clone()),
@@ -190,8 +190,6 @@ namespace cil2as.Decompiler.Services
                EmbeddedStatement = new BlockStatement{poolVectorDeclaration.Reference().Invoke("push", PreserveValueTypeSemantics.NewInstanceOf(typeDeclaration))}
             }
          };
-
-         return block;
       }
 
       /// <summary>
