@@ -148,10 +148,10 @@ namespace cil2as.Decompiler.Services
       /// </summary>
       private static FieldDeclaration ConstructPoolMarkerField()
       {
-         var returnType = new FieldDeclaration { ReturnType = ActionScriptAstNodeBuilder.AstTypeFor("System", "Int32") };
-         returnType.Variables.Add(new VariableInitializer("_poolMarker", 0.ToExpression()));
-         returnType.Modifiers = Modifiers.Static;
-         return returnType.InCil2AsNamespace();
+         var fieldDeclaration = new FieldDeclaration { ReturnType = ActionScriptAstNodeBuilder.AstTypeFor("System", "Int32") };
+         fieldDeclaration.Variables.Add(new VariableInitializer("_poolMarker", 0.ToExpression()));
+         fieldDeclaration.Modifiers = Modifiers.Static;
+         return fieldDeclaration.InCil2AsNamespace();
       }
 
       /// <summary>
@@ -171,7 +171,7 @@ namespace cil2as.Decompiler.Services
 
 
 
-         var block = new BlockStatement
+         return new BlockStatement
          {
             new IfElseStatement(
                poolVectorDeclaration.Reference().InCil2AsNamespace().Member("length").Equal(indexInitializer.Clone()),
@@ -190,8 +190,6 @@ namespace cil2as.Decompiler.Services
                EmbeddedStatement = new BlockStatement{poolVectorDeclaration.Reference().Invoke("push", PreserveValueTypeSemantics.NewInstanceOf(typeDeclaration))}
             }
          };
-
-         return block;
       }
 
       /// <summary>
