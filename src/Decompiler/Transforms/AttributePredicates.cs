@@ -17,7 +17,7 @@ namespace cil2as.Decompiler.Transforms
 			if (!HasRenameToAttribute(method))
 				return null;
 			
-			var attribute = ((ICustomAttributeProvider) method).CustomAttributes.First(IsRenameToAttribute);
+			var attribute = method.CustomAttributes.First(IsRenameToAttribute);
 			return (string) attribute.ConstructorArguments.First().Value;
 		}
 		

@@ -66,7 +66,7 @@ namespace cil2as.Decompiler.Transforms
                     // between an instance and null.
                     return type.IsValueType
                         ? DefaultValueForStruct(type)
-                        : (Expression)new NullReferenceExpression();
+                        : new NullReferenceExpression();
 			}
 
 			throw new NotSupportedException("default(" + type + ")");
@@ -109,7 +109,7 @@ namespace cil2as.Decompiler.Transforms
 
 			return new AnonymousMethodExpression(new BlockStatement
 			{
-				{ new ReturnStatement((Expression)EmptyValueOf(type).Invoke(constructorMangledName)) }
+				{ new ReturnStatement(EmptyValueOf(type).Invoke(constructorMangledName)) }
 			}).CastTo(type.Clone());
 		}
 
