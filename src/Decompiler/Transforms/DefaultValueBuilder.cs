@@ -137,7 +137,7 @@ namespace cil2as.Decompiler.Transforms
 	
 		private static InvocationExpression DefaultValueForEnum(TypeReference type)
 		{
-			return AstTypeFor(type).Invoke("DefaultValue");
+			return AstTypeFor(type).Invoke(DefaultValueMethodBuilder.DefaultValueMethodName);
 		}
 
 		static AstType AstTypeFor(TypeReference valueType)

@@ -339,7 +339,7 @@ namespace cil2as.Decompiler.Transforms
 						new MethodDeclaration
 							{
 								Modifiers = Modifiers.Public | Modifiers.Static,
-								Name = "ValueOf",
+								Name = EnumMemberReferenceBuilder.ValueOfMethodName,
 								Parameters =
 									{
 										new ParameterDeclaration { Type = _primitiveTypeBuilder.Int(),
