@@ -17,9 +17,8 @@ namespace cil2as.Decompiler.Transforms
         public override object VisitIndexerExpression(IndexerExpression indexerExpression, object data)
         {
             base.VisitIndexerExpression(indexerExpression, data);
-            Expression target = indexerExpression.Target;
             // A null type means inference failed; the node is left unannotated instead of guessed.
-            TypeReference type = _typeInference.TypeOf(target);
+            TypeReference type = _typeInference.TypeOf(indexerExpression.Target);
             if (type == null) return null;
             // Only array element access gets element type information; indexers on other types are
             // skipped.

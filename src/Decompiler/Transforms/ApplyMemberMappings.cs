@@ -391,8 +391,7 @@ namespace cil2as.Decompiler.Transforms
 
 			// The cast to int (or object) gives the anonymous function's result a type where the
 			// original call returned Int32 (or T).
-			var expression = new AnonymousMethodExpression(statements).CastTo(type.Clone());
-			invocation.ReplaceWith(expression.Invoke());
+			invocation.ReplaceWith(new AnonymousMethodExpression(statements).CastTo(type.Clone()).Invoke());
     	}
 
     	/// <summary>

@@ -85,8 +85,7 @@ namespace cil2as.Decompiler.Transforms
 			if (AttributePredicates.IsNotRenamed(typeRef))
 				return;
 
-			var astType = new SimpleType(TypeMapper.ActionScriptTypeNameFor(typeRef)).WithAnnotations(type);
-			type.ReplaceWith(astType);
+			type.ReplaceWith(new SimpleType(TypeMapper.ActionScriptTypeNameFor(typeRef)).WithAnnotations(type));
 		}
 	}
 }

@@ -88,11 +88,9 @@ namespace cil2as.Decompiler.Transforms
 		/// </summary>
 		static InvocationExpression IndexerAccessorInvocationFrom (IndexerExpression indexerExpression, MethodReference accessor)
 		{
-			var target = indexerExpression.Target.Detach();
-			var invocation = target.Invoke(
+			return indexerExpression.Target.Detach().Invoke(
 				accessor.Name,
-				indexerExpression.Arguments.DetachAll());
-			return invocation.WithAnnotation(accessor);
+				indexerExpression.Arguments.DetachAll()).WithAnnotation(accessor);
 		}
 
 		/// <summary>
@@ -128,13 +126,12 @@ namespace cil2as.Decompiler.Transforms
 		/// </summary>
 		static MethodDeclaration AccessorToMethod (Accessor accessor, EntityDeclaration propertyOrIndexer, MethodSemantic semantic, MethodDefinition methodDefinition)
 		{
-			var declaration = new MethodDeclaration {
+			var methodDeclaration = new MethodDeclaration {
 				Name = (propertyOrIndexer is PropertyDeclaration) ? propertyOrIndexer.Name : methodDefinition.Name,
 				Body = accessor.Body.Detach(),
 				ReturnType = ActionScriptAstNodeBuilder.AstTypeFor (methodDefinition.ReturnType),
 				Modifiers = propertyOrIndexer.Modifiers
 			};
-			var methodDeclaration = declaration;
 
 			foreach (var parameter in methodDefinition.Parameters)
 				methodDeclaration.Parameters.Add (ParameterDeclarationFor (parameter));

@@ -116,8 +116,7 @@ namespace cil2as.Decompiler.Transforms
 	    public static MethodDefinition EmptyConstructorFor(TypeReference typeReference)
 	    {
 	        var typeDefinition = typeReference.Resolve();
-            var ctor = typeDefinition.Methods.Where(IsPublicInstanceConstructor).FirstOrDefault();
-            return ctor;
+            return typeDefinition.Methods.Where(IsPublicInstanceConstructor).FirstOrDefault();
 	    }
 
 		private static Expression DefaultValueForStruct(TypeReference type)

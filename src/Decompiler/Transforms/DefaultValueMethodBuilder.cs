@@ -14,14 +14,13 @@ namespace cil2as.Decompiler.Transforms
 		{
 			var body = new BlockStatement();
 			body.AddReturnStatement(defaultValue);
-			var method = new MethodDeclaration()
+			return new MethodDeclaration()
 			{
 				Name = DefaultValueMethodName,
 				Modifiers = Modifiers.Public|Modifiers.Static,
 				ReturnType = type.Reference(),
 				Body = body
 			};
-			return method;
 		}
 	}
 }

@@ -47,8 +47,7 @@ namespace cil2as.Decompiler.Transforms
 				return null;
 			}
 
-			var methodDeclaration = MethodDeclarationFrom(ctorDeclaration, methodDefinition);
-			ctorDeclaration.ReplaceWith(methodDeclaration);
+			ctorDeclaration.ReplaceWith(MethodDeclarationFrom(ctorDeclaration, methodDefinition));
 			return null;
 		}
 

@@ -215,8 +215,7 @@ namespace cil2as.Decompiler.Transforms
 			if (!node.HasAnnotation<TypeInformation>())
 				return false;
 
-			var typeInformation = node.Annotation<TypeInformation>();
-			var inferredType = typeInformation.InferredType;
+			var inferredType = node.Annotation<TypeInformation>().InferredType;
 			return inferredType != null && inferredType.IsPrimitiveNumber();
 		}
 
@@ -411,13 +410,12 @@ namespace cil2as.Decompiler.Transforms
 		{
 			// Each member is a public constant holding an instance constructed from its own name
 			// and numeric constant.
-			var fieldDeclaration = new FieldDeclaration
+			return new FieldDeclaration
 				{
 					Variables = {new VariableInitializer(enumField.Name, InitializerFor(enumField))},
 					ReturnType = AstTypeFor(enumField.DeclaringType),
 					Modifiers = Modifiers.Public | Modifiers.Const
-				};
-			return fieldDeclaration.WithAnnotation(enumField);
+				}.WithAnnotation(enumField);
 		}
 
 		private static Expression InitializerFor(FieldDefinition field)

@@ -85,7 +85,7 @@ namespace cil2as.Decompiler.Transforms
 			// unknown.
 			if (method == null)
 				throw new ArgumentException();
-			var methodDeclaration = new MethodDeclaration
+			return new MethodDeclaration
 				{
 					Name = method.Name,
 					ReturnType = _primitiveTypeBuilder.Void(),
@@ -97,8 +97,7 @@ namespace cil2as.Decompiler.Transforms
 						},
 						Modifiers = eventDeclaration.Modifiers,
 						Body = accessor.Body.Detach()
-				};
-			return methodDeclaration.WithAnnotation(method);
+				}.WithAnnotation(method);
 		}
 	}
 }
