@@ -52,9 +52,9 @@ namespace cil2as.Decompiler.Transforms
             // Nodes without a method reference, or without a resolvable original, are left
             // untouched.
             if (methodRef == null) return;
-            var mr = OriginalMethodFinder.OriginalMethodFor(methodRef);
-            if (mr == null) return;
-            Annotate(candidateNode, mr); 
+            var originalMethod = OriginalMethodFinder.OriginalMethodFor(methodRef);
+            if (originalMethod == null) return;
+            Annotate(candidateNode, originalMethod); 
         }
 
         private static MethodReference MethodReferenceFrom(AstNode memberReference)
@@ -74,9 +74,9 @@ namespace cil2as.Decompiler.Transforms
                 e.Role == Roles.TargetExpression;            
         }
 
-        private static void Annotate(IAnnotatable node, MethodDefinition interfaceMethod)
+        private static void Annotate(IAnnotatable node, MethodDefinition originalMethod)
         {                        
-            node.AddAnnotation(new OriginalMethod(interfaceMethod));
+            node.AddAnnotation(new OriginalMethod(originalMethod));
         }
     }
 

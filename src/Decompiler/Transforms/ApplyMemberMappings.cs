@@ -336,9 +336,9 @@ namespace cil2as.Decompiler.Transforms
 		/// <summary>
 		/// Renames the target member in place, so the receiver and the index argument are kept.
 		/// </summary>
-		private static void ReplaceCharCodeAtWithCharAt(InvocationExpression last)
+		private static void ReplaceCharCodeAtWithCharAt(InvocationExpression invocation)
 		{
-			((MemberReferenceExpression)last.Target).MemberName = "charAt";
+			((MemberReferenceExpression)invocation.Target).MemberName = "charAt";
 		}
 
 		private static bool IsCharCodeAt(Expression expression)

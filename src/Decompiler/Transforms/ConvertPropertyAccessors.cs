@@ -78,9 +78,9 @@ namespace cil2as.Decompiler.Transforms
 			return AttributePredicates.IsNotRenamed(indexerProperty);
 		}
 
-		static MethodReference GetterFor (IndexerExpression getterInvocation)
+		static MethodReference GetterFor (IndexerExpression indexerExpression)
 		{
-			return getterInvocation.Annotation<MethodReference>();
+			return indexerExpression.Annotation<MethodReference>();
 		}
 
 		/// <summary>

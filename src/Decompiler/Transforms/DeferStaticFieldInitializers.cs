@@ -42,7 +42,7 @@ namespace cil2as.Decompiler.Transforms
 			fieldVariable.Name = actualFieldName;
             var type = fieldDeclaration.ReturnType;
 			var field_id = actualFieldName.ToIdentifier();
-			var property = new MethodDeclaration
+			var getter = new MethodDeclaration
 			{
                 Modifiers = Modifiers.Public|Modifiers.Static,
 				Name = name,
@@ -52,7 +52,7 @@ namespace cil2as.Decompiler.Transforms
 					{ field_id.NotEqual(new NullReferenceExpression()).Conditional(field_id.Clone(), field_id.Clone().Assign(initializer.Detach())).Return() }
 				}
 			}.WithAnnotation(MethodSemantic.Getter);
-			fieldDeclaration.DeclaringType().Members.Add(property);
+			fieldDeclaration.DeclaringType().Members.Add(getter);
 			// Readonly fields get no setter, so the name can only be read.
 			if (!field.IsInitOnly)
 			{

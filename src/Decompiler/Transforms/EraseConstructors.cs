@@ -241,9 +241,9 @@ namespace cil2as.Decompiler.Transforms
 			return invocation;
 		}
 
-		static void AnnotateWithOriginalMethod(AstNode methodRef)
+		static void AnnotateWithOriginalMethod(AstNode node)
 		{
-			AnnotateOriginalMethodReferences.AnnotateWithOriginalMethod(methodRef);
+			AnnotateOriginalMethodReferences.AnnotateWithOriginalMethod(node);
 		}
 	}
 }

@@ -43,8 +43,8 @@ namespace cil2as.Decompiler.Transforms
 			if (eventAssignment == null)
 				return null;
 
-			var eventFromRemoveAccessor = EventAccessorReferenceFrom(eventAssignment.Left);
-			if (eventFromRemoveAccessor == null)
+			var accessor = EventAccessorReferenceFrom(eventAssignment.Left);
+			if (accessor == null)
 				return null;
 
 			var binaryOperatorExpression = eventAssignment.Right as BinaryOperatorExpression;
@@ -54,7 +54,7 @@ namespace cil2as.Decompiler.Transforms
 			var eventFromBinaryOperatorExpressionLeft = EventAccessorReferenceFrom(binaryOperatorExpression.Left);
 			// Only rewrites statements of the form x.E = x.E op handler where both sides refer to
 			// the same accessor method.
-			if (eventFromRemoveAccessor != eventFromBinaryOperatorExpressionLeft)
+			if (accessor != eventFromBinaryOperatorExpressionLeft)
 				return null;
 
 			var memberReferenceExpression = eventAssignment.Left as MemberReferenceExpression;
@@ -65,8 +65,8 @@ namespace cil2as.Decompiler.Transforms
 			// passes can resolve the call.
 			expressionStatement.Expression.ReplaceWith(
 				memberReferenceExpression.Target.Detach()
-					.Invoke(eventFromRemoveAccessor.Name, binaryOperatorExpression.Right.Detach())
-					.WithAnnotation(eventFromRemoveAccessor));
+					.Invoke(accessor.Name, binaryOperatorExpression.Right.Detach())
+					.WithAnnotation(accessor));
 
 			return null;
 		}
