@@ -34,7 +34,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
-			if (typeDeclaration.ClassType != global::ICSharpCode.Decompiler.CSharp.Syntax.ClassType.Enum)
+			if (typeDeclaration.ClassType != ClassType.Enum)
 				return base.VisitTypeDeclaration(typeDeclaration, data);
 
 			// Enum declarations are rewritten in place and not descended into, so nothing inside
