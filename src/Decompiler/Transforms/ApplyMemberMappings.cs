@@ -336,9 +336,9 @@ namespace cil2as.Decompiler.Transforms
 		/// <summary>
 		/// Renames the target member in place, so the receiver and the index argument are kept.
 		/// </summary>
-		private static void ReplaceCharCodeAtWithCharAt(InvocationExpression last)
+		private static void ReplaceCharCodeAtWithCharAt(InvocationExpression invocation)
 		{
-			((MemberReferenceExpression)last.Target).MemberName = "charAt";
+			((MemberReferenceExpression)invocation.Target).MemberName = "charAt";
 		}
 
 		private static bool IsCharCodeAt(Expression expression)
@@ -391,8 +391,7 @@ namespace cil2as.Decompiler.Transforms
 
 			// The cast to int (or object) gives the anonymous function's result a type where the
 			// original call returned Int32 (or T).
-			var expression = new AnonymousMethodExpression(statements).CastTo(type.Clone());
-			invocation.ReplaceWith(expression.Invoke());
+			invocation.ReplaceWith(new AnonymousMethodExpression(statements).CastTo(type.Clone()).Invoke());
     	}
 
     	/// <summary>

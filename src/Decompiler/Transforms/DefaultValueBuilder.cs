@@ -66,7 +66,7 @@ namespace cil2as.Decompiler.Transforms
                     // between an instance and null.
                     return type.IsValueType
                         ? DefaultValueForStruct(type)
-                        : (Expression)new NullReferenceExpression();
+                        : new NullReferenceExpression();
 			}
 
 			throw new NotSupportedException("default(" + type + ")");
@@ -109,15 +109,14 @@ namespace cil2as.Decompiler.Transforms
 
 			return new AnonymousMethodExpression(new BlockStatement
 			{
-				{ new ReturnStatement((Expression)EmptyValueOf(type).Invoke(constructorMangledName)) }
+				{ new ReturnStatement(EmptyValueOf(type).Invoke(constructorMangledName)) }
 			}).CastTo(type.Clone());
 		}
 
 	    public static MethodDefinition EmptyConstructorFor(TypeReference typeReference)
 	    {
 	        var typeDefinition = typeReference.Resolve();
-            var ctor = typeDefinition.Methods.Where(IsPublicInstanceConstructor).FirstOrDefault();
-            return ctor;
+            return typeDefinition.Methods.Where(IsPublicInstanceConstructor).FirstOrDefault();
 	    }
 
 		private static Expression DefaultValueForStruct(TypeReference type)
@@ -137,7 +136,7 @@ namespace cil2as.Decompiler.Transforms
 	
 		private static InvocationExpression DefaultValueForEnum(TypeReference type)
 		{
-			return AstTypeFor(type).Invoke("DefaultValue");
+			return AstTypeFor(type).Invoke(DefaultValueMethodBuilder.DefaultValueMethodName);
 		}
 
 		static AstType AstTypeFor(TypeReference valueType)

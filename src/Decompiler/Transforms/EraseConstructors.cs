@@ -47,8 +47,7 @@ namespace cil2as.Decompiler.Transforms
 				return null;
 			}
 
-			var methodDeclaration = MethodDeclarationFrom(ctorDeclaration, methodDefinition);
-			ctorDeclaration.ReplaceWith(methodDeclaration);
+			ctorDeclaration.ReplaceWith(MethodDeclarationFrom(ctorDeclaration, methodDefinition));
 			return null;
 		}
 
@@ -242,9 +241,9 @@ namespace cil2as.Decompiler.Transforms
 			return invocation;
 		}
 
-		static void AnnotateWithOriginalMethod(AstNode methodRef)
+		static void AnnotateWithOriginalMethod(AstNode node)
 		{
-			AnnotateOriginalMethodReferences.AnnotateWithOriginalMethod(methodRef);
+			AnnotateOriginalMethodReferences.AnnotateWithOriginalMethod(node);
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitTypeDeclaration(TypeDeclaration typeDeclaration, object data)
 		{
-			if (typeDeclaration.ClassType != global::ICSharpCode.Decompiler.CSharp.Syntax.ClassType.Enum)
+			if (typeDeclaration.ClassType != ClassType.Enum)
 				return base.VisitTypeDeclaration(typeDeclaration, data);
 
 			// Enum declarations are rewritten in place and not descended into, so nothing inside
@@ -215,8 +215,7 @@ namespace cil2as.Decompiler.Transforms
 			if (!node.HasAnnotation<TypeInformation>())
 				return false;
 
-			var typeInformation = node.Annotation<TypeInformation>();
-			var inferredType = typeInformation.InferredType;
+			var inferredType = node.Annotation<TypeInformation>().InferredType;
 			return inferredType != null && inferredType.IsPrimitiveNumber();
 		}
 
@@ -339,7 +338,7 @@ namespace cil2as.Decompiler.Transforms
 						new MethodDeclaration
 							{
 								Modifiers = Modifiers.Public | Modifiers.Static,
-								Name = "ValueOf",
+								Name = EnumMemberReferenceBuilder.ValueOfMethodName,
 								Parameters =
 									{
 										new ParameterDeclaration { Type = _primitiveTypeBuilder.Int(),
@@ -411,13 +410,12 @@ namespace cil2as.Decompiler.Transforms
 		{
 			// Each member is a public constant holding an instance constructed from its own name
 			// and numeric constant.
-			var fieldDeclaration = new FieldDeclaration
+			return new FieldDeclaration
 				{
 					Variables = {new VariableInitializer(enumField.Name, InitializerFor(enumField))},
 					ReturnType = AstTypeFor(enumField.DeclaringType),
 					Modifiers = Modifiers.Public | Modifiers.Const
-				};
-			return fieldDeclaration.WithAnnotation(enumField);
+				}.WithAnnotation(enumField);
 		}
 
 		private static Expression InitializerFor(FieldDefinition field)
