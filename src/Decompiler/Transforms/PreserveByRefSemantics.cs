@@ -78,17 +78,17 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitInvocationExpression(InvocationExpression invocationExpression, object data)
 		{
-			var invocation = invocationExpression.Annotation<MethodReference>();
+			var method = invocationExpression.Annotation<MethodReference>();
 			// Calls without a method reference, and Interlocked.CompareExchange, keep their
 			// arguments as they are and are only visited normally.
-			if (invocation == null || IsMapped(invocation))
+			if (method == null || IsMapped(method))
 			{
 				return base.VisitInvocationExpression(invocationExpression, data);
 			}
 
 			invocationExpression.Target.AcceptVisitor(this, data);
 
-			PreserveSemanticsForArgumentsOf(invocation, invocationExpression.Arguments);
+			PreserveSemanticsForArgumentsOf(method, invocationExpression.Arguments);
 			return null;
 		}
 
@@ -120,7 +120,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitAssignmentExpression(AssignmentExpression assignmentExpression, object data)
 		{
-            var variable = ByRefStructParameterFor(assignmentExpression.Left);
+            var variable = NonStructByRefParameterFor(assignmentExpression.Left);
             if (variable == null)
 			{
 				return base.VisitAssignmentExpression(assignmentExpression, data);
@@ -153,7 +153,7 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitIdentifierExpression(IdentifierExpression identifierExpression, object data)
 		{
-			var variable = ByRefStructParameterFor(identifierExpression);
+			var variable = NonStructByRefParameterFor(identifierExpression);
             if (variable == null)
 			{
                 return null;
@@ -164,17 +164,17 @@ namespace cil2as.Decompiler.Transforms
 
 		public override object VisitUnaryOperatorExpression(UnaryOperatorExpression unaryOperatorExpression, object data)
 		{
-			var variable = ByRefStructParameterFor(unaryOperatorExpression.Expression);
+			var variable = NonStructByRefParameterFor(unaryOperatorExpression.Expression);
             if (variable == null)
 			{
 				return base.VisitUnaryOperatorExpression(unaryOperatorExpression, data);
 			}
 
-			var uintType = ElementType.For(variable.Type);
+			var elementType = ElementType.For(variable.Type);
 			var exp = ValueMemberOf(unaryOperatorExpression.Expression);
 			// Increments and decrements need both a read with a cast and a write to the value
 			// member, so the rewriter builds a closure from both.
-			UnaryExpressionToClosureRewriter.Rewrite(unaryOperatorExpression, exp.CastTo(uintType), exp, uintType);
+			UnaryExpressionToClosureRewriter.Rewrite(unaryOperatorExpression, exp.CastTo(elementType), exp, elementType);
 			return null;
 		}
 
@@ -183,7 +183,7 @@ namespace cil2as.Decompiler.Transforms
 			return ByRefMemberReferenceBuilder.Value(e.Clone());
 		}
 
-		private static ILVariable ByRefStructParameterFor(Expression e)
+		private static ILVariable NonStructByRefParameterFor(Expression e)
 		{
 			var variable = e.Annotation<ILVariable>();
 			if (variable == null || !IsNonStructByRefParameter(variable))
@@ -256,22 +256,21 @@ namespace cil2as.Decompiler.Transforms
             TypeReference parameterType,
             TypeReference variableType)
 		{
-            Expression d;
+            Expression assignedValue;
             // The incoming value is cast to the argument's own type only when the two metadata
             // types differ, for example int passed to a uint parameter.
             if (parameterType.MetadataType == variableType.MetadataType)
 			{
-				d = "$value$".ToIdentifier();
+				assignedValue = "$value$".ToIdentifier();
 			}
 			else
 			{
-				d = "$value$".ToIdentifier().CastTo(AstTypeFor(variableType));
+				assignedValue = "$value$".ToIdentifier().CastTo(AstTypeFor(variableType));
 			}
-            var assignment = d;
 			var setter = new AnonymousMethodExpression(
                     new BlockStatement 
                     {
-					    value.Clone().Assign(assignment)
+					    value.Clone().Assign(assignedValue)
                     },
 					new ParameterDeclaration { Type = AstTypeFor(parameterType), Name = "$value$", ParameterModifier = ReferenceKind.None });
 			// The setter is cast to void, and the getter to the element type, so the backend can
@@ -290,8 +289,7 @@ namespace cil2as.Decompiler.Transforms
 					new BlockStatement { new ReturnStatement(value.Clone()) },
 					null);
 
-			var expression = getter.CastTo(parameterType);
-			return expression;
+			return getter.CastTo(parameterType);
 		}
 
 		private static AstType ByRef()
