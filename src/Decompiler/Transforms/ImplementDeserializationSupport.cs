@@ -102,36 +102,36 @@ namespace cil2as.Decompiler.Transforms
 		private static void AddReadImplementationFor(FieldDeclaration field, BlockStatement methodBody)
 		{
 			var fieldRef = field.Reference();
-			var arg0 = ReaderParameter.ToIdentifier();
+			var readerRef = ReaderParameter.ToIdentifier();
 
 			var composedType = field.ReturnType as ComposedType;
 			if (composedType != null)
 			{
-				methodBody.AddAssignment(fieldRef, ReadArrayInvocation(composedType, arg0));
+				methodBody.AddAssignment(fieldRef, ReadArrayInvocation(composedType, readerRef));
 				return;
 			}
 
 			if (IsGenericList(field.ReturnType))
 			{
-				methodBody.AddAssignment(fieldRef, ReadListInvocation(field.ReturnType, arg0));
+				methodBody.AddAssignment(fieldRef, ReadListInvocation(field.ReturnType, readerRef));
 				return;
 			}
 
 			if (field.ReturnType is PrimitiveType)
 			{
-				methodBody.AddAssignment(fieldRef, arg0.Invoke(ReaderMethodNameFor(field.ReturnType)));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke(ReaderMethodNameFor(field.ReturnType)));
 				return;
 			}
 
 			if (TypeOf(field).IsGUIStyle())
 			{
-				methodBody.AddAssignment(fieldRef, arg0.Invoke("ReadGUIStyle"));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke("ReadGUIStyle"));
 				return;
 			}
 
 			if (TypeOf(field).IsRectOffset())
 			{
-				methodBody.AddAssignment(fieldRef, arg0.Invoke("ReadRectOffset"));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke("ReadRectOffset"));
 				return;
 			}
 
@@ -140,7 +140,7 @@ namespace cil2as.Decompiler.Transforms
 			if (TypeOf(field).ShouldHaveHadSerializableAttribute())
 			{
 				methodBody.AddAssignment(fieldRef, EmptyValueOf(field.ReturnType));
-				methodBody.Add(arg0.Invoke("ReadIDeserializable", fieldRef.Clone()));
+				methodBody.Add(readerRef.Invoke("ReadIDeserializable", fieldRef.Clone()));
 				return;
 			}
 
@@ -148,25 +148,25 @@ namespace cil2as.Decompiler.Transforms
 			{
 				// Enums are stored as ints and turned back into enum values through the enum's
 				// value conversion.
-				methodBody.AddAssignment(fieldRef, EnumMemberReferenceBuilder.ValueOf(field.ReturnType.Clone(), arg0.Invoke("ReadInt")));
+				methodBody.AddAssignment(fieldRef, EnumMemberReferenceBuilder.ValueOf(field.ReturnType.Clone(), readerRef.Invoke("ReadInt")));
 				return;
 			}
 
 			if (IsUnityEngineObject(TypeOf(field)))
 			{
-				methodBody.AddAssignment(fieldRef, arg0.Invoke("ReadUnityEngineObject").CastTo(field.ReturnType.Clone()));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke("ReadUnityEngineObject").CastTo(field.ReturnType.Clone()));
 				return;
 			}
 
 			if (TypeOf(field).IsAnimationCurve())
 			{
-				methodBody.AddAssignment(fieldRef, arg0.Invoke("ReadAnimationCurve"));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke("ReadAnimationCurve"));
 				return;
 			}
 
 			if (TypeOf(field).IsGradient())
 			{
-				methodBody.AddAssignment(fieldRef, arg0.Invoke("ReadGradient"));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke("ReadGradient"));
 				return;
 			}
 
@@ -175,7 +175,7 @@ namespace cil2as.Decompiler.Transforms
 				// The reader gets a fresh instance to fill. When the type has a public instance
 				// constructor, it is called through its mangled name so that field initialisers
 				// run.
-				methodBody.AddAssignment(fieldRef, arg0.Invoke("ReadIDeserializable", EmptyValueOfWithConstructorIfNeeded(field.ReturnType)).CastTo(field.ReturnType.Clone()));
+				methodBody.AddAssignment(fieldRef, readerRef.Invoke("ReadIDeserializable", EmptyValueOfWithConstructorIfNeeded(field.ReturnType)).CastTo(field.ReturnType.Clone()));
 				return;
 			}
 
@@ -193,8 +193,7 @@ namespace cil2as.Decompiler.Transforms
 
 		private static string DefaultConstructorNameFor(AstType type)
 		{
-			var defaultConstructor = DefaultValueBuilder.EmptyConstructorFor(type.MandatoryTypeReference());
-			return MangleMethodNames.MangledNameFor(defaultConstructor);
+			return MangleMethodNames.MangledNameFor(DefaultValueBuilder.EmptyConstructorFor(type.MandatoryTypeReference()));
 		}
 
 		private static bool NeedsConstructorInvocation(AstType fieldType)
@@ -242,8 +241,7 @@ namespace cil2as.Decompiler.Transforms
 		private static bool IsByteArray(AstType elementType)
 		{
 			var typeRef = elementType.OptionalTypeReference();
-			var byteArray = typeRef != null && typeRef.MetadataType == MetadataType.Byte;
-			return byteArray;
+			return typeRef != null && typeRef.MetadataType == MetadataType.Byte;
 		}
 
 		private static AstType CLIArray()
