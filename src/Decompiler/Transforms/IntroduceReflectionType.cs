@@ -59,9 +59,7 @@ namespace cil2as.Decompiler.Transforms
             AstType memberInfoType,
             IEnumerable<Expression> memberInfoExpressions)
         {
-            // The variable name says field info, but this builds both the field and the method
-            // generator, depending on generatorMethodName.
-            MethodDeclaration getFieldInfoMethod = new MethodDeclaration
+            MethodDeclaration generatorMethod = new MethodDeclaration
             {
                 Modifiers = Modifiers.Public | Modifiers.Static,
                 Name = generatorMethodName,
@@ -77,7 +75,7 @@ namespace cil2as.Decompiler.Transforms
                         memberInfoExpressions).Return()
                 }
             };
-            typeDeclaration.Members.Add(getFieldInfoMethod);
+            typeDeclaration.Members.Add(generatorMethod);
         }
 
         private IEnumerable<Expression> FieldInfosFor(TypeDeclaration typeDeclaration)
