@@ -238,7 +238,7 @@ namespace cil2as.Decompiler.Transforms
 			// long-term copies always allocate through Copy, so a pooled instance never outlives
 			// its temporary use.
 			if (copyRequirement == CopyRequirement.Temporary && ValueTypePoolBuilder.IsPoolableStruct(TypeOf(expression)))
-				return "CopyFromPool";
+				return ValueTypePoolBuilder.CopyFromPoolMethodName;
 			return CopyMethodName;
 		}
 
@@ -315,14 +315,13 @@ namespace cil2as.Decompiler.Transforms
 
 		static EntityDeclaration CopyMethodFor(TypeDeclaration typeDeclaration)
 		{
-			var method = new MethodDeclaration
+			return new MethodDeclaration
 				{
 					Name = CopyMethodName,
 					Body = CopyMethodBodyFor(typeDeclaration),
 					ReturnType = typeDeclaration.Reference(),
 					Modifiers = Modifiers.Public,
-				};
-			return method.InCil2AsNamespace();
+				}.InCil2AsNamespace();
 		}
 
 		static BlockStatement CopyMethodBodyFor(TypeDeclaration typeDeclaration)
@@ -414,7 +413,7 @@ namespace cil2as.Decompiler.Transforms
 		static BlockStatement EqualsMethodBodyFor(TypeDeclaration typeDeclaration)
 		{
 			var typeDefinition = typeDeclaration.Definition();
-			var method = new BlockStatement
+			var body = new BlockStatement
 				{
 					new IfElseStatement(
 						OtherIdentifier().IsType(AstTypeFor(typeDefinition)).Equal(False()), // if (!(other is MyStruct))
@@ -422,17 +421,17 @@ namespace cil2as.Decompiler.Transforms
 				};
 
 			var typeReference = typeDeclaration.Reference();
-			method.Add(OtherStructName.Declare(typeReference.MandatoryTypeReference(), OtherIdentifier().CastTo(typeReference)));
+			body.Add(OtherStructName.Declare(typeReference.MandatoryTypeReference(), OtherIdentifier().CastTo(typeReference)));
 			// Static fields are skipped, and so are fields that reflection cannot describe.
 			foreach (var field in typeDefinition.Fields.Where(IsRequiredForEqualityComparison))
 			{
 				// Each field is compared through the shared object equality helper, and the first
 				// mismatch returns false. A struct with no compared fields is equal to any
 				// instance of its type.
-				method.Add(new IfElseStatement(EqualityOperationFor(field.Name).NotEqual(True()), False().Return()));
+				body.Add(new IfElseStatement(EqualityOperationFor(field.Name).NotEqual(True()), False().Return()));
 			}
-			method.AddReturnStatement(True());
-			return method;
+			body.AddReturnStatement(True());
+			return body;
 		}
 
 		static bool IsRequiredForEqualityComparison(FieldDefinition fieldDefinition)
@@ -447,25 +446,24 @@ namespace cil2as.Decompiler.Transforms
 
 		static MethodDeclaration AssignmentMethodFor(TypeDeclaration typeDeclaration)
 		{
-			var method = new MethodDeclaration
+			return new MethodDeclaration
 				{
 					Name = AssignMethodName,
 					Body = AssignmentMethodBodyFor(typeDeclaration),
 					Parameters = { new ParameterDeclaration { Type = typeDeclaration.Reference(), Name = AssignmentMethodParameterName } },
 					ReturnType = typeDeclaration.Reference(),
 					Modifiers = Modifiers.Public,
-				};
-			return method.InCil2AsNamespace();
+				}.InCil2AsNamespace();
 		}
 
 		static BlockStatement AssignmentMethodBodyFor(TypeDeclaration typeDeclaration)
 		{
-			var method = new BlockStatement();
+			var body = new BlockStatement();
 			// Only mutable instance fields are copied. The method returns this so calls can be
 			// chained and a copy can be returned directly.
-			method.AddRange(typeDeclaration.MutableInstanceFields().Select(f => AssignmentFor(f).ToStatement()));
-			method.AddReturnStatement(new ThisReferenceExpression());
-			return method;
+			body.AddRange(typeDeclaration.MutableInstanceFields().Select(f => AssignmentFor(f).ToStatement()));
+			body.AddReturnStatement(new ThisReferenceExpression());
+			return body;
 		}
 
 		static Expression AssignmentFor(FieldDeclaration field)
@@ -479,12 +477,12 @@ namespace cil2as.Decompiler.Transforms
 
 		static Expression True()
 		{
-			return ((object)true).ToExpression();
+			return true.ToExpression();
 		}
 
 		static Expression False()
 		{
-			return ((object)false).ToExpression();
+			return false.ToExpression();
 		}
 
 		static AstType AstTypeFor(TypeDefinition typeDefinition)
