@@ -75,9 +75,9 @@ namespace cil2as.Decompiler.Transforms
 			return CoercionToPrimitiveType(TypeSystem().Boolean, "Boolean", binaryOperatorExpression);
 		}
 
-		private InvocationExpression CoercionToInt(Expression left)
+		private InvocationExpression CoercionToInt(Expression expression)
 		{
-			return CoercionToPrimitiveType(TypeSystem().Int32, "int", left);
+			return CoercionToPrimitiveType(TypeSystem().Int32, "int", expression);
 		}
 
 		private TypeSystem TypeSystem()
@@ -87,15 +87,14 @@ namespace cil2as.Decompiler.Transforms
 
 		private static InvocationExpression CoercionToPrimitiveType(TypeReference type, string primitiveTypeName, Expression e)
 		{
-			var invocation = primitiveTypeName.ToIdentifier().Invoke(e);
 			// Type information is attached so later passes can infer the type of the new call.
-			return invocation.WithTypeInformation(type);
+			return primitiveTypeName.ToIdentifier().Invoke(e).WithTypeInformation(type);
 		}
 
-		private bool IsBoolean(Expression left)
+		private bool IsBoolean(Expression expression)
 		{
-			TypeReference leftType = _typeInference.TypeOf(left);
-			return leftType != null && leftType.MetadataType == MetadataType.Boolean;
+			TypeReference type = _typeInference.TypeOf(expression);
+			return type != null && type.MetadataType == MetadataType.Boolean;
 		}
 	}
 }
