@@ -99,10 +99,10 @@ namespace cil2as.Decompiler.Transforms
 			return new AstType[] {};
 		}
 
-		static void ReplaceTypeReferenceOf(IAnnotatable simpleType, GenericInstanceType genericInstanceType)
+		static void ReplaceTypeReferenceOf(IAnnotatable type, GenericInstanceType genericInstanceType)
 		{
-			simpleType.RemoveAnnotations<TypeReference>();
-			simpleType.AddAnnotation(genericInstanceType);
+			type.RemoveAnnotations<TypeReference>();
+			type.AddAnnotation(genericInstanceType);
 		}
 
 		static GenericInstanceType InstantiateGenericType(TypeReference typeRef, IEnumerable<AstType> typeArguments)
