@@ -5,7 +5,7 @@ using Unity.CecilTools.Extensions;
 namespace cil2as.Decompiler.Transforms
 {
 	/// <summary>
-	/// Knows about some of the attribute in flash specific corlib such as ASOperators, EraseTyeAttribute, etc.
+	/// Knows about some of the attribute in flash specific corlib such as ASOperators, EraseTypeAttribute, etc.
 	/// </summary>
 	static class FlashCorlib
 	{
