@@ -109,12 +109,10 @@ namespace cil2as.Decompiler.Transforms
 			var typeOfExpression = (TypeOfExpression) invocation.Arguments.Single();
 			// Becomes Vector<T>(target.ToArray()), using the element type taken from the typeof
 			// argument.
-			var invocationExpression = new IdentifierExpression("Vector")
+			invocation.ReplaceWith(new IdentifierExpression("Vector")
 			{
 				TypeArguments = { typeOfExpression.Type.Detach() }
-			}.Invoke(invocation.TargetObject().Detach().Invoke("ToArray"));
-
-		    invocation.ReplaceWith(invocationExpression);
+			}.Invoke(invocation.TargetObject().Detach().Invoke("ToArray")));
 		}
 
 		private static void RewriteArrayGetEnumerator(InvocationExpression invocation)

@@ -89,8 +89,7 @@ namespace cil2as.Decompiler.Transforms
 				GenericParameterReferences = TypeExpressionBuilder.GenericParameterErasure.Reference
 			};
 
-			var templateType = type.Clone();
-			return typeBuilder.TypeExpressionFor(templateType);
+			return typeBuilder.TypeExpressionFor(type.Clone());
 		}
 	}
 }

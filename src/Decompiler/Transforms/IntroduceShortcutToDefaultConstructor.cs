@@ -44,8 +44,7 @@ namespace cil2as.Decompiler.Transforms
 			
 			var emptyCtorName = MangleMethodNames.MangledNameFor(DefaultValueBuilder.EmptyConstructorFor(type.MandatoryTypeReference()));
 			
-			var members = typeDeclaration.Members;
-			members.Add(
+			typeDeclaration.Members.Add(
 				new MethodDeclaration {
 					Name = "DefaultConstructor",
 					Body = new BlockStatement {

@@ -90,8 +90,7 @@ namespace cil2as.Decompiler.Transforms
 
 		private static string ActionScriptTypeFor(AstType type)
 		{
-			string fullName = type.MandatoryTypeReference().FullName;
-			return ActionScriptTypeFor(fullName);
+			return ActionScriptTypeFor(type.MandatoryTypeReference().FullName);
 		}
 
 		private static bool IsCastToObject(ICSharpCode.Decompiler.CSharp.Syntax.CastExpression castExpression)
