@@ -364,9 +364,9 @@ namespace cil2as.Decompiler.Transforms.Generics
 			public bool ErasedAny;
 			public TypeReference ErasedType;
 
-			public static ErasureResult Create(bool eraseAny, TypeReference erasedType)
+			public static ErasureResult Create(bool erasedAny, TypeReference erasedType)
 			{
-				return new ErasureResult { ErasedAny = eraseAny, ErasedType = erasedType };
+				return new ErasureResult { ErasedAny = erasedAny, ErasedType = erasedType };
 			}
 		}
 
@@ -486,9 +486,9 @@ namespace cil2as.Decompiler.Transforms.Generics
 			// a cast of a[i] to int.
 			if (erasedType.IsArray && originalType.IsArray)
 			{
-				var expresionParent = expression.Parent as IndexerExpression;
-				if (expresionParent != null && expresionParent.Target == expression)
-					ReplaceByCastToErasedType(expresionParent,
+				var expressionParent = expression.Parent as IndexerExpression;
+				if (expressionParent != null && expressionParent.Target == expression)
+					ReplaceByCastToErasedType(expressionParent,
 						((ArrayType) originalType).ElementType,
 						((ArrayType) erasedType).ElementType);
 				return;
