@@ -468,12 +468,12 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		static IEnumerable<Statement> StructArrayElementMarshalling(UPPReplaceMemoryBuilder builder, TypeReference arrayElementType, IndexerExpression arrayElement, Expression sizeOfVariable)
 		{
-			yield return StructUnmarshallingOf(arrayElement, builder).ToStatement();
+			yield return StructMarshallingOf(arrayElement, builder).ToStatement();
 			// Each struct element moves the pointer by the element size, not by a fixed word.
 			yield return PtrIncrementByExpression(builder, sizeOfVariable.Clone());
 		}
 
-		static InvocationExpression StructUnmarshallingOf(Expression expression, UPPReplaceMemoryBuilder builder)
+		static InvocationExpression StructMarshallingOf(Expression expression, UPPReplaceMemoryBuilder builder)
 		{
 			return StructMarshallingInvocation(expression, "MarshalTo", builder);
 		}
@@ -490,10 +490,10 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		void DeclarationAndDataForByRefPrimitive(ParameterDeclaration parameter)
 		{
-			var elementType = TypeOf(parameter);
+			var parameterType = TypeOf(parameter);
 			var parameterName = parameter.Name;
 
-			DeclarationSegment(LengthInBytesVariableDeclarationFor(parameterName, SizeOf(ElementType.For(elementType))));
+			DeclarationSegment(LengthInBytesVariableDeclarationFor(parameterName, SizeOf(ElementType.For(parameterType))));
 			
 			// A by-ref primitive is copied into its own data slot before the call. The native side
 			// receives the slot address and may change the value, which is then read back into the

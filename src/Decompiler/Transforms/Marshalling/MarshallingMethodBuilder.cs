@@ -65,9 +65,9 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 			// ToList forces every field to be built now and in order, because each write or read
 			// advances the shared offset as a side effect.
 			var statements = _fields.Select(fieldMarshallingFor).ToList();
-			var unsupportedNodesFor = statements.OfType<ThrowStatement>().FirstOrDefault();
-			if (unsupportedNodesFor != null)
-				_currentMethod.Body.Add(unsupportedNodesFor);
+			var unsupportedFieldThrow = statements.OfType<ThrowStatement>().FirstOrDefault();
+			if (unsupportedFieldThrow != null)
+				_currentMethod.Body.Add(unsupportedFieldThrow);
 			else
 				_currentMethod.Body.AddRange(statements);
 			
