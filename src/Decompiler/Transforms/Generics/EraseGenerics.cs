@@ -116,9 +116,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 			// detached operand is then visited on its own, because it is no longer under the
 			// visited node.
 			var expression = isExpression.Expression.Detach();
-			var typeExpression = new TypeExpressionBuilder().GenericParameterValueExpressionFor(type);
-			var check = typeExpression.Invoke("_Type_IsInstanceOfType_Object", expression);
-			isExpression.ReplaceWith(check);
+			isExpression.ReplaceWith(new TypeExpressionBuilder().GenericParameterValueExpressionFor(type).Invoke("_Type_IsInstanceOfType_Object", expression));
 			return expression.AcceptVisitor(this, data);
 		}
 

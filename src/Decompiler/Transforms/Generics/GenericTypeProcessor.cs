@@ -88,8 +88,7 @@ namespace cil2as.Decompiler.Transforms.Generics
 
     private void IntroduceGenericInstanceTypeField()
     {
-      var newSystemTypeField = NewSystemTypeField("$$genericInstanceType");
-      _genericType.Members.Add(newSystemTypeField);
+      _genericType.Members.Add(NewSystemTypeField("$$genericInstanceType"));
     }
 
     static ConstructorDeclaration GenericTypeConstructorInitializing(FieldDeclaration genericInstanceTypeField)
