@@ -384,8 +384,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 		Statement ArrayMarshallingOf(ParameterDeclaration parameter, Expression arrayLength)
 		{
 			var arrayExpression = parameter.Reference();
-			var arrayPtrExpression = DataPtrFor(parameter.Name);
-			var arrayPtr = UniqueIntVariableInitializedTo(arrayPtrExpression);
+			var arrayPtr = UniqueIntVariableInitializedTo(DataPtrFor(parameter.Name));
 			var builder = new UPPReplaceMemoryBuilder(arrayPtr.VariableName());
 			var arrayType = (ArrayType)TypeOf(parameter);
 

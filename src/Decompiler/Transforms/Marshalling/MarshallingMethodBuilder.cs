@@ -134,8 +134,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 		{
 			// The array is located through an int read from the current offset, which advances the
 			// offset by 4.
-			var unmarshalArray = ArrayUnmarshallingFor(_uppReplaceMemoryBuilder.IntRead(), field.Reference(), (ArrayType)fieldType);
-			return BlockFor(unmarshalArray);
+			return BlockFor(ArrayUnmarshallingFor(_uppReplaceMemoryBuilder.IntRead(), field.Reference(), (ArrayType)fieldType));
 		}
 
 		private Expression MemoryReadExpressionFor(FieldDeclaration field, TypeReference fieldType)
@@ -170,8 +169,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 					// on read.
 					return field.Assign(MarshallMapGetOb(_uppReplaceMemoryBuilder.IntRead()));
 				case MetadataType.String:
-					var strFromPtrCall = UnityNative("strFromPtr").Invoke(_uppReplaceMemoryBuilder.IntRead());
-					return field.Assign(strFromPtrCall);
+					return field.Assign(UnityNative("strFromPtr").Invoke(_uppReplaceMemoryBuilder.IntRead()));
 				default:
 					throw Errors.NotSupported(field, UnsupportedFieldMessageFor(field));
 			}

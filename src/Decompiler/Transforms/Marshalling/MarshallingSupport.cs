@@ -101,8 +101,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 					// contains itself would never stop recursing.
 					return typeDefinition.IsEnum || MarshallingSupport.IsSupported(typeDefinition);
 				case MetadataType.Array:
-					var arrayType = (ArrayType)fieldType;
-					return FilterArrayType(arrayType).HasBeenAccepted;
+					return FilterArrayType((ArrayType)fieldType).HasBeenAccepted;
 				default:
 					return false;
 			}
