@@ -384,8 +384,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 		Statement ArrayMarshallingOf(ParameterDeclaration parameter, Expression arrayLength)
 		{
 			var arrayExpression = parameter.Reference();
-			var arrayPtrExpression = DataPtrFor(parameter.Name);
-			var arrayPtr = UniqueIntVariableInitializedTo(arrayPtrExpression);
+			var arrayPtr = UniqueIntVariableInitializedTo(DataPtrFor(parameter.Name));
 			var builder = new UPPReplaceMemoryBuilder(arrayPtr.VariableName());
 			var arrayType = (ArrayType)TypeOf(parameter);
 
@@ -468,12 +467,12 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		static IEnumerable<Statement> StructArrayElementMarshalling(UPPReplaceMemoryBuilder builder, TypeReference arrayElementType, IndexerExpression arrayElement, Expression sizeOfVariable)
 		{
-			yield return StructUnmarshallingOf(arrayElement, builder).ToStatement();
+			yield return StructMarshallingOf(arrayElement, builder).ToStatement();
 			// Each struct element moves the pointer by the element size, not by a fixed word.
 			yield return PtrIncrementByExpression(builder, sizeOfVariable.Clone());
 		}
 
-		static InvocationExpression StructUnmarshallingOf(Expression expression, UPPReplaceMemoryBuilder builder)
+		static InvocationExpression StructMarshallingOf(Expression expression, UPPReplaceMemoryBuilder builder)
 		{
 			return StructMarshallingInvocation(expression, "MarshalTo", builder);
 		}
@@ -490,10 +489,10 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 
 		void DeclarationAndDataForByRefPrimitive(ParameterDeclaration parameter)
 		{
-			var elementType = TypeOf(parameter);
+			var parameterType = TypeOf(parameter);
 			var parameterName = parameter.Name;
 
-			DeclarationSegment(LengthInBytesVariableDeclarationFor(parameterName, SizeOf(ElementType.For(elementType))));
+			DeclarationSegment(LengthInBytesVariableDeclarationFor(parameterName, SizeOf(ElementType.For(parameterType))));
 			
 			// A by-ref primitive is copied into its own data slot before the call. The native side
 			// receives the slot address and may change the value, which is then read back into the

@@ -65,9 +65,9 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 			// ToList forces every field to be built now and in order, because each write or read
 			// advances the shared offset as a side effect.
 			var statements = _fields.Select(fieldMarshallingFor).ToList();
-			var unsupportedNodesFor = statements.OfType<ThrowStatement>().FirstOrDefault();
-			if (unsupportedNodesFor != null)
-				_currentMethod.Body.Add(unsupportedNodesFor);
+			var unsupportedFieldThrow = statements.OfType<ThrowStatement>().FirstOrDefault();
+			if (unsupportedFieldThrow != null)
+				_currentMethod.Body.Add(unsupportedFieldThrow);
 			else
 				_currentMethod.Body.AddRange(statements);
 			
@@ -134,8 +134,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 		{
 			// The array is located through an int read from the current offset, which advances the
 			// offset by 4.
-			var unmarshalArray = ArrayUnmarshallingFor(_uppReplaceMemoryBuilder.IntRead(), field.Reference(), (ArrayType)fieldType);
-			return BlockFor(unmarshalArray);
+			return BlockFor(ArrayUnmarshallingFor(_uppReplaceMemoryBuilder.IntRead(), field.Reference(), (ArrayType)fieldType));
 		}
 
 		private Expression MemoryReadExpressionFor(FieldDeclaration field, TypeReference fieldType)
@@ -170,8 +169,7 @@ namespace cil2as.Decompiler.Transforms.Marshalling
 					// on read.
 					return field.Assign(MarshallMapGetOb(_uppReplaceMemoryBuilder.IntRead()));
 				case MetadataType.String:
-					var strFromPtrCall = UnityNative("strFromPtr").Invoke(_uppReplaceMemoryBuilder.IntRead());
-					return field.Assign(strFromPtrCall);
+					return field.Assign(UnityNative("strFromPtr").Invoke(_uppReplaceMemoryBuilder.IntRead()));
 				default:
 					throw Errors.NotSupported(field, UnsupportedFieldMessageFor(field));
 			}
